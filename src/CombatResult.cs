@@ -1,0 +1,10 @@
+/// <summary>
+/// Nil means no result yet.
+/// </summary>
+public enum CombatResult
+{
+    Nil,
+    Won,
+    Lost,
+    RanAway,
+}

@@ -1,0 +1,9 @@
+/// <summary>
+/// Dunno is the unset value.
+/// </summary>
+public enum Gender {
+    Dunno,
+    Cowboy,
+    Cowgirl,
+    Player
+}

@@ -1,0 +1,12 @@
+namespace Poly2Tri
+{
+    /// <summary>
+    /// How the input constrains triangulation.
+    /// </summary>
+    public enum TriangulationMode
+    {
+        Unconstrained,
+        Constrained,
+        Polygon
+    }
+}

@@ -1,0 +1,9 @@
+/// <summary>
+/// Axis a shake may move along.
+/// </summary>
+public enum ShakeStyle
+{
+    Horizontal,
+    Vertical,
+    Anywhere
+}

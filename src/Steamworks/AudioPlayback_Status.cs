@@ -1,0 +1,13 @@
+namespace Steamworks
+{
+	/// <summary>
+	/// Steam audio playback states.
+	/// </summary>
+	public enum AudioPlayback_Status
+	{
+		AudioPlayback_Undefined,
+		AudioPlayback_Playing,
+		AudioPlayback_Paused,
+		AudioPlayback_Idle
+	}
+}
