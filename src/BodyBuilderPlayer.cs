@@ -48,11 +48,11 @@ public class BodyBuilderPlayer : BodyBuilder
 	}
 
 	/// <summary>
-	/// Returns null when gender is None, and callers then fall back to the default face.
+	/// Returns null when gender is Dunno, and callers then fall back to the default face.
 	/// </summary>
 	Sprite SprFaceWithGender(string strExpression, Gender gender)
 	{
-		if (gender == Gender.None)
+		if (gender == Gender.Dunno)
 			return null;
 
 		string strSpriteNameTemplate = gender == Gender.Cowgirl ? faceSpriteNameTemplateCowgirl : faceSpriteNameTemplateCowboy;
@@ -82,7 +82,7 @@ public class BodyBuilderPlayer : BodyBuilder
 		{
 			//	Gear
 
-			bool fCombat = FAnimatorBool("combat");
+			bool fCombat = FAnimatorBool("combat", false);
 
 			for(int i = 0; i < equipment.Length; i++)
 			{

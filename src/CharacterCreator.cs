@@ -87,7 +87,7 @@ public class CharacterCreator : MonoBehaviour
 					{
 						m_fPortraitNeedsUpdating = false;
 
-						Gender gender = isCowgirl ? Gender.Girl : Gender.Boy;
+						Gender gender = isCowgirl ? Gender.Cowgirl : Gender.Cowboy;
 						ac.avatarConfiguration.gender = gender;
 						ac.avatarConfiguration.face = pa.SprFaceNormal(gender);
 					}

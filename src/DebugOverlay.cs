@@ -140,9 +140,9 @@ public class DebugOverlay : MonoBehaviour {
 
 		var sb = new StringBuilder();
 		sb.Append( "clock ratio:" );
-		// Walks every clock from Sim to Epoch by enum value, so the enum must keep those two as
+		// Walks every clock from World to Realtime by enum value, so the enum must keep those two as
 		// the first and last of a contiguous range.
-		for ( var c = ClockState.Clock.Sim; c <= ClockState.Clock.Epoch; c++ ) {
+		for ( var c = ClockState.Clock.World; c <= ClockState.Clock.Realtime; c++ ) {
 			sb.Append( "\n  " );
 			sb.Append( c.ToString() );
 			sb.Append( ": " );
@@ -150,8 +150,8 @@ public class DebugOverlay : MonoBehaviour {
 		}
 
 		sb.Append( "\n\ninput enabled:" );
-		// Same contiguity rule applies to ControlClass between System and UiDev.
-		for ( var cc = Controls.ControlClass.System; cc <= Controls.ControlClass.UiDev; cc++ ) {
+		// Same contiguity rule applies to ControlClass between Player and Max.
+		for ( var cc = Controls.ControlClass.Player; cc < Controls.ControlClass.Max; cc++ ) {
 			sb.Append( "\n  " );
 			sb.Append( cc.ToString() );
 			sb.Append( ": " );

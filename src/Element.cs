@@ -780,7 +780,7 @@ public class Element : MonoBehaviour, IBodyBuilderController
 			if (dse == null)
 			{
 				dse = m_gobjVisual.AddComponent<DepthSortingElement>();
-				dse.depthGroup = isFloorDecal ? DepthSortingElement.DepthGroup.FLOOR : (isBackWall ? DepthSortingElement.DepthGroup.BACK_WALL : DepthSortingElement.DepthGroup.ACTORS);
+				dse.depthGroup = isFloorDecal ? DepthSortingElement.DepthGroup.FloorElements : (isBackWall ? DepthSortingElement.DepthGroup.BackWallElements : DepthSortingElement.DepthGroup.Elements);
 				dse.retainZ = true;
 				dse.alwaysUpdate = true;
 			}

@@ -41,7 +41,7 @@ public class Foley : StateMachineBehaviour
 
 		Sound[] aryShuffle;
 
-		if (switchOnInterior && animator.GetBoolSafe("interior") == true)
+		if (switchOnInterior && animator.GetBoolSafe("interior", false) == true)
 		{
 			aryShuffle = interiorSounds;
 		}
@@ -126,7 +126,7 @@ public class Foley : StateMachineBehaviour
 
 				// play the sound on that sound source
 #if !ELBETO_BYPASS_SOUNDPLAYER
-				m_sndsrc.PlaySoundPositional(strSound, volume, pitch);
+				m_sndsrc.PlaySoundPositional(strSound, volume, pitch, true);
 #endif
 			}
 			else if (forceStopOnExit)
@@ -150,7 +150,7 @@ public class Foley : StateMachineBehaviour
 			else
 			{
 #if !ELBETO_BYPASS_SOUNDPLAYER
-				SoundPlayer.instance.PlaySound(strSound, volume, pitch);
+				SoundPlayer.instance.PlaySound(strSound, volume, pitch, true);
 #endif
 			}
 

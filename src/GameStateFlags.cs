@@ -18,6 +18,9 @@ public enum GameStateFlags
     IsTransition = 0x100,
     DisableUIInput = 0x200,
     RunApplicationInBackground = 0x400,
+    ClearInput = 0x800,
+    SuppressInteract = 0x1000,
+    FadedUIPausesClock = 0x2000,
 
     Default = AllowDebugOverlay,
     DefaultTransition = IsTransition,

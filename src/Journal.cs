@@ -24,7 +24,7 @@ public class Journal : MonoBehaviour {
 
 	void Start() {
 		// The context is disposed as soon as the journal script has run, all in Start.
-		using (var ectx = new ScriptContext("journal", MPlayer.instance, Waa.instance.waa)) {
+		using (var ectx = new ScriptContext("journal", MPlayer.instance, Waa.instance.waa, null, false)) {
 			ectx.handleCommand = HandleCommand;
 			ectx.Run();
 		}

@@ -25,7 +25,7 @@ public class Letterbox : MonoBehaviour
 			transLeft.localEulerAngles = new Vector3( 0, 180, 0 );
 			m_sprendLeft = gobLeft.GetComponent<SpriteRenderer>();
 			m_sprendLeft.sprite = sprite;
-			m_sprendLeft.sortingLayerName = DepthSortingElement.s_mpDgroupLayerName[(int)DepthSortingElement.DepthGroup.Action];
+			m_sprendLeft.sortingLayerName = DepthSortingElement.s_mpDgroupLayerName[(int)DepthSortingElement.DepthGroup.Letterbox];
 			// 32767 is the largest sortingOrder, so the panel draws above everything in its layer.
 			m_sprendLeft.sortingOrder = 32767;
 		}
@@ -40,7 +40,7 @@ public class Letterbox : MonoBehaviour
 
             m_sprendRight = gobRight.GetComponent<SpriteRenderer>();
 			m_sprendRight.sprite = sprite;
-			m_sprendRight.sortingLayerName = DepthSortingElement.s_mpDgroupLayerName[(int)DepthSortingElement.DepthGroup.Action];
+			m_sprendRight.sortingLayerName = DepthSortingElement.s_mpDgroupLayerName[(int)DepthSortingElement.DepthGroup.Letterbox];
 			m_sprendRight.sortingOrder = 32767;
 		}
 

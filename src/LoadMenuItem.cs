@@ -84,7 +84,7 @@ public class LoadMenuItem : MonoBehaviour {
 		// Unticking the toggle from code after a declined confirmation would otherwise play the
 		// cancel sound a second time.
 		if (!m_fCancellingDelete) {
-			SoundPlayer.instance.PlayUISound(f ? UISound.DELETECHARWARNING : UISound.DELETECHARCANCEL);
+			SoundPlayer.instance.PlayUISound(f ? UISound.DELETECHARCHECK : UISound.DELETECHARCANCEL);
 		}
 		deleteButton.interactable = f;
 	}

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using ExtensionMethods;
+using static ExtensionMethods;
 
 public class MActor : MData {
 	public const string ACTORID_KEY = "actorid";

@@ -207,6 +207,7 @@ public class MCommand
 		REMOVEELEMENTDECAL,
 		WINSOUND,
 		LOSESOUND,
+		TELEPORTPIECES,
 	};
 	
 	List<string> m_aryStrArg = new List<string>();
@@ -1121,9 +1122,9 @@ public class MCommand
 					break;
 				}
 				
-				// TFN.None means no third argument was given, which is distinct from an explicit
+				// TFN.Nil means no third argument was given, which is distinct from an explicit
 				// false.
-				TFN forceNew = ( argCount <= 2 ) ? TFN.None : ( FArg( 2 ) ? TFN.True : TFN.False );
+				TFN forceNew = ( argCount <= 2 ) ? TFN.Nil : ( FArg( 2 ) ? TFN.True : TFN.False );
 				if ( ModelManager.IsItem( strId ) )
 				{
 					// Kept in a static so later commands and handlers can refer to the item

@@ -795,7 +795,7 @@ public class MPlayer : MData {
 			return base.GetString(strKey, strDef, fWarnIfMissing);
 		}
 		// First use the player's current flags.
-		string val = base.GetString(strKey, null, fWarnIfMissing: false);
+		string val = base.GetString(strKey, null, warnIfNotFound: false);
 		// Property names that are absent from data resolve to "0" or the caller's default and
 		// never reach the daily or permanent flags.
 		if (val == null && propertyNames.Contains(strKey)) {
@@ -809,10 +809,10 @@ public class MPlayer : MData {
 		}
 		// Else look up the fallbacks I have to bring in property flags for backup from when the game started.
 		if (val == null) {
-			val = dailyflags.GetString(strKey, null, fWarnIfMissing: false);
+			val = dailyflags.GetString(strKey, null, warnIfNotFound: false);
 		}
 		if (val == null) {
-			val = permaflags.GetString(strKey, null, fWarnIfMissing: false);
+			val = permaflags.GetString(strKey, null, warnIfNotFound: false);
 		}
 		// fDidAdjust starts true only when no stored value exists, so bonuses still apply to a
 		// missing flag; e.g. no stored "strength" with default "3" and +2 gear returns "5". Since

@@ -202,7 +202,7 @@ public class MapScroll : MonoBehaviour
         MWaa waa = ModelManager.GetWaa(strIn);
         if (waa != null)
         {
-            string strRoot = waa.GetString(KEY_PARENT_WAA, null, fPlayerToo:false);
+            string strRoot = waa.GetString(KEY_PARENT_WAA, null, warnIfNotFound:false);
             if (!String.IsNullOrEmpty(strRoot))
                 return strRoot;
         }
@@ -611,7 +611,7 @@ public class MapScroll : MonoBehaviour
 
             case State.RunEncounterScript:
                 {
-                    var ctx = new ScriptContext("randomencounter", MPlayer.instance, Waa.instance.waa);
+                    var ctx = new ScriptContext("randomencounter", MPlayer.instance, Waa.instance.waa, null, false);
                     ctx.Run();
                 }
                 break;
@@ -632,7 +632,7 @@ public class MapScroll : MonoBehaviour
                     if (fWandering)
                     {
                         // If we weren't teleporting, and we are now, we're not wandering anymore.
-                        string waaidFrom = MPlayer.instance.GetString(KEY_TRAVEL_FROM, null, fPlayerToo:false);
+                        string waaidFrom = MPlayer.instance.GetString(KEY_TRAVEL_FROM, null, fWarnIfMissing:false);
                         // A teleport target other than the start or the map's travel location
                         // means the encounter sent the player somewhere, so the wander becomes a
                         // real trip.
@@ -727,7 +727,7 @@ public class MapScroll : MonoBehaviour
                 case State.IconClicked:
                     {
                         var waaidFrom = m_waaidBase;
-                        var waaidTo = MPlayer.instance.GetString(KEY_TRAVEL_TO, null, fPlayerToo:false);
+                        var waaidTo = MPlayer.instance.GetString(KEY_TRAVEL_TO, null, fWarnIfMissing:false);
                         // Picking the place the player is already at exits right away with no
                         // trip.
                         if (StrRootWaa(waaidFrom) == StrRootWaa(waaidTo))
@@ -1039,7 +1039,7 @@ public class MapScroll : MonoBehaviour
         var rLog = Mathf.Log(m_rXyZoomGoal) + dPos.y * zoomScale;
         // Map point under the pointer, moved from the map's centred pivot to corner-based
         // coordinates.
-        Vector2 center = m_rtMap.InverseTransformPoint(posPointer) + m_rtMap.rect.size * 0.5f;
+        Vector2 center = (Vector2)m_rtMap.InverseTransformPoint(posPointer) + m_rtMap.rect.size * 0.5f;
         SetZoomGoal(Mathf.Exp(rLog), center, true);
     }
 

@@ -271,7 +271,7 @@ public class PathMaker : MonoBehaviour
 		{
 			if (m_sndhMove != null)
 			{
-				m_sndhMove.Release(fStop:true);
+				m_sndhMove.Release(fForceStop:true);
 				m_sndhMove = null;
 			}
 		}

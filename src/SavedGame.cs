@@ -438,7 +438,7 @@ public static class SavedGame
 		}
 
 		// Runs after all flags are set, so the patch sees the final state.
-		var ctx = new ScriptContext("patchflags", MPlayer.instance);
+		var ctx = new ScriptContext("patchflags", MPlayer.instance, null, null, false);
 		ctx.Run();
 
 		return true;

@@ -1,0 +1,111 @@
+// The start's engine part: creates the main object the way the scene would, runs the engine
+// stand-in's player loop a frame at a time, reports each change of the state stack, and turns
+// commands into key presses or clicks on a named object.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using Object = UnityEngine.Object;
+
+public class GameHost
+{
+	/// <summary>Frames the state stack must stay the same before the next command is taken.</summary>
+	public const int SETTLE_FRAMES = 60;
+
+	public readonly List<string> stateLog = new List<string>();
+	public event Action<string> onStates;
+
+	string m_strStates = "";
+	int m_cFrameSettled;
+	readonly List<IPointerUpHandler> m_aPointerUp = new List<IPointerUpHandler>();
+
+	public GameHost(string strDataPath)
+	{
+		PlayerLoop.Reset();
+		Application.persistentDataPath = strDataPath;
+		System.IO.Directory.CreateDirectory(strDataPath);
+		Object.Instantiate(Resources.Load<WestOfLoathing>("main"));
+		WestOfLoathing.instance.state_machine.onChange += OnStates;
+		PlayerLoop.onFrameStart += SteamManager.RunCallbacks;
+	}
+
+	public string states { get { return m_strStates; } }
+	public bool isQuitting { get { return Application.isQuitting; } }
+
+	/// <summary>True once the stack has stayed the same for a while with nothing in a delay.</summary>
+	public bool isSettled { get { return m_cFrameSettled >= SETTLE_FRAMES && !m_strStates.Contains(DelayState.NAME); } }
+
+	void OnStates(string str)
+	{
+		m_strStates = str;
+		m_cFrameSettled = 0;
+		stateLog.Add(str);
+		if (onStates != null) {
+			onStates(str);
+		}
+	}
+
+	public void Frame()
+	{
+		PlayerLoop.Frame();
+		m_cFrameSettled++;
+		foreach (IPointerUpHandler h in m_aPointerUp) {
+			h.OnPointerUp(new PointerEventData());
+		}
+		m_aPointerUp.Clear();
+	}
+
+	/// <summary>Runs frames until the stack settles, the game quits, or the frames run out.</summary>
+	public void RunUntilSettled(int cFrameMax = 3600)
+	{
+		for (int i = 0; i < cFrameMax && !isSettled && !isQuitting; i++) {
+			Frame();
+		}
+	}
+
+	/// <summary>
+	/// "key NAME" presses a key for one frame; any other line clicks the active object of that
+	/// name: a UI object through its click handlers, a world object through the pointer surface
+	/// at the object's place on screen.
+	/// </summary>
+	public bool Command(string line)
+	{
+		line = line.Trim();
+		m_cFrameSettled = 0;
+		if (line.Length == 0) {
+			return true;
+		}
+		if (line.StartsWith("key ")) {
+			KeyCode key;
+			if (!Enum.TryParse(line.Substring(4).Trim(), true, out key)) {
+				return false;
+			}
+			Input.QueueKeys(key);
+			return true;
+		}
+		GameObject go = GameObject.Find(line);
+		if (go == null) {
+			return false;
+		}
+		var ped = new PointerEventData();
+		IPointerClickHandler[] aClick = go.GetComponents<IPointerClickHandler>();
+		if (aClick.Length > 0) {
+			foreach (IPointerClickHandler h in aClick) {
+				h.OnPointerClick(ped);
+			}
+			return true;
+		}
+		if (Camera.main == null) {
+			return false;
+		}
+		ped.position = Camera.main.WorldToScreenPoint(go.transform.position);
+		foreach (GameObject goSurface in PlayerLoop.AllObjects()) {
+			var surface = goSurface.GetComponent<WorldInteraction>();
+			if (surface != null && surface.isActiveAndEnabled) {
+				surface.OnPointerDown(ped);
+				m_aPointerUp.Add(surface);
+			}
+		}
+		return m_aPointerUp.Count > 0;
+	}
+}
