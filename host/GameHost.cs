@@ -64,7 +64,8 @@ public class GameHost
 	}
 
 	/// <summary>
-	/// "key NAME" presses a key for one frame; any other line clicks the active object of that
+	/// "key NAME" presses a key for one frame; "type TEXT" types into the focused input field;
+	/// any other line clicks the active object of that
 	/// name: a UI object through its click handlers, a world object through the pointer surface
 	/// at the object's place on screen.
 	/// </summary>
@@ -82,6 +83,16 @@ public class GameHost
 			}
 			Input.QueueKeys(key);
 			return true;
+		}
+		if (line.StartsWith("type ")) {
+			foreach (GameObject goField in PlayerLoop.AllObjects()) {
+				var field = goField.GetComponent<UnityEngine.UI.InputField>();
+				if (field != null && field.isFocused) {
+					field.Append(line.Substring(5));
+					return true;
+				}
+			}
+			return false;
 		}
 		GameObject go = GameObject.Find(line);
 		if (go == null) {

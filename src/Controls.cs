@@ -247,12 +247,9 @@ public class Controls: MonoBehaviour {
         instance.PopPromptInternal();
     }
 
-    /// <summary>
-    /// Always false whatever the Dev pushes and pops; the counts are kept but never read.
-    /// </summary>
     public static bool allowDevKeys {
         get {
-            return false;
+            return instance.m_aCInhibit[(int)ControlClass.Dev] == 0;
         }
     }
 

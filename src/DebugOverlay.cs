@@ -207,6 +207,9 @@ public class DebugOverlay : MonoBehaviour {
 	}
 
 	void Update() {
+		UpdateClutterInfo();
+		UpdateDebugInfo();
+		UpdateFpsInfo();
 		CheckForDeleteSavedGames();
 		CheckForTwilightZoneTeleport();
 	}

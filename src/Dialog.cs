@@ -48,6 +48,15 @@ public class Dialog : MonoBehaviour
 		instance = this;
 	}
 
+	/// <summary>
+	/// Every window starts hidden until a script triggers it.
+	/// </summary>
+	void Start()
+	{
+		if (!isTriggered)
+			gameObject.SetActive(false);
+	}
+
 	public static bool FIsScriptTriggered(string strScript)
 	{
 		return instance.FIsScriptTriggeredInternal(strScript);

@@ -1,8 +1,8 @@
 using UnityEngine;
 
 /// <summary>
-/// Pauses the console clock and forces dialogs off for one frame, then pops; it runs in the
-/// background too.
+/// Pauses the console clock and forces dialogs off for one frame, then reloads the game data
+/// (unless told False) and pops; it runs in the background too.
 /// </summary>
 public class ReloadState : GameState
 {
@@ -33,6 +33,9 @@ public class ReloadState : GameState
 
 	public override void OnUpdate()
 	{
+		if (m_tfnReloadJson != TFN.False) {
+			ModelLoader.Instance.LoadLocal();
+		}
 		PopSelf();
 	}
 

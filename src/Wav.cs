@@ -2,13 +2,12 @@ using System;
 using System.IO;
 
 /// <summary>
-/// A RIFF/WAVE file read into float samples: 8-, 16-, 24- and 32-bit integer PCM or 32-bit float,
+/// A RIFF/WAVE file read into float samples: 8-, 16-, 24- or 32-bit integer PCM,
 /// channels interleaved, each sample in -1..1.
 /// </summary>
 public class Wav
 {
 	const int FORMAT_PCM = 1;
-	const int FORMAT_FLOAT = 3;
 	/// <summary>
 	/// WAVE_FORMAT_EXTENSIBLE: the real format is the first two bytes of the sub-format GUID at
 	/// offset 24 of the fmt chunk.
@@ -69,8 +68,7 @@ public class Wav
 			iChunk = (int)Math.Min(aB.Length, iBody + cbChunk + (cbChunk & 1));
 		}
 
-		bool fFormatOk = (format == FORMAT_PCM && (cBit == 8 || cBit == 16 || cBit == 24 || cBit == 32))
-			|| (format == FORMAT_FLOAT && cBit == 32);
+		bool fFormatOk = format == FORMAT_PCM && (cBit == 8 || cBit == 16 || cBit == 24 || cBit == 32);
 		if (!fFormatOk || iData < 0 || cChannel <= 0 || freq <= 0)
 		{
 			return null;
@@ -94,7 +92,7 @@ public class Wav
 				aG[i] = (aB[iB] | (aB[iB + 1] << 8) | ((sbyte)aB[iB + 2] << 16)) / 8388608f;
 				break;
 			default:
-				aG[i] = (format == FORMAT_FLOAT) ? BitConverter.ToSingle(aB, iB) : BitConverter.ToInt32(aB, iB) / 2147483648f;
+				aG[i] = BitConverter.ToInt32(aB, iB) / 2147483648f;
 				break;
 			}
 		}

@@ -3,7 +3,7 @@ using UnityEngine.Audio;
 using UnityEngine.UI;
 
 /// <summary>
-/// The game's main object, which the scene creates. It builds the UI root with its dialog windows,
+/// The game's main object, which the scene creates. It builds the UI root with its dialog windows and the debug overlay,
 /// the faders and the data loader, pushes StartupState, and runs the game state stack each frame; the menus open from here.
 /// </summary>
 public class WestOfLoathing : MonoBehaviour
@@ -30,6 +30,7 @@ public class WestOfLoathing : MonoBehaviour
 	public InventoryPopup inventoryPopupPrefab;
 	public SilentMovieDialog silentMovieDialogPrefab;
 	public TopTitlePopup topTitlePopupPrefab;
+	public DebugOverlay debugOverlayPrefab;
 	public Camera defaultCamera;
 	public AudioMixer audioMixer;
 	public Material elVibratoMaterial;
@@ -54,6 +55,7 @@ public class WestOfLoathing : MonoBehaviour
 		foreach (Dialog dlg in new Dialog[] { dialogPrefab, popupPrefab, inventoryPopupPrefab, silentMovieDialogPrefab, topTitlePopupPrefab }) {
 			Instantiate(dlg).transform.SetParent(UI.uiParent, false);
 		}
+		Instantiate(debugOverlayPrefab).transform.SetParent(UI.uiParent, false);
 		FadeState fs = new GameObject("fade", typeof(FadeState)).GetComponent<FadeState>();
 		fs.worldFader = NewFader("world_fader", fs.transform);
 		fs.uiFader = NewFader("ui_fader", fs.transform);
@@ -74,14 +76,19 @@ public class WestOfLoathing : MonoBehaviour
 
 	void Update()
 	{
+		// Read before the states update, so the overlay skips the key that opened it.
+		if (Controls.dev.GetKeyDown(KeyCode.BackQuote) && state_machine.top != null
+			&& state_machine.top.F(GameStateFlags.AllowDebugOverlay)) {
+			state_machine.Push(new DebugOverlayState());
+		}
+		// The platform's overlay holds play while it is open; its state pops once it closes.
+		if (m_fStartupComplete && SocialOverlay.isOverlayActive && !state_machine.HasState(SocialOverlayState.NAME)) {
+			state_machine.Push(new SocialOverlayState());
+		}
 		state_machine.Update();
 		// The title follows startup, and comes back whenever play ends and the stack is empty.
 		if (m_fStartupComplete && state_machine.count == 0) {
 			state_machine.Push(new TitleStateWaa());
-		}
-		if (Controls.dev.GetKeyDown(KeyCode.BackQuote) && state_machine.top != null
-			&& state_machine.top.F(GameStateFlags.AllowDebugOverlay)) {
-			state_machine.Push(new DebugOverlayState());
 		}
 	}
 

@@ -24,6 +24,15 @@ public class SteamManager {
 		}
 	}
 
+	/// <summary>
+	/// Test-only: the user opens or closes the platform's overlay; queues its GameOverlayActivated_t.
+	/// </summary>
+	public static void SetOverlayActiveForTest( bool fActive ) {
+		Steamworks.GameOverlayActivated_t goa;
+		goa.m_bActive = (byte)( fActive ? 1 : 0 );
+		Post( goa );
+	}
+
 	internal static void Post<T>( T param ) {
 		s_queue.Enqueue( () => Steamworks.Callback<T>.Dispatch( param ) );
 	}

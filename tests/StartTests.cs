@@ -10,7 +10,18 @@ public class StartTests
 	{
 		string dir = Path.Combine(Path.GetTempPath(), "game-tests-" + System.Guid.NewGuid().ToString("N"));
 		Debug.echo = false;
+		// A new world clock starts at 0: shots wait for the clock to pass the last one seen.
+		typeof(Shootable).GetField("s_tLastUpdate", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, -1.0);
 		return new GameHost(dir);
+	}
+
+	/// <summary>From the title, a new game as the player makes one, up to play in the first area.</summary>
+	internal static void NewGame(GameHost host)
+	{
+		foreach (string line in new[] { "new_game", "female", "firstname", "type Ada", "key Return", "play", "beanslinger" }) {
+			Assert.True(host.Command(line), line);
+			host.RunUntilSettled();
+		}
 	}
 
 	[Fact]
@@ -25,7 +36,6 @@ public class StartTests
 		Assert.True(ModelManager.Instance.waas.ContainsKey("title_screen"));
 		Assert.True(host.Command("quit"));
 		host.RunUntilSettled();
-		System.Console.WriteLine(string.Join("\n", Debug.lines));
 		Assert.True(host.isQuitting);
 	}
 }

@@ -81,7 +81,13 @@ namespace UnityEngine
 						if (map.TryGetValue((Object)v, out mapped)) f.SetValue(obj, mapped);
 					}
 					else if (v is Events.UnityEventBase) {
-						f.SetValue(obj, Activator.CreateInstance(v.GetType()));
+						var ev = (Events.UnityEventBase)Activator.CreateInstance(v.GetType());
+						foreach (Events.PersistentCall pc in ((Events.UnityEventBase)v).persistentCalls) {
+							Object target;
+							if (!map.TryGetValue(pc.target, out target)) target = pc.target;
+							ev.persistentCalls.Add(new Events.PersistentCall { target = target, method = pc.method, argument = pc.argument });
+						}
+						f.SetValue(obj, ev);
 					}
 					else if (v is Array && typeof(Object).IsAssignableFrom(v.GetType().GetElementType())) {
 						Array a = (Array)((Array)v).Clone();

@@ -99,9 +99,9 @@ namespace UnityEngine
 
 		/// <summary>
 		/// Builds a shipped prefab: a JSON object whose "components" map a component type to its
-		/// field values, with an optional "position", "rotation" (Euler angles), "active" and "children" (name to the same
+		/// field values (null keeps a field empty), with an optional "position", "rotation" (Euler angles), "active" and "children" (name to the same
 		/// form). An object reference is the path of an object in the prefab ("" for its root), or
-		/// "/" and a resource path. A
+		/// "/" and a resource path. An event lists its wired calls (see Value). A
 		/// field left out is filled as a placeholder's is.
 		/// </summary>
 		static void Build(GameObject go, JsonElement js, string path)
@@ -134,7 +134,9 @@ namespace UnityEngine
 			foreach (JsonProperty comp in je.EnumerateObject()) {
 				Component c = go.GetComponent(FindType(comp.Name));
 				SetObject(c, comp.Value, go.transform.root.gameObject);
-				Fill(c, path, PLACEHOLDER_DEPTH);
+				var given = new HashSet<string>();
+				foreach (JsonProperty field in comp.Value.EnumerateObject()) given.Add(field.Name);
+				Fill(c, path, PLACEHOLDER_DEPTH, given);
 			}
 		}
 
@@ -174,6 +176,22 @@ namespace UnityEngine
 				if (t == typeof(Vector3)) return new Vector3(a[0], a[1], a[2]);
 				return new Color(a[0], a[1], a[2], a[3]);
 			}
+			if (typeof(Events.UnityEventBase).IsAssignableFrom(t)) {
+				// Wired calls: [{"target": path, "method": "Type.Method", "argument": value}]
+				var ev = (Events.UnityEventBase)Activator.CreateInstance(t);
+				foreach (JsonElement e in je.EnumerateArray()) {
+					string[] name = e.GetProperty("method").GetString().Split('.');
+					Type tTarget = FindType(name[0]);
+					MethodInfo mi = tTarget.GetMethod(name[1]);
+					JsonElement arg;
+					ev.persistentCalls.Add(new Events.PersistentCall {
+						target = (Object)Value(tTarget, e.GetProperty("target"), root),
+						method = mi,
+						argument = e.TryGetProperty("argument", out arg) ? Value(mi.GetParameters()[0].ParameterType, arg, root) : null,
+					});
+				}
+				return ev;
+			}
 			if (t.IsArray) {
 				var l = new List<object>();
 				foreach (JsonElement e in je.EnumerateArray()) l.Add(Value(t.GetElementType(), e, root));
@@ -192,13 +210,13 @@ namespace UnityEngine
 		/// <summary>Gives a placeholder's serialized fields what the engine would: a placeholder prefab
 		/// for a field named as a prefab, child objects for other object references, empty strings,
 		/// arrays and lists, and new serializable values.</summary>
-		static void Fill(object obj, string path, int depth)
+		static void Fill(object obj, string path, int depth, HashSet<string> given = null)
 		{
 			Component owner = obj as Component;
 			for (Type t = obj.GetType(); t != null && t.Assembly != typeof(Object).Assembly && t != typeof(object); t = t.BaseType) {
 				foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)) {
 					if (f.IsNotSerialized || (!f.IsPublic && f.GetCustomAttribute<SerializeField>() == null)) continue;
-					if (f.GetValue(obj) != null) continue;
+					if (f.GetValue(obj) != null || (given != null && given.Contains(f.Name))) continue;
 					Type ft = f.FieldType;
 					object v = null;
 					if (ft == typeof(string)) v = "";

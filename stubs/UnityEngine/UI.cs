@@ -13,28 +13,47 @@ namespace UnityEngine.Events
 	public delegate void UnityAction<T0>(T0 arg0);
 	public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
 
-	/// <summary>Listeners added at run time; a copied object starts with none (see Object.Instantiate).</summary>
+	/// <summary>A call wired in a prefab: a method of an object, with its argument if it takes one.</summary>
+	public class PersistentCall
+	{
+		public Object target;
+		public System.Reflection.MethodInfo method;
+		public object argument;
+	}
+
+	/// <summary>Calls wired in the prefab, kept by a copy with their targets mapped to the copy's
+	/// objects; listeners added at run time, which a copy starts without (see Object.Instantiate).</summary>
 	public abstract class UnityEventBase
 	{
+		public List<PersistentCall> persistentCalls = new List<PersistentCall>();
 		internal List<Delegate> m_calls = new List<Delegate>();
+
+		protected void InvokePersistent(object[] args)
+		{
+			foreach (PersistentCall pc in persistentCalls.ToArray()) {
+				if (!pc.target) continue;
+				int c = pc.method.GetParameters().Length;
+				pc.method.Invoke(pc.target, c == 0 ? null : pc.argument != null ? new object[] { pc.argument } : args);
+			}
+		}
 	}
 
 	public class UnityEvent : UnityEventBase
 	{
 		public void AddListener(UnityAction call) { m_calls.Add(call); }
-		public void Invoke() { foreach (UnityAction a in m_calls.ToArray()) a(); }
+		public void Invoke() { InvokePersistent(null); foreach (UnityAction a in m_calls.ToArray()) a(); }
 	}
 
 	public class UnityEvent<T0> : UnityEventBase
 	{
 		public void AddListener(UnityAction<T0> call) { m_calls.Add(call); }
-		public void Invoke(T0 arg0) { foreach (UnityAction<T0> a in m_calls.ToArray()) a(arg0); }
+		public void Invoke(T0 arg0) { InvokePersistent(new object[] { arg0 }); foreach (UnityAction<T0> a in m_calls.ToArray()) a(arg0); }
 	}
 
 	public class UnityEvent<T0, T1> : UnityEventBase
 	{
 		public void AddListener(UnityAction<T0, T1> call) { m_calls.Add(call); }
-		public void Invoke(T0 arg0, T1 arg1) { foreach (UnityAction<T0, T1> a in m_calls.ToArray()) a(arg0, arg1); }
+		public void Invoke(T0 arg0, T1 arg1) { InvokePersistent(new object[] { arg0, arg1 }); foreach (UnityAction<T0, T1> a in m_calls.ToArray()) a(arg0, arg1); }
 	}
 }
 
@@ -398,6 +417,7 @@ namespace UnityEngine.UI
 		public OnChangeEvent onValueChanged = new OnChangeEvent();
 		public SubmitEvent onEndEdit = new SubmitEvent();
 		public bool wasCanceled { get; private set; }
+		public bool isFocused { get { return m_fFocused; } }
 
 		public string text {
 			get { return m_Text; }
