@@ -67,7 +67,7 @@ public class GameHost
 	/// "key NAME" presses a key for one frame; "type TEXT" types into the focused input field;
 	/// any other line clicks the active object of that
 	/// name: a UI object through its click handlers, a world object through the pointer surface
-	/// at the object's place on screen.
+	/// at the object's place on screen (the middle of its shootable shape, if it has one).
 	/// </summary>
 	public bool Command(string line)
 	{
@@ -109,7 +109,17 @@ public class GameHost
 		if (Camera.main == null) {
 			return false;
 		}
-		ped.position = Camera.main.WorldToScreenPoint(go.transform.position);
+		// A world object is aimed at the middle of the shape it can be shot on, else at its origin.
+		Vector3 pos = go.transform.position;
+		Shootable shape = go.GetComponentInChildren<Shootable>();
+		if (shape != null && shape.points != null && shape.points.Length > 0) {
+			Vector2 mid = Vector2.zero;
+			foreach (Vector2 p in shape.points) {
+				mid += p / shape.points.Length;
+			}
+			pos = shape.transform.TransformPoint(mid);
+		}
+		ped.position = Camera.main.WorldToScreenPoint(pos);
 		foreach (GameObject goSurface in PlayerLoop.AllObjects()) {
 			var surface = goSurface.GetComponent<WorldInteraction>();
 			if (surface != null && surface.isActiveAndEnabled) {

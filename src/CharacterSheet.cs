@@ -43,9 +43,11 @@ public class CharacterSheet : MonoBehaviour
 			if (skill == null || skill.FIsNotOnCharacterSheet(kvp.Value)) {
 				continue;
 			}
-			AddIcon(skillParent, skill.StrIcon(kvp.Value), kvp.Value, skill.StrTooltipAtLevel(kvp.Value, true));
-			if (kvp.Value < skill.levels.Count) {
+			AddIcon(skillParent, kvp.Key, skill.StrIcon(kvp.Value), kvp.Value, skill.StrTooltipAtLevel(kvp.Value, true));
+			// Skills are bought here unless they level up by themselves.
+			if (!player.autoLevel && kvp.Value < skill.levels.Count) {
 				InventoryUseItemButton btn = Instantiate(upgradeButtonPrefab, skillParent);
+				btn.name = "upgrade_" + kvp.Key;
 				btn.caption = "Upgrade " + MCommand.MadlibString(skill.name) + " (" + skill.XpToUpgrade(kvp.Value + 1) + " XP)";
 				btn.script = kvp.Key;
 				btn.onClick = Upgrade;
@@ -55,14 +57,15 @@ public class CharacterSheet : MonoBehaviour
 		foreach (KeyValuePair<string, int> kvp in player.effects) {
 			MEffect effect = ModelManager.GetEffect(kvp.Key);
 			if (effect != null) {
-				AddIcon(effectParent, effect.GetString("icon", null, false), kvp.Value, effect.StrFullDescription(kvp.Value));
+				AddIcon(effectParent, kvp.Key, effect.GetString("icon", null, false), kvp.Value, effect.StrFullDescription(kvp.Value));
 			}
 		}
 	}
 
-	void AddIcon(Transform parent, string strIcon, int n, string strTooltip)
+	void AddIcon(Transform parent, string strName, string strIcon, int n, string strTooltip)
 	{
 		EffectTrayButton etb = Instantiate(iconPrefab, parent);
+		etb.name = strName;
 		if (!string.IsNullOrEmpty(strIcon)) {
 			etb.icon = SpriteLoader.SpriteForName(strIcon);
 		}

@@ -135,7 +135,7 @@ public class CombatManager : MonoBehaviour {
 	public GridTile[] gridTiles;
 	public Vector2 tileSize = new Vector2(100f, 60f);
 	/// <summary>World seconds between one action and the next, after any queued commands finish.</summary>
-	public float actionDelay = 0.5f;
+	public float actionDelay = 0.25f;
 
 	public System.Action<CombatResult> onCompleteCombat;
 
@@ -526,7 +526,7 @@ public class CombatManager : MonoBehaviour {
 			CombatActionButton cab = skillGrid.AddAction(OnActionSelect, null, skill.StrIcon(kvp.Value), true);
 			cab.skill = skill;
 			cab.level = kvp.Value;
-			cab.action_id = skill.id;
+			cab.action_id = cab.name = skill.id;
 			cab.apCost = skill.GetIntAtLevel(kvp.Value, "apcost", 1, false);
 			cab.actionDo = () => DoPlayerAction(cab);
 		}
@@ -537,7 +537,7 @@ public class CombatManager : MonoBehaviour {
 			}
 			CombatActionButton cab = itemGrid.AddAction(OnActionSelect, null, item.GetString("icon", null, false), true);
 			cab.item = item;
-			cab.action_id = item.id;
+			cab.action_id = cab.name = item.id;
 			cab.apCost = item.GetInt("apcost", 1, false);
 			cab.actionDo = () => DoPlayerAction(cab);
 		}

@@ -5,8 +5,8 @@ using UnityEngine.UI;
 
 /// <summary>
 /// The inventory panel: the player's unequipped items under the chosen filter, one row per gear
-/// slot, and the selected item's description with its use button. A double-click on an item equips
-/// it; on a gear slot, empties it. Using an item runs its "use" script (an invpopup state opens the
+/// slot, and the selected item's description with its use and equip buttons. A double-click on an
+/// item equips it; on a gear slot, empties it. Using an item runs its "use" script (an invpopup state opens the
 /// inventory popup).
 /// </summary>
 public class Inventory : MonoBehaviour
@@ -54,6 +54,7 @@ public class Inventory : MonoBehaviour
 		m_iFilter = MPlayer.instance.GetInt(KEY_FILTER, 0, false);
 		for (int i = 0; i < filters.Length; i++) {
 			InventoryFilterButton ifb = Instantiate(filterButtonPrefab, filterParent);
+			ifb.name = "filter_" + (string.IsNullOrEmpty(filters[i].category) ? "all" : filters[i].category);
 			ifb.filter = filters[i];
 			int iFilter = i;
 			ifb.onClick = b => { m_iFilter = iFilter; Refresh(); };
@@ -90,6 +91,7 @@ public class Inventory : MonoBehaviour
 		aryItem.Sort((a, b) => MItem.NCmpAlphaSort(a.name, b.name));
 		foreach (MItem item in aryItem) {
 			InventoryItem ii = Instantiate(itemPrefab, itemParent);
+			ii.name = item.id;
 			ii.item = item;
 			ii.invid = item.invid;
 			ii.quantity = item.quantity;
@@ -106,6 +108,7 @@ public class Inventory : MonoBehaviour
 
 		foreach (KeyValuePair<string, int> kvp in player.gear) {
 			InventoryGear ig = Instantiate(gearPrefab, gearParent);
+			ig.name = "slot_" + kvp.Key;
 			ig.slot = kvp.Key;
 			ig.invid = kvp.Value;
 			ig.item = player.ItemGetGear(kvp.Key);
@@ -130,12 +133,23 @@ public class Inventory : MonoBehaviour
 		m_aryGobjUse.Clear();
 		string strScript = item == null ? null : item.GetString("use", null, false);
 		if (!string.IsNullOrEmpty(strScript)) {
-			InventoryUseItemButton btn = Instantiate(useButtonPrefab, useButtonParent);
-			btn.caption = item.GetString("usetext", "Use", false);
-			btn.script = strScript;
-			btn.onClick = Use;
-			m_aryGobjUse.Add(btn.gameObject);
+			AddUseButton("use", item.GetString("usetext", "Use", false), strScript, Use);
 		}
+		// Gear also equips (or empties its slot) with one click on its button.
+		if (item != null && item.cat == "gear") {
+			bool fWorn = MPlayer.instance.gear.ContainsValue(item.invid);
+			AddUseButton(fWorn ? "unequip" : "equip", fWorn ? "Unequip" : "Equip", item.slot, s => { if (fWorn) Unequip(s); else Equip(item); });
+		}
+	}
+
+	void AddUseButton(string strName, string strCaption, string strScript, Action<string> onClick)
+	{
+		InventoryUseItemButton btn = Instantiate(useButtonPrefab, useButtonParent);
+		btn.name = strName;
+		btn.caption = strCaption;
+		btn.script = strScript;
+		btn.onClick = onClick;
+		m_aryGobjUse.Add(btn.gameObject);
 	}
 
 	void Use(string strScript)

@@ -22,8 +22,8 @@ public class LastSavedGameNameText : MonoBehaviour
 	{
 		string	strSave = SavedGame.StrLastSaved();
 		
-		// Only reparse when the string changes.
-		if (strSave == m_strSaveLast)
+		// Only reparse when the string changes to another save.
+		if (strSave == m_strSaveLast || strSave == null)
 		{
 			return;
 		}

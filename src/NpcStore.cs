@@ -57,6 +57,7 @@ public class NpcStore : MonoBehaviour
 	void AddRow(Transform parent, MItem item, bool fStock)
 	{
 		InventoryItem ii = Instantiate(itemPrefab, parent);
+		ii.name = (fStock ? "buy_" : "sell_") + item.id;
 		ii.item = item;
 		ii.invid = item.invid;
 		// A negative stock quantity is an endless supply, shown without a count.

@@ -44,6 +44,7 @@ public class Options : MonoBehaviour
 			}
 			player.SetHasSeenOption(optinfo.flag);
 			Toggle tgl = Instantiate(togglePrefab, toggleParent);
+			tgl.name = optinfo.flag;
 			OptionInfo oi = optinfo;
 			tgl.isOn = player.GetBool(oi.flag, false, false) != oi.invert;
 			ShowOption(tgl, oi);

@@ -168,8 +168,8 @@ public class WestOfLoathing : MonoBehaviour
 	}
 
 	/// <summary>
-	/// A menu key closes the open menu when it is that menu's key or Escape; otherwise it opens its
-	/// menu. In play every menu opens; elsewhere only the options.
+	/// A menu key closes the open menu; when it is another menu's key (not Escape), that menu opens
+	/// in its place. In play every menu opens; elsewhere only the options.
 	/// </summary>
 	public void HandleKey(KeyCode key)
 	{
@@ -179,10 +179,12 @@ public class WestOfLoathing : MonoBehaviour
 			return;
 		}
 		if (top is MenuOverlayState || top is MapState) {
-			if (key == KeyCode.Escape || top.name == strMenu) {
-				top.OnClose();
+			bool fSwitch = key != KeyCode.Escape && top.name != strMenu;
+			top.OnClose();
+			if (!fSwitch || state_machine.top == top || state_machine.top == null) {
+				return;
 			}
-			return;
+			top = state_machine.top;
 		}
 		if (top.name == GameplayState.NAME || strMenu == OptionsState.NAME) {
 			if (strMenu != MapState.NAME || MapState.isMapAvailable) {

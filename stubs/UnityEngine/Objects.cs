@@ -233,11 +233,26 @@ namespace UnityEngine
 				copy.m_gameObject = go;
 				if (copy is MonoBehaviour) ((MonoBehaviour)copy).ResetState();
 				else if (copy is Behaviour) ((Behaviour)copy).ResetState();
+				if (copy is MonoBehaviour) FreshFields(copy);
 				go.m_components.Add(copy);
 				map[c] = copy;
 			}
 			foreach (Transform child in m_transform.m_children) child.gameObject.CloneTree(go.m_transform, map);
 			return go;
+		}
+
+		/// <summary>The engine copies only serialized fields; the others start as a new object's do,
+		/// so copies of one prefab share no collection.</summary>
+		static void FreshFields(Component copy)
+		{
+			object fresh = null;
+			for (Type t = copy.GetType(); t != typeof(MonoBehaviour); t = t.BaseType) {
+				foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)) {
+					if (!f.IsNotSerialized && (f.IsPublic || f.IsDefined(typeof(SerializeField))) && !typeof(Delegate).IsAssignableFrom(f.FieldType) && !typeof(IDictionary).IsAssignableFrom(f.FieldType)) continue;
+					fresh = fresh ?? Activator.CreateInstance(copy.GetType(), true);
+					f.SetValue(copy, f.GetValue(fresh));
+				}
+			}
 		}
 	}
 
@@ -537,9 +552,29 @@ namespace UnityEngine
 			}
 		}
 
+		/// <summary>Sends a message with one argument to the live behaviours of an object (OnTriggerEnter).</summary>
+		internal static void SendTo(GameObject go, string message, Type argType, object arg)
+		{
+			foreach (Component c in go.m_components.ToArray()) {
+				var b = c as Behaviour;
+				if (b == null || !b.isActiveAndEnabled) continue;
+				MethodInfo mi = null;
+				for (Type t = b.GetType(); t != null && mi == null && t != typeof(MonoBehaviour); t = t.BaseType) {
+					mi = t.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, new[] { argType }, null);
+				}
+				if (mi == null) continue;
+				try {
+					mi.Invoke(b, new[] { arg });
+				}
+				catch (TargetInvocationException e) {
+					Debug.LogException(e.InnerException);
+				}
+			}
+		}
+
 		internal static void QueueDestroy(Object obj, float t) { s_destroy.Add(new KeyValuePair<Object, float>(obj, t)); }
 
-		/// <summary>Runs one frame: Start, Update, coroutines, LateUpdate, end of frame, destruction.</summary>
+		/// <summary>Runs one frame: Start, trigger messages, Update, coroutines, LateUpdate, end of frame, destruction.</summary>
 		public static void Frame()
 		{
 			Time.frameCount++;
@@ -559,9 +594,10 @@ namespace UnityEngine
 					Send(b, "Start");
 				}
 			}
-			foreach (Behaviour b in all) if (b.isActiveAndEnabled) Send(b, "Update");
+			Physics.SendTriggerEnter();
+			foreach (Behaviour b in all) if (b.isActiveAndEnabled && !Dying(b)) Send(b, "Update");
 			RunCoroutines(false);
-			foreach (Behaviour b in all) if (b.isActiveAndEnabled) Send(b, "LateUpdate");
+			foreach (Behaviour b in all) if (b.isActiveAndEnabled && !Dying(b)) Send(b, "LateUpdate");
 			RunCoroutines(true);
 			DestroyDue();
 		}
@@ -605,6 +641,19 @@ namespace UnityEngine
 			}
 			crt.m_done = true;
 			crt.m_owner.m_coroutines.Remove(crt);
+		}
+
+		/// <summary>An object destroyed earlier in the frame gets no more Update or LateUpdate: the old
+		/// world, destroyed as the next one is made, must not act on the next one's request.</summary>
+		static bool Dying(Behaviour b)
+		{
+			foreach (KeyValuePair<Object, float> kv in s_destroy) {
+				if (kv.Value > Time.time) continue;
+				if (kv.Key == b) return true;
+				var go = kv.Key as GameObject;
+				for (Transform t = b.transform; go != null && t != null; t = t.parent) if (t.gameObject == go) return true;
+			}
+			return false;
 		}
 
 		static void DestroyDue()

@@ -1,7 +1,8 @@
 // Engine stand-in: rendering, cameras, screen, physics queries, particles and animators.
 // Nothing is drawn. Renderers, materials, textures, sprites and meshes keep their values (meshes
 // and pixels for real, since the game reads them back); cameras project with a plain perspective;
-// physics answers ray and sphere queries against the colliders' world bounds; an animator without
+// physics answers ray and sphere queries against the colliders' world bounds and sends
+// OnTriggerEnter when a collider starts to overlap a trigger; an animator without
 // a controller keeps its parameters and has no states.
 using System;
 using System.Collections.Generic;
@@ -487,6 +488,32 @@ namespace UnityEngine
 			}
 			tEnter = tMin;
 			return true;
+		}
+
+		static HashSet<KeyValuePair<Collider, Collider>> s_touching = new HashSet<KeyValuePair<Collider, Collider>>();
+
+		/// Run by the player loop before Update: a collider that starts to overlap a trigger gets
+		/// OnTriggerEnter with the other one, and so does the trigger. No rigid bodies here: every
+		/// collider counts as one that moves.
+		internal static void SendTriggerEnter()
+		{
+			var all = new List<Collider>();
+			foreach (GameObject go in PlayerLoop.AllObjects()) {
+				if (go.activeInHierarchy) foreach (Collider c in go.GetComponents<Collider>()) if (c.enabled) all.Add(c);
+			}
+			var touching = new HashSet<KeyValuePair<Collider, Collider>>();
+			for (int i = 0; i < all.Count; i++) {
+				for (int j = i + 1; j < all.Count; j++) {
+					Collider a = all[i], b = all[j];
+					if ((!a.isTrigger && !b.isTrigger) || a.gameObject == b.gameObject || !a.bounds.Intersects(b.bounds)) continue;
+					touching.Add(new KeyValuePair<Collider, Collider>(a, b));
+					touching.Add(new KeyValuePair<Collider, Collider>(b, a));
+					if (s_touching.Contains(new KeyValuePair<Collider, Collider>(a, b))) continue;
+					PlayerLoop.SendTo(a.gameObject, "OnTriggerEnter", typeof(Collider), b);
+					PlayerLoop.SendTo(b.gameObject, "OnTriggerEnter", typeof(Collider), a);
+				}
+			}
+			s_touching = touching;
 		}
 
 		/// True when a collider's box comes within radius of position (never for a negative radius).

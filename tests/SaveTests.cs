@@ -1,0 +1,137 @@
+using System.IO;
+using UnityEngine;
+using Xunit;
+
+public class SaveTests
+{
+	static void Run(GameHost host, params string[] lines)
+	{
+		foreach (string line in lines) {
+			Assert.True(host.Command(line), line);
+			host.RunUntilSettled();
+		}
+	}
+
+	// An element's script in the area, run the way the player's touch runs it.
+	static void Touch(GameHost host, string strElement)
+	{
+		Element el = Waa.instance.ElementForId(strElement);
+		new ScriptContext(el.script, MPlayer.instance, Waa.instance.waa, el.element, true).Run();
+		Run(host, "");
+	}
+
+	static string LastSaveText()
+	{
+		return File.ReadAllText(Path.Combine(Application.persistentDataPath, SavedGame.StrLastSaved() + ".json"));
+	}
+
+	// A new game that finds the saddlebag (a flag and an item) and travels to the trail, then leaves play.
+	static string AdaTravelsAndLeaves(GameHost host)
+	{
+		StartTests.NewGame(host);
+		Touch(host, "saddlebag");
+		Touch(host, "trail_gate");
+		string strName = MPlayer.instance.name;
+		Run(host, "key Escape", "main_menu");
+		return strName;
+	}
+
+	[Fact]
+	public void TravelAndLeavingPlaySaveTheGameAndThePermaFlagsOutliveTheRun()
+	{
+		GameHost host = StartTests.NewHost();
+		int cError = Debug.errorCount;
+		host.RunUntilSettled();
+		StartTests.NewGame(host);
+		Touch(host, "saddlebag");
+		Assert.DoesNotContain("found_saddlebag", LastSaveText());
+		Touch(host, "trail_gate");
+		Assert.Equal("dusty_trail", Waa.instance.waaid);
+		Assert.Contains("\"WAA_ID\": \"dusty_trail,", LastSaveText());
+
+		string strSave = Path.Combine(Application.persistentDataPath, SavedGame.StrLastSaved() + ".json");
+		File.Delete(strSave);
+		Run(host, "key Escape", "main_menu");
+		Assert.Equal("title_waa", host.states);
+		string strText = File.ReadAllText(strSave);
+		Assert.Contains("\"found_saddlebag\": \"1\"", strText);
+		Assert.Contains("horseshoe", strText);
+		Assert.Contains("\"WAA_ID\": \"dusty_trail,", strText);
+
+		// A new run in the same folder reads the perma flags back.
+		MPlayer.instance.permaflags.RemoveKey("saw_saddlebag");
+		host = new GameHost(Application.persistentDataPath);
+		host.RunUntilSettled();
+		Assert.Equal(1, MPlayer.instance.permaflags.GetInt("saw_saddlebag", 0));
+		Assert.Equal(cError, Debug.errorCount);
+	}
+
+	[Fact]
+	public void ContinueRestoresTheLastGameAndLoadPicksAnother()
+	{
+		GameHost host = StartTests.NewHost();
+		int cError = Debug.errorCount;
+		host.RunUntilSettled();
+		string strAda = AdaTravelsAndLeaves(host);
+		Assert.Equal(strAda, GameObject.Find("last_saved_name").GetComponent<UnityEngine.UI.Text>().text);
+
+		Run(host, "continue");
+		Assert.Equal("gameplay", host.states);
+		Assert.Equal(strAda, MPlayer.instance.name);
+		Assert.Equal("dusty_trail", Waa.instance.waaid);
+		Assert.Equal(1, MPlayer.instance.GetInt("found_saddlebag", 0, false));
+		Assert.Equal(1, MPlayer.instance.CItem("horseshoe"));
+
+		Run(host, "key Escape", "main_menu", "new_game", "male", "firstname", "type Bob", "key Return", "play", "beanslinger", "key Escape", "main_menu");
+		Assert.StartsWith("Bob ", GameObject.Find("last_saved_name").GetComponent<UnityEngine.UI.Text>().text);
+		Run(host, "load");
+		Assert.Equal("title_waa > load", host.states);
+		Assert.Equal(2, GameObject.Find("saves").transform.childCount);
+		Run(host, strAda, "continue");
+		Assert.Equal("gameplay", host.states);
+		Assert.Equal(strAda, MPlayer.instance.name);
+		Assert.Equal(1, MPlayer.instance.CItem("horseshoe"));
+		Assert.Equal(cError, Debug.errorCount);
+	}
+
+	[Fact]
+	public void DeletingASaveAfterTheConfirmAndThenAllSavesLeavesNoContinue()
+	{
+		GameHost host = StartTests.NewHost();
+		int cError = Debug.errorCount;
+		host.RunUntilSettled();
+		AdaTravelsAndLeaves(host);
+		AdaTravelsAndLeaves(host);
+		Run(host, "load", "delete_toggle", "delete");
+		Assert.Equal("title_waa > load > confirm", host.states);
+		Run(host, "yes");
+		Assert.Equal(1, SavedGame.saveCount);
+		Run(host, "key Escape");
+		Assert.NotNull(GameObject.Find("continue"));
+		Assert.Null(GameObject.Find("load"));
+
+		Run(host, "clear_saves");
+		Assert.Equal("title_waa > delete_saves", host.states);
+		Run(host, "delete_all_saves", "deleted_ok");
+		Assert.Equal("title_waa", host.states);
+		Assert.Equal(0, SavedGame.saveCount);
+		Assert.NotNull(GameObject.Find("new_game"));
+		Assert.Null(GameObject.Find("continue"));
+		Assert.Equal(cError, Debug.errorCount);
+	}
+
+	[Fact]
+	public void AnEmptySaveOrOneWithoutAPlayerIsNotLoaded()
+	{
+		GameHost host = StartTests.NewHost();
+		host.RunUntilSettled();
+		File.WriteAllText(Path.Combine(Application.persistentDataPath, "save-empty-1.json"), "");
+		File.WriteAllText(Path.Combine(Application.persistentDataPath, "save-noplayer-2.json"), "{\"WAA_ID\": \"dusty_trail\"}");
+		MPlayer.instance.Clear();
+		MPlayer.instance.SetString("name", "Ada Flint");
+		Assert.False(SavedGame.LoadFile("save-empty-1"));
+		Assert.False(SavedGame.LoadFile("save-noplayer-2"));
+		Assert.Equal("Ada Flint", MPlayer.instance.name);
+		Assert.Null(MPlayer.instance.GetString("__save_id", null));
+	}
+}
