@@ -153,6 +153,7 @@ public class CombatManager : MonoBehaviour {
 	Transform m_xfmWorld;
 	CombatResult m_resultPending;
 	bool m_fEndTurn;
+	bool m_fTop;
 
 	#region Monobehaviour callbacks
 
@@ -172,7 +173,10 @@ public class CombatManager : MonoBehaviour {
 	}
 
 	void Update() {
-		if (m_phase == Phase.Done || m_phase == Phase.Setup || !WestOfLoathing.instance.state_machine.IsState(CombatState.NAME)) {
+		// Keys of the frame a menu closed in were that menu's.
+		bool fTopBefore = m_fTop;
+		m_fTop = WestOfLoathing.instance.state_machine.IsState(CombatState.NAME);
+		if (m_phase == Phase.Done || m_phase == Phase.Setup || !m_fTop || !fTopBefore) {
 			return;
 		}
 		WestOfLoathing.HandleMenuKeys();

@@ -6,8 +6,8 @@ using UnityEngine.UI;
 /// <summary>
 /// The inventory panel: the player's unequipped items under the chosen filter, one row per gear
 /// slot, and the selected item's description with its use and equip buttons. A double-click on an
-/// item equips it; on a gear slot, empties it. Using an item runs its "use" script (an invpopup state opens the
-/// inventory popup).
+/// item equips it; on a gear slot, empties it. Using an item runs its "use" script (an invpopup
+/// state opens the inventory popup).
 /// </summary>
 public class Inventory : MonoBehaviour
 {

@@ -33,7 +33,7 @@ public abstract class ShadowCaster : MonoBehaviour
 
     public float yMax { get; set; }
 
-    public int groupid { get; set; }
+    public int groupid { get; set; } = -1;
 
     private void Start()
     {

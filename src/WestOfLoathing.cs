@@ -168,8 +168,8 @@ public class WestOfLoathing : MonoBehaviour
 	}
 
 	/// <summary>
-	/// A menu key closes the open menu; when it is another menu's key (not Escape), that menu opens
-	/// in its place. In play every menu opens; elsewhere only the options.
+	/// A menu key closes the open menu; in play, another menu's key (not Escape) opens that menu in
+	/// its place. In play every menu opens; elsewhere only the options.
 	/// </summary>
 	public void HandleKey(KeyCode key)
 	{
@@ -180,6 +180,9 @@ public class WestOfLoathing : MonoBehaviour
 		}
 		if (top is MenuOverlayState || top is MapState) {
 			bool fSwitch = key != KeyCode.Escape && top.name != strMenu;
+			if (fSwitch && !state_machine.HasState(GameplayState.NAME)) {
+				return;
+			}
 			top.OnClose();
 			if (!fSwitch || state_machine.top == top || state_machine.top == null) {
 				return;

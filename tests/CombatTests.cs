@@ -51,6 +51,7 @@ public class CombatTests
 		Assert.Equal(new[] { CombatResult.Won }, results);
 		Assert.Equal("gameplay", host.states);
 		Assert.Equal("create_character", Waa.instance.waaid);
+		Assert.False(Waa.instance.isLoadingOrGoingToLoad);	// the player walks again
 		Assert.Equal(1, MPlayer.instance.GetInt("beat_snake", 0, false));
 		Assert.Equal(0, MPlayer.instance.GetInt("lost_to_snake", 0, false));
 		Assert.Equal(11, MPlayer.instance.GetInt("hp", 0, false));
@@ -74,9 +75,12 @@ public class CombatTests
 		new ScriptContext(el.script, MPlayer.instance, Waa.instance.waa, el.element, true).Run();
 		host.RunUntilSettled();
 		CombatManager.instance.onCompleteCombat += results.Add;
-		Assert.True(host.Command("key Escape"));
-		host.RunUntilSettled();
-		Assert.Equal("gameplay > combat > options", host.states);
+		// Escape opens the options and closes them again, back to the fight.
+		foreach (string states in new[] { "gameplay > combat > options", "gameplay > combat", "gameplay > combat > options" }) {
+			Assert.True(host.Command("key Escape"));
+			host.RunUntilSettled();
+			Assert.Equal(states, host.states);
+		}
 		Assert.True(host.Command("surrender"));
 		host.RunUntilSettled();
 		Assert.Equal(new[] { CombatResult.Lost, CombatResult.Lost }, results);

@@ -72,6 +72,7 @@ public class MenuTests
 		Click(host, "main_menu");
 		Assert.Equal("title_waa", host.states);
 		Assert.Equal(40, MPlayer.instance.sfxLevel);
+		MPlayer.instance.permaflags.Clear();
 	}
 
 	[Fact]
@@ -100,7 +101,7 @@ public class MenuTests
 		Assert.Equal(0, MPlayer.instance.CItem("snake_oil"));
 		Assert.Equal(1, MPlayer.instance.effects["slick"]);
 		Assert.Empty(Children("items"));
-		Key(host, "I");
+		Click(host, "inventory_button");
 		Assert.Equal("gameplay", host.states);
 	}
 
@@ -117,8 +118,8 @@ public class MenuTests
 		Key(host, "C");
 		Assert.Equal("Moxie: 5", Text("stats"));
 		Assert.Equal(new[] { "slick" }, Children("effects"));
-		Key(host, "Escape");
-		Assert.Equal("gameplay", host.states);
+		Key(host, "I");
+		Assert.Equal("gameplay > inventory", host.states);
 	}
 
 	static void Shopkeeper(GameHost host)

@@ -12,12 +12,13 @@ public class SaveTests
 		}
 	}
 
-	// An element's script in the area, run the way the player's touch runs it.
-	static void Touch(GameHost host, string strElement)
+	// The walk to the gate and the fade outlast a settled stack.
+	static void Travel(GameHost host)
 	{
-		Element el = Waa.instance.ElementForId(strElement);
-		new ScriptContext(el.script, MPlayer.instance, Waa.instance.waa, el.element, true).Run();
-		Run(host, "");
+		Run(host, "trail_gate");
+		for (int i = 0; i < 3600 && (Waa.instance.waaid != "dusty_trail" || Waa.instance.isLoadingOrGoingToLoad); i++) {
+			host.Frame();
+		}
 	}
 
 	static string LastSaveText()
@@ -29,8 +30,8 @@ public class SaveTests
 	static string AdaTravelsAndLeaves(GameHost host)
 	{
 		StartTests.NewGame(host);
-		Touch(host, "saddlebag");
-		Touch(host, "trail_gate");
+		Run(host, "saddlebag");
+		Travel(host);
 		string strName = MPlayer.instance.name;
 		Run(host, "key Escape", "main_menu");
 		return strName;
@@ -43,9 +44,9 @@ public class SaveTests
 		int cError = Debug.errorCount;
 		host.RunUntilSettled();
 		StartTests.NewGame(host);
-		Touch(host, "saddlebag");
+		Run(host, "saddlebag");
 		Assert.DoesNotContain("found_saddlebag", LastSaveText());
-		Touch(host, "trail_gate");
+		Travel(host);
 		Assert.Equal("dusty_trail", Waa.instance.waaid);
 		Assert.Contains("\"WAA_ID\": \"dusty_trail,", LastSaveText());
 
@@ -79,6 +80,7 @@ public class SaveTests
 		Assert.Equal("gameplay", host.states);
 		Assert.Equal(strAda, MPlayer.instance.name);
 		Assert.Equal("dusty_trail", Waa.instance.waaid);
+		Assert.Equal(new Vector3(200, 0, 15), PlayerController.instance.transform.position);
 		Assert.Equal(1, MPlayer.instance.GetInt("found_saddlebag", 0, false));
 		Assert.Equal(1, MPlayer.instance.CItem("horseshoe"));
 
@@ -100,8 +102,10 @@ public class SaveTests
 		GameHost host = StartTests.NewHost();
 		int cError = Debug.errorCount;
 		host.RunUntilSettled();
-		AdaTravelsAndLeaves(host);
-		AdaTravelsAndLeaves(host);
+		for (int i = 0; i < 2; i++) {
+			StartTests.NewGame(host);
+			Run(host, "key Escape", "main_menu");
+		}
 		Run(host, "load", "delete_toggle", "delete");
 		Assert.Equal("title_waa > load > confirm", host.states);
 		Run(host, "yes");

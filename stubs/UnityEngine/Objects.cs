@@ -433,7 +433,8 @@ namespace UnityEngine
 			crt.m_stack.Push(routine);
 			m_coroutines.Add(crt);
 			PlayerLoop.Step(crt);
-			return crt;
+			// A routine that ends before its first yield leaves nothing running (Waa.Update counts on it).
+			return crt.m_done ? null : crt;
 		}
 		public Coroutine StartCoroutine(string methodName)
 		{
@@ -552,19 +553,19 @@ namespace UnityEngine
 			}
 		}
 
-		/// <summary>Sends a message with one argument to the live behaviours of an object (OnTriggerEnter).</summary>
-		internal static void SendTo(GameObject go, string message, Type argType, object arg)
+		/// <summary>Sends a message with arguments to the live behaviours of an object (OnTriggerEnter, OnRenderImage).</summary>
+		internal static void SendTo(GameObject go, string message, Type[] argTypes, params object[] args)
 		{
 			foreach (Component c in go.m_components.ToArray()) {
 				var b = c as Behaviour;
 				if (b == null || !b.isActiveAndEnabled) continue;
 				MethodInfo mi = null;
 				for (Type t = b.GetType(); t != null && mi == null && t != typeof(MonoBehaviour); t = t.BaseType) {
-					mi = t.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, new[] { argType }, null);
+					mi = t.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, argTypes, null);
 				}
 				if (mi == null) continue;
 				try {
-					mi.Invoke(b, new[] { arg });
+					mi.Invoke(b, args);
 				}
 				catch (TargetInvocationException e) {
 					Debug.LogException(e.InnerException);
@@ -574,7 +575,7 @@ namespace UnityEngine
 
 		internal static void QueueDestroy(Object obj, float t) { s_destroy.Add(new KeyValuePair<Object, float>(obj, t)); }
 
-		/// <summary>Runs one frame: Start, trigger messages, Update, coroutines, LateUpdate, end of frame, destruction.</summary>
+		/// <summary>Runs one frame: Start, trigger messages, Update, coroutines, LateUpdate, rendering, end of frame, destruction.</summary>
 		public static void Frame()
 		{
 			Time.frameCount++;
@@ -598,6 +599,7 @@ namespace UnityEngine
 			foreach (Behaviour b in all) if (b.isActiveAndEnabled && !Dying(b)) Send(b, "Update");
 			RunCoroutines(false);
 			foreach (Behaviour b in all) if (b.isActiveAndEnabled && !Dying(b)) Send(b, "LateUpdate");
+			Camera.RenderAll();
 			RunCoroutines(true);
 			DestroyDue();
 		}

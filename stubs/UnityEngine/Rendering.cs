@@ -1,6 +1,7 @@
 // Engine stand-in: rendering, cameras, screen, physics queries, particles and animators.
 // Nothing is drawn. Renderers, materials, textures, sprites and meshes keep their values (meshes
-// and pixels for real, since the game reads them back); cameras project with a plain perspective;
+// and pixels for real, since the game reads them back); cameras project with a plain perspective
+// and send their render messages each frame;
 // physics answers ray and sphere queries against the colliders' world bounds and sends
 // OnTriggerEnter when a collider starts to overlap a trigger; an animator without
 // a controller keeps its parameters and has no states.
@@ -279,6 +280,19 @@ namespace UnityEngine
 		/// The camera that is drawing right now; nothing draws here, so there is none.
 		public static Camera current { get { return null; } }
 
+		/// The engine's rendering, after LateUpdate: the behaviours on each enabled camera's object get
+		/// OnPreRender, then OnRenderImage with the camera's blank image and its target (null: the screen).
+		internal static void RenderAll()
+		{
+			var cams = new List<Camera>();
+			foreach (GameObject go in PlayerLoop.AllObjects()) foreach (Camera cam in go.GetComponents<Camera>()) if (cam.isActiveAndEnabled) cams.Add(cam);
+			foreach (Camera cam in cams) {
+				PlayerLoop.SendTo(cam.gameObject, "OnPreRender", Type.EmptyTypes);
+				var image = new RenderTexture(cam.pixelWidth, cam.pixelHeight, 0, RenderTextureFormat.Default);
+				PlayerLoop.SendTo(cam.gameObject, "OnRenderImage", new[] { typeof(RenderTexture), typeof(RenderTexture) }, image, cam.targetTexture);
+			}
+		}
+
 		public int pixelWidth { get { return targetTexture != null ? targetTexture.width : Screen.width; } }
 		public int pixelHeight { get { return targetTexture != null ? targetTexture.height : Screen.height; } }
 		public float aspect { get { return pixelWidth / (float)pixelHeight; } }
@@ -509,8 +523,8 @@ namespace UnityEngine
 					touching.Add(new KeyValuePair<Collider, Collider>(a, b));
 					touching.Add(new KeyValuePair<Collider, Collider>(b, a));
 					if (s_touching.Contains(new KeyValuePair<Collider, Collider>(a, b))) continue;
-					PlayerLoop.SendTo(a.gameObject, "OnTriggerEnter", typeof(Collider), b);
-					PlayerLoop.SendTo(b.gameObject, "OnTriggerEnter", typeof(Collider), a);
+					PlayerLoop.SendTo(a.gameObject, "OnTriggerEnter", new[] { typeof(Collider) }, b);
+					PlayerLoop.SendTo(b.gameObject, "OnTriggerEnter", new[] { typeof(Collider) }, a);
 				}
 			}
 			s_touching = touching;

@@ -1,5 +1,5 @@
 // Engine stand-in: resources and player prefs. Resources.Load reads what the project ships under
-// its Resources folder (text files as TextAsset). A prefab that no file ships loads as a blank
+// its Resources folder (text files as TextAsset, images as textures of their size). A prefab that no file ships loads as a blank
 // placeholder, filled the way the engine fills a prefab's references (a prefab the project ships
 // as a .prefab file is built from it first); missing art and sound are
 // blank placeholders too. PlayerPrefs are kept in memory.
@@ -40,6 +40,11 @@ namespace UnityEngine
 				string file = FindFile(path);
 				if (file == null) return null;
 				obj = new TextAsset(File.ReadAllText(file));
+			}
+			else if (systemTypeInstance == typeof(Texture2D) && FindFile(path) != null) {
+				var tex = new Texture2D(0, 0);
+				tex.LoadImage(File.ReadAllBytes(FindFile(path)));
+				obj = tex;
 			}
 			else if (systemTypeInstance == typeof(GameObject) || typeof(Component).IsAssignableFrom(systemTypeInstance)) {
 				obj = Placeholder(path, systemTypeInstance);
