@@ -17,6 +17,7 @@ public class GameHost
 
 	string m_strStates = "";
 	int m_cFrameSettled;
+	Vector3 m_posPlayer;
 	readonly List<IPointerUpHandler> m_aPointerUp = new List<IPointerUpHandler>();
 
 	public GameHost(string strDataPath)
@@ -32,7 +33,7 @@ public class GameHost
 	public string states { get { return m_strStates; } }
 	public bool isQuitting { get { return Application.isQuitting; } }
 
-	/// <summary>True once the stack has stayed the same for a while with nothing in a delay.</summary>
+	/// <summary>True once the stack and the player have stayed the same for a while with nothing in a delay.</summary>
 	public bool isSettled { get { return m_cFrameSettled >= SETTLE_FRAMES && !m_strStates.Contains(DelayState.NAME); } }
 
 	void OnStates(string str)
@@ -49,6 +50,12 @@ public class GameHost
 	{
 		PlayerLoop.Frame();
 		m_cFrameSettled++;
+		// A walk is not settled either: the next command waits for the player to stop.
+		Vector3 posPlayer = PlayerController.instance != null ? PlayerController.instance.transform.position : Vector3.zero;
+		if (posPlayer != m_posPlayer) {
+			m_posPlayer = posPlayer;
+			m_cFrameSettled = 0;
+		}
 		foreach (IPointerUpHandler h in m_aPointerUp) {
 			h.OnPointerUp(new PointerEventData());
 		}

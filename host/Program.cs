@@ -26,7 +26,7 @@ public static class Program
 		reader.Start();
 
 		var host = new GameHost(strDir);
-		host.onStates += s => Console.WriteLine("states: " + s);
+		host.onStates += s => Console.WriteLine("states: " + (s.Length > 0 ? s : "(empty)"));
 		for (int i = 0; i < cFrameMax && !host.isQuitting; i++) {
 			host.Frame();
 			string line;
