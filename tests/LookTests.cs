@@ -51,4 +51,30 @@ public class LookTests
 		Assert.True(sparks == null);
 		Assert.Equal(cError, Debug.errorCount);
 	}
+
+	// The player's body walks in its walk state, whose foley steps through the sound player, and idles again when it stops.
+	[Fact]
+	public void AWalkPlaysTheBodysWalkStateWithFootstepsAndStoppingIdles()
+	{
+		int cError = Debug.errorCount;
+		GameHost host = StartTests.NewHost();
+		host.RunUntilSettled();
+		StartTests.NewGame(host);
+		Animator ator = PlayerController.instance.GetComponentInChildren<Animator>();
+		System.Func<bool> fFootstep = () => SoundPlayer.instance.GetComponents<AudioSource>().Any(asrc => asrc.clip != null && asrc.clip.name == "footstep");
+		Assert.Equal(Animator.StringToHash("idle"), ator.GetCurrentAnimatorStateInfo(0).shortNameHash);
+		Assert.False(fFootstep());
+
+		Assert.True(host.Command("signpost"));
+		for (int i = 0; i < 60 && ator.GetCurrentAnimatorStateInfo(0).shortNameHash != Animator.StringToHash("walk"); i++) {
+			host.Frame();
+		}
+		Assert.Equal(Animator.StringToHash("walk"), ator.GetCurrentAnimatorStateInfo(0).shortNameHash);
+		Assert.True(fFootstep());
+		for (int i = 0; i < 600 && !Popup.instance.isTriggered; i++) {
+			host.Frame();
+		}
+		Assert.Equal(Animator.StringToHash("idle"), ator.GetCurrentAnimatorStateInfo(0).shortNameHash);
+		Assert.Equal(cError, Debug.errorCount);
+	}
 }

@@ -575,7 +575,7 @@ namespace UnityEngine
 
 		internal static void QueueDestroy(Object obj, float t) { s_destroy.Add(new KeyValuePair<Object, float>(obj, t)); }
 
-		/// <summary>Runs one frame: Start, trigger messages, Update, coroutines, LateUpdate, rendering, end of frame, destruction.</summary>
+		/// <summary>Runs one frame: Start, trigger messages, Update, coroutines, animators, LateUpdate, rendering, end of frame, destruction.</summary>
 		public static void Frame()
 		{
 			Time.frameCount++;
@@ -598,6 +598,7 @@ namespace UnityEngine
 			Physics.SendTriggerEnter();
 			foreach (Behaviour b in all) if (b.isActiveAndEnabled && !Dying(b)) Send(b, "Update");
 			RunCoroutines(false);
+			foreach (Behaviour b in all) if (b is Animator && b.isActiveAndEnabled && !Dying(b)) ((Animator)b).Update(Time.deltaTime);
 			foreach (Behaviour b in all) if (b.isActiveAndEnabled && !Dying(b)) Send(b, "LateUpdate");
 			Camera.RenderAll();
 			RunCoroutines(true);

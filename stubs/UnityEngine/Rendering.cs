@@ -3,8 +3,8 @@
 // and pixels for real, since the game reads them back); cameras project with a plain perspective
 // and send their render messages each frame;
 // physics answers ray and sphere queries against the colliders' world bounds and sends
-// OnTriggerEnter when a collider starts to overlap a trigger; an animator without
-// a controller keeps its parameters and has no states.
+// OnTriggerEnter when a collider starts to overlap a trigger; an animator plays its controller's
+// states and calls their behaviours (without a controller it keeps its parameters and has no states).
 using System;
 using System.Collections.Generic;
 
@@ -579,24 +579,61 @@ namespace UnityEngine
 
 	public struct AnimatorStateInfo
 	{
+		/// One layer and no sub-machines: the full path is the name.
+		internal AnimatorStateInfo(string name, float length, float normalizedTime)
+		{
+			fullPathHash = shortNameHash = Animator.StringToHash(name);
+			this.length = length;
+			this.normalizedTime = normalizedTime;
+		}
 		public int fullPathHash { get; }
 		public int shortNameHash { get; }
 		public float length { get; }
 		public float normalizedTime { get; }
 	}
 
-	/// An animator with no controller: it has no states, so playing does nothing and the state
-	/// is always the default one. Parameters are the ones set so far, with their values.
+	/// An animator's states and parameters, loaded from a .controller file (see Resources.Controller).
+	class RuntimeAnimatorController : Object
+	{
+		public class Transition
+		{
+			public string to, param;
+			public bool value;
+		}
+		public class State
+		{
+			public string name, next;
+			public float length;
+			public bool loop;
+			public Transition[] transitions = new Transition[0];
+			public List<StateMachineBehaviour> behaviours = new List<StateMachineBehaviour>();
+		}
+		public List<AnimatorControllerParameter> parameters = new List<AnimatorControllerParameter>();
+		public List<State> states = new List<State>();
+	}
+
+	/// An animator plays its controller's states on one layer, from the first one on first use. Each
+	/// step, time passes; a transition whose bool parameter has its value is taken, and a non-looping
+	/// state that has ended goes on to its next state. The state's behaviours (this animator's own
+	/// copies of the controller's) hear of entering, each step and leaving. Play and cross-fades
+	/// switch at once. Without a controller it has no states and the state is always the default
+	/// one. Parameters are the controller's and the ones set so far, with their values.
 	public class Animator : Behaviour
 	{
+		internal RuntimeAnimatorController runtimeAnimatorController;
 		Dictionary<string, AnimatorControllerParameter> m_params = new Dictionary<string, AnimatorControllerParameter>();
 		Dictionary<string, int> m_values = new Dictionary<string, int>();
+		List<StateMachineBehaviour[]> m_behaviours;
+		int m_iState = -1;
+		float m_t;
 
 		internal override void ResetState()
 		{
 			base.ResetState();
 			m_params = new Dictionary<string, AnimatorControllerParameter>(m_params);
 			m_values = new Dictionary<string, int>(m_values);
+			m_behaviours = null;
+			m_iState = -1;
 		}
 
 		/// FNV-1a of the name: the same name always gives the same hash.
@@ -607,7 +644,13 @@ namespace UnityEngine
 			return (int)h;
 		}
 
-		public AnimatorControllerParameter[] parameters { get { return new List<AnimatorControllerParameter>(m_params.Values).ToArray(); } }
+		public AnimatorControllerParameter[] parameters {
+			get {
+				var l = new List<AnimatorControllerParameter>(m_params.Values);
+				if (runtimeAnimatorController != null) l.AddRange(runtimeAnimatorController.parameters.FindAll(p => !m_params.ContainsKey(p.name)));
+				return l.ToArray();
+			}
+		}
 
 		void Set(string name, AnimatorControllerParameterType type, int value)
 		{
@@ -625,14 +668,98 @@ namespace UnityEngine
 		/// Back to the start: every parameter to its default.
 		public void Rebind() { m_values.Clear(); }
 
-		public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) { return new AnimatorStateInfo(); }
+		RuntimeAnimatorController.State state { get { return runtimeAnimatorController.states[m_iState]; } }
+
+		/// On first use, makes this animator's copies of the behaviours and enters the first state.
+		bool Ready()
+		{
+			if (m_behaviours == null && runtimeAnimatorController != null && runtimeAnimatorController.states.Count > 0) {
+				m_behaviours = new List<StateMachineBehaviour[]>();
+				foreach (RuntimeAnimatorController.State st in runtimeAnimatorController.states) m_behaviours.Add(st.behaviours.ConvertAll(Copy).ToArray());
+				Enter(0, 0f);
+			}
+			return m_behaviours != null;
+		}
+
+		/// A new behaviour with the original's serialized (public) field values.
+		static StateMachineBehaviour Copy(StateMachineBehaviour b)
+		{
+			var copy = (StateMachineBehaviour)Activator.CreateInstance(b.GetType(), true);
+			foreach (System.Reflection.FieldInfo f in b.GetType().GetFields()) f.SetValue(copy, f.GetValue(b));
+			return copy;
+		}
+
+		int Find(int hash) { return Ready() ? runtimeAnimatorController.states.FindIndex(st => StringToHash(st.name) == hash) : -1; }
+
+		void Enter(int iState, float normalizedTime)
+		{
+			if (m_iState >= 0) Send(2);
+			m_iState = iState;
+			m_t = normalizedTime * state.length;
+			Send(0);
+		}
+
+		/// 0: OnStateEnter, 1: OnStateUpdate, 2: OnStateExit to the state's behaviours; an exception is logged.
+		void Send(int message)
+		{
+			AnimatorStateInfo info = GetCurrentAnimatorStateInfo(0);
+			foreach (StateMachineBehaviour b in m_behaviours[m_iState]) {
+				try {
+					if (message == 0) b.OnStateEnter(this, info, 0);
+					else if (message == 1) b.OnStateUpdate(this, info, 0);
+					else b.OnStateExit(this, info, 0);
+				}
+				catch (Exception e) {
+					Debug.LogException(e);
+				}
+			}
+		}
+
+		public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex)
+		{
+			if (!Ready()) return new AnimatorStateInfo();
+			return new AnimatorStateInfo(state.name, state.length, state.length > 0 ? m_t / state.length : 0f);
+		}
+		/// States switch at once, so there is never a next state.
 		public AnimatorStateInfo GetNextAnimatorStateInfo(int layerIndex) { return new AnimatorStateInfo(); }
 		public bool IsInTransition(int layerIndex) { return false; }
-		public bool HasState(int layerIndex, int stateID) { return false; }
-		public void Play(string stateName, int layer) { }
-		public void Play(int stateNameHash, int layer, float normalizedTime) { }
-		public void CrossFadeInFixedTime(int stateHashName, float fixedTransitionDuration, int layer) { }
-		public void Update(float deltaTime) { }
+		public bool HasState(int layerIndex, int stateID) { return Find(stateID) >= 0; }
+		/// A state already playing goes on.
+		public void Play(string stateName, int layer)
+		{
+			int i = Find(StringToHash(stateName));
+			if (i >= 0 && i != m_iState) Enter(i, 0f);
+		}
+		/// A hash of 0 moves the current state to the time given.
+		public void Play(int stateNameHash, int layer, float normalizedTime)
+		{
+			if (stateNameHash == 0) {
+				if (Ready()) m_t = normalizedTime * state.length;
+				return;
+			}
+			int i = Find(stateNameHash);
+			if (i >= 0) Enter(i, normalizedTime);
+		}
+		public void CrossFadeInFixedTime(int stateHashName, float fixedTransitionDuration, int layer)
+		{
+			int i = Find(stateHashName);
+			if (i >= 0) Enter(i, 0f);
+		}
+
+		/// One step, run by the player loop after Update with the frame's time.
+		public void Update(float deltaTime)
+		{
+			if (!Ready()) return;
+			m_t += deltaTime;
+			RuntimeAnimatorController.State st = state;
+			foreach (RuntimeAnimatorController.Transition tr in st.transitions) {
+				if (GetBool(tr.param) != tr.value) continue;
+				Enter(Find(StringToHash(tr.to)), 0f);
+				break;
+			}
+			if (state == st && !st.loop && !string.IsNullOrEmpty(st.next) && m_t >= st.length) Enter(Find(StringToHash(st.next)), 0f);
+			Send(1);
+		}
 	}
 
 	public class StateMachineBehaviour : ScriptableObject

@@ -1,5 +1,6 @@
 // Engine stand-in: resources and player prefs. Resources.Load reads what the project ships under
-// its Resources folder (text files as TextAsset, images as textures of their size). A prefab that no file ships loads as a blank
+// its Resources folder (text files as TextAsset, images as textures of their size, .controller files as
+// animator controllers). A prefab that no file ships loads as a blank
 // placeholder, filled the way the engine fills a prefab's references (a prefab the project ships
 // as a .prefab file is built from it first); missing art and sound are
 // blank placeholders too. PlayerPrefs are kept in memory.
@@ -45,6 +46,9 @@ namespace UnityEngine
 				var tex = new Texture2D(0, 0);
 				tex.LoadImage(File.ReadAllBytes(FindFile(path)));
 				obj = tex;
+			}
+			else if (systemTypeInstance == typeof(RuntimeAnimatorController) && FindFile(path) != null) {
+				obj = Controller(JsonDocument.Parse(File.ReadAllText(FindFile(path))).RootElement);
 			}
 			else if (systemTypeInstance == typeof(GameObject) || typeof(Component).IsAssignableFrom(systemTypeInstance)) {
 				obj = Placeholder(path, systemTypeInstance);
@@ -127,6 +131,41 @@ namespace UnityEngine
 				Type t = FindType(comp.Name);
 				if (go.GetComponent(t) == null) go.AddComponent(t);
 			}
+		}
+
+		/// <summary>
+		/// An animator controller (a .controller file): "parameters" maps a name to its type (Bool,
+		/// Int, Trigger); "states" lists the states, the first the default, each with "name", "length"
+		/// in seconds, "loop", "next" (where a non-looping state goes when it ends), "transitions"
+		/// ([{"to": state, "param": bool parameter, "value": true or false}]) and "behaviours" (a
+		/// StateMachineBehaviour type to its field values).
+		/// </summary>
+		static Object Controller(JsonElement js)
+		{
+			var rac = new RuntimeAnimatorController();
+			JsonElement je;
+			if (js.TryGetProperty("parameters", out je)) {
+				foreach (JsonProperty p in je.EnumerateObject()) {
+					rac.parameters.Add(new AnimatorControllerParameter { name = p.Name, type = (AnimatorControllerParameterType)Value(typeof(AnimatorControllerParameterType), p.Value, null) });
+				}
+			}
+			foreach (JsonElement jsState in js.GetProperty("states").EnumerateArray()) {
+				var st = new RuntimeAnimatorController.State();
+				foreach (JsonProperty field in jsState.EnumerateObject()) {
+					if (field.Name != "behaviours") {
+						FieldInfo f = typeof(RuntimeAnimatorController.State).GetField(field.Name);
+						f.SetValue(st, Value(f.FieldType, field.Value, null));
+						continue;
+					}
+					foreach (JsonProperty b in field.Value.EnumerateObject()) {
+						var smb = (StateMachineBehaviour)Activator.CreateInstance(FindType(b.Name), true);
+						SetObject(smb, b.Value, null);
+						st.behaviours.Add(smb);
+					}
+				}
+				rac.states.Add(st);
+			}
+			return rac;
 		}
 
 		static void SetFields(GameObject go, JsonElement js, string path)
