@@ -1464,7 +1464,7 @@ public class MEvalContext
     }
 
     /// <summary>
-    /// Only checks for a running script state. The message is not recorded anywhere here.
+    /// Records the message in MLog while a script state is running; otherwise it is dropped.
     /// </summary>
     public void LogError(string strMessage)
     {
@@ -1474,6 +1474,7 @@ public class MEvalContext
         if (stateContext == null) {
             return;
         }
+        MLog.Instance.LogError(strMessage);
     }
     /// <summary>
     /// Forwards to the current context. Without one, the message is dropped.

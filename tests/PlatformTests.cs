@@ -20,6 +20,7 @@ public class PlatformTests
 		ModelManager.Instance.Parse("{\"scripts\": {\"platform_test\": {\"give\": [[\"GIVEACHIEVEMENT\", \"test_ach\"]], \"noname\": [[\"GIVEACHIEVEMENT\"]]}}}");
 		RunScript("noname");
 		Assert.True(Achievements.isReady);
+		Assert.Contains("GIVEACHIEVEMENT", MLog.Instance.GetLog());
 		RunScript("give");
 		Assert.False(Achievements.isReady);
 		host.Frame();
