@@ -21,5 +21,9 @@ public class NewGameTests
 		Assert.Equal(2, MPlayer.instance.GetInt("class"));
 		Assert.Equal("create_character", Waa.instance.waaid);
 		Assert.Equal(new Vector3(300, 0, 6), PlayerController.instance.transform.position);
+		// The area's poster shows the cowgirl, in one of its frames.
+		Assert.NotNull(GameObject.Find("poster_cowgirl(Clone)"));
+		Assert.Null(GameObject.Find("poster_cowboy(Clone)"));
+		Assert.Single(Waa.instance.ElementForId("wanted_poster").transform.Find("wanted_poster(Clone)/frame"));
 	}
 }
