@@ -600,7 +600,7 @@ namespace UnityEngine
 			RunCoroutines(false);
 			foreach (Behaviour b in all) if (b is Animator && b.isActiveAndEnabled && !Dying(b)) ((Animator)b).Update(Time.deltaTime);
 			foreach (Behaviour b in all) if (b.isActiveAndEnabled && !Dying(b)) Send(b, "LateUpdate");
-			Camera.RenderAll();
+			Camera.RenderAll(s_behaviours.ToArray());
 			RunCoroutines(true);
 			DestroyDue();
 		}

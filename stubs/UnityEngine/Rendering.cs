@@ -282,11 +282,11 @@ namespace UnityEngine
 
 		/// The engine's rendering, after LateUpdate: the behaviours on each enabled camera's object get
 		/// OnPreRender, then OnRenderImage with the camera's blank image and its target (null: the screen).
-		internal static void RenderAll()
+		internal static void RenderAll(Behaviour[] behaviours)
 		{
-			var cams = new List<Camera>();
-			foreach (GameObject go in PlayerLoop.AllObjects()) foreach (Camera cam in go.GetComponents<Camera>()) if (cam.isActiveAndEnabled) cams.Add(cam);
-			foreach (Camera cam in cams) {
+			foreach (Behaviour b in behaviours) {
+				var cam = b as Camera;
+				if (cam == null || !cam.isActiveAndEnabled) continue;
 				PlayerLoop.SendTo(cam.gameObject, "OnPreRender", Type.EmptyTypes);
 				var image = new RenderTexture(cam.pixelWidth, cam.pixelHeight, 0, RenderTextureFormat.Default);
 				PlayerLoop.SendTo(cam.gameObject, "OnRenderImage", new[] { typeof(RenderTexture), typeof(RenderTexture) }, image, cam.targetTexture);
