@@ -304,8 +304,7 @@ public class CharacterCreatorShootingGallery : MonoBehaviour
 	void OnHitShootable(string strId)
 	{
 		Debug.Log("Shootable [" + strId + "] hit");
-		// The upper bound is exclusive, so the last ricochet sound is never chosen.
-		SoundPlayer.instance.PlaySound(s_aStrRicochet[UnityEngine.Random.Range(0, s_aStrRicochet.Length-1)]);
+		SoundPlayer.instance.PlaySound(s_aStrRicochet[UnityEngine.Random.Range(0, s_aStrRicochet.Length)]);
 
 		if (strId != null)
 		{

@@ -388,7 +388,7 @@ public class Element : MonoBehaviour, IBodyBuilderController
 			Vector2 max2 = (min2 + r.max - r.min) / sprite.pixelsPerUnit;
 
 			Transform trans = sprend.transform;
-			for (int i = 0; i < 3; i++)
+			for (int i = 0; i < 4; i++)
 			{
 				Vector2 v;
 				v.x = (i % 3) == 0 ? min2.x : max2.x;

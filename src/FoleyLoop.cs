@@ -64,7 +64,7 @@ public class FoleyLoop : StateMachineBehaviour
 			}
 
 			int cStr = strSounds.Length;
-			m_iStrPrev = (m_iStrPrev + Random.Range(0, cStr-1)) % cStr;	
+			m_iStrPrev = (m_iStrPrev + Random.Range(0, cStr)) % cStr;	
 			
 
 			// play the sound

@@ -608,7 +608,7 @@ public class MEvalContext
                 if (cmd.argCount > 1) {
                     volume = cmd.GArg(1);
                     if (volume < 0.0f || volume > 1.0f) {
-                        cmd.LogError("volume argument [" + cmd.StrArgRaw(2) + "] is invalid, expected a value between 0 and 1");
+                        cmd.LogError("volume argument [" + cmd.StrArgRaw(1) + "] is invalid, expected a value between 0 and 1");
                     }
                     // A volume this close to zero, including any negative value, plays nothing.
                     // The command ends here.
@@ -620,7 +620,7 @@ public class MEvalContext
                 if (cmd.argCount > 2) {
                     pitch = cmd.GArg(2);
                     if (pitch < 0.0f) {
-                        cmd.LogError("pitch argument [" + cmd.StrArgRaw(3) + "] is invalid, expected a value greater than zero");
+                        cmd.LogError("pitch argument [" + cmd.StrArgRaw(2) + "] is invalid, expected a value greater than zero");
                     }
                     // A pitch below this threshold also skips the sound entirely.
                     if (pitch < 0.0001f) {

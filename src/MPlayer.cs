@@ -1104,10 +1104,7 @@ public class MPlayer : MData {
 						store.AddItemLoading(item);
 
 						int invid = int.Parse(key);
-						// Store keys raise invidNext only when strictly greater, unlike the
-						// inventory loop; a store key equal to invidNext leaves the counter
-						// unchanged.
-						if (invid > invidNext) {
+						if (invid >= invidNext) {
 							invidNext = invid + 1;
 						}
 					}

@@ -464,8 +464,7 @@ public static class SavedGame
 			return false;
 		}
 
-		// The path comes from the argument as given, not from strFileName.
-		string strSaveFile = StrSavePathFromSaveid(strDeleteName);
+		string strSaveFile = StrSavePathFromSaveid(strFileName);
 		if (!File.Exists(strSaveFile))
 		{
 			return false;

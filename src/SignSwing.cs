@@ -166,12 +166,11 @@ public class SignSwing : MonoBehaviour
 		// gives factor 1, at the full arm 2.
 		float num2 = num / (0.5f * this.armLength);
 		this.AddForce(Vector3.forward * this.shotImpulse * num2 * uMax);
-		// A hit close to the pivot also passes the same shot to the parent, with the parent's own
-		// distance factor.
+		// A hit close to the pivot also pushes the parent, the less the farther out it hit.
 		if (this.m_ssParent != null && num2 < 1f)
 		{
 			num2 = 1f - num2;
-			this.m_ssParent.OnShootInternal(posHit, uMax);
+			this.m_ssParent.OnShootInternal(posHit, num2);
 		}
 	}
 

@@ -33,9 +33,7 @@ public class TitleCard : MonoBehaviour
 
 	void OnWaaLoaded(Waa waa)
 	{
-		// The combat check here means fCombat below is always false, so the combat script branch
-		// never runs from this path.
-		if (waa.waa != null && !waa.suppressTitleCard && !CombatState.isActive)
+		if (waa.waa != null && !waa.suppressTitleCard)
 		{
 			bool fCombat = CombatState.isActive;
 

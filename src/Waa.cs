@@ -195,8 +195,7 @@ public class Waa : MonoBehaviour
 	/// <param name="fSaveAfter">True if it should save after the transition has finished</param>
 	public static void TeleportWithFadeUI( string strDest, bool fSaveAfter=true )
 	{
-		// Saves regardless of fSaveAfter, which is passed to nothing here.
-		TeleportToWaa( strDest, true );
+		TeleportToWaa( strDest, fSaveAfter );
 		FadeUINextTeleport();
 	}
 
