@@ -26,6 +26,18 @@ public class MenuTests
 		host.RunUntilSettled();
 	}
 
+	// The rattlesnake in the first area, punched twice: the fight is won.
+	static void WinFight(GameHost host)
+	{
+		Click(host, "rattlesnake");
+		Assert.Equal("gameplay > combat", host.states);
+		Click(host, "attack_melee");
+		Key(host, "Return");
+		Click(host, "attack_melee");
+		Key(host, "Return");
+		Assert.Equal("gameplay", host.states);
+	}
+
 	// Script commands typed into the debug console.
 	static void Console(GameHost host, params string[] aCmd)
 	{
@@ -79,15 +91,18 @@ public class MenuTests
 	public void InventoryShowsItemsByFilterEquipsGearAndUsesAnItem()
 	{
 		GameHost host = InPlay();
-		Console(host, "addproperty(gear.hat, 0)", "additem(cowboy_hat, 1, false)", "additem(snake_oil)");
+		Click(host, "saddlebag");
 		Key(host, "I");
 		Assert.Equal("gameplay > inventory", host.states);
-		Assert.Equal(new[] { "snake_oil", "cowboy_hat" }, Children("items"));
+		Assert.Equal(new[] { "snake_oil", "cowboy_hat", "horseshoe" }, Children("items"));
+		Click(host, "filter_misc");
+		Assert.Equal(new[] { "horseshoe" }, Children("items"));
 		Click(host, "filter_gear");
 		Assert.Equal(new[] { "cowboy_hat" }, Children("items"));
 
 		Click(host, "cowboy_hat");
 		Assert.Contains("Hat (worn on your head)", Text("description"));
+		Assert.Contains("+1 Moxie", Text("description"));
 		Click(host, "equip");
 		Assert.Equal("cowboy_hat", MPlayer.instance.ItemGetGear("hat").id);
 		Assert.Empty(Children("items"));
@@ -100,26 +115,45 @@ public class MenuTests
 		Assert.False(InventoryPopup.instance.isTriggered);
 		Assert.Equal(0, MPlayer.instance.CItem("snake_oil"));
 		Assert.Equal(1, MPlayer.instance.effects["slick"]);
-		Assert.Empty(Children("items"));
+		Assert.Equal(new[] { "horseshoe" }, Children("items"));
 		Click(host, "inventory_button");
 		Assert.Equal("gameplay", host.states);
 	}
 
 	[Fact]
-	public void CharacterSheetShowsAStatAnEffectChanged()
+	public void CharacterSheetShowsStatsEffectsAndUpgradesASkillForXp()
 	{
 		GameHost host = InPlay();
-		Console(host, "addflag(moxie, 3)");
+		Click(host, "saddlebag");
 		Key(host, "C");
 		Assert.Equal("gameplay > character_sheet", host.states);
-		Assert.Equal("Moxie: 3", Text("stats"));
-		Key(host, "C");
-		Console(host, "addeffect(slick)");
-		Key(host, "C");
-		Assert.Equal("Moxie: 5", Text("stats"));
-		Assert.Equal(new[] { "slick" }, Children("effects"));
+		Assert.Equal("Moxie: 1", Text("stats"));
+		Click(host, "upgrade_attack_melee");	// 5 XP, and none yet
+		Assert.Equal(1, MPlayer.instance.NSkillLevel("attack_melee"));
 		Key(host, "I");
 		Assert.Equal("gameplay > inventory", host.states);
+		Click(host, "cowboy_hat");
+		Click(host, "equip");
+		Key(host, "C");
+		Assert.Equal("Moxie: 2", Text("stats"));
+		Key(host, "I");
+		Click(host, "slot_hat");
+		Click(host, "unequip");
+		Click(host, "snake_oil");
+		Click(host, "use");
+		Click(host, "ok");
+		Key(host, "C");
+		Assert.Equal("Moxie: 3", Text("stats"));	// the hat off, and slick's 2
+		Assert.Equal(new[] { "slick" }, Children("effects"));
+		Key(host, "C");
+
+		WinFight(host);
+		Key(host, "C");
+		Assert.Equal("5", Text("xp"));
+		Click(host, "upgrade_attack_melee");
+		Assert.Equal(2, MPlayer.instance.NSkillLevel("attack_melee"));
+		Assert.Equal("0", Text("xp"));
+		Assert.Null(GameObject.Find("upgrade_attack_melee"));
 	}
 
 	static void Shopkeeper(GameHost host)
@@ -150,18 +184,22 @@ public class MenuTests
 	public void StoreBuysAndSellsForMeatAndScriptsChangeItsStock()
 	{
 		GameHost host = InPlay();
-		Console(host, "addmeat(25)");
+		WinFight(host);
+		Assert.Equal(15, MPlayer.instance.meat);
 		Shopkeeper(host);
 		Assert.Equal("gameplay > store", host.states);
 		Assert.Equal(3, Store.CItem("general_store", "beans"));
 		Click(host, "buy_beans");
 		Click(host, "trade");
-		Assert.Equal(15, MPlayer.instance.meat);
+		Assert.Equal(5, MPlayer.instance.meat);
+		Click(host, "buy_beans");
+		Click(host, "trade");	// 10 meat, 5 held
+		Assert.Equal(5, MPlayer.instance.meat);
 		Assert.Equal(1, MPlayer.instance.CItem("beans"));
 		Assert.Equal(2, Store.CItem("general_store", "beans"));
 		Click(host, "sell_beans");
 		Click(host, "trade");
-		Assert.Equal(16, MPlayer.instance.meat);
+		Assert.Equal(6, MPlayer.instance.meat);
 		Assert.Equal(0, MPlayer.instance.CItem("beans"));
 		Assert.Equal(3, Store.CItem("general_store", "beans"));
 		Key(host, "Escape");
