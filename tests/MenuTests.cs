@@ -209,4 +209,22 @@ public class MenuTests
 		Assert.Equal(new[] { "buy_beans", "buy_cowboy_hat" }, Children("stock"));
 		Assert.Equal(1, Store.CItem("general_store", "beans"));
 	}
+
+	[Fact]
+	public void AfterALoadNewItemsTakeIdsApartFromTheStoresStock()
+	{
+		GameHost host = InPlay();
+		Click(host, "saddlebag");
+		Shopkeeper(host);
+		Key(host, "Escape");
+		Key(host, "Escape");
+		Click(host, "main_menu");
+		Click(host, "continue");
+		WinFight(host);	// the bandage is the first item after the load
+		Shopkeeper(host);
+		Click(host, "buy_beans");
+		Click(host, "trade");
+		Assert.Equal(1, MPlayer.instance.CItem("beans"));
+		Assert.Equal(1, MPlayer.instance.CItem("bandage"));
+	}
 }
