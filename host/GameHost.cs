@@ -71,7 +71,9 @@ public class GameHost
 	}
 
 	/// <summary>
-	/// "key NAME" presses a key for one frame; "type TEXT" types into the focused input field;
+	/// "key NAME ..." presses the keys together (the keys before the last are held a frame
+	/// earlier, so the game has seen them by the time the last one goes down, as Ctrl+D needs);
+	/// "type TEXT" types into the focused input field;
 	/// any other line clicks the active object of that
 	/// name: a UI object through its click handlers, a world object through the pointer surface
 	/// at the object's place on screen (the middle of its shootable shape, if it has one).
@@ -84,11 +86,17 @@ public class GameHost
 			return true;
 		}
 		if (line.StartsWith("key ")) {
-			KeyCode key;
-			if (!Enum.TryParse(line.Substring(4).Trim(), true, out key)) {
-				return false;
+			string[] aName = line.Substring(4).Split(' ', StringSplitOptions.RemoveEmptyEntries);
+			var keys = new KeyCode[aName.Length];
+			for (int i = 0; i < aName.Length; i++) {
+				if (!Enum.TryParse(aName[i], true, out keys[i])) {
+					return false;
+				}
 			}
-			Input.QueueKeys(key);
+			if (keys.Length > 1) {
+				Input.QueueKeys(keys[..^1]);
+			}
+			Input.QueueKeys(keys);
 			return true;
 		}
 		if (line.StartsWith("type ")) {

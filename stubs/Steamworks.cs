@@ -11,8 +11,12 @@ using System.Collections.Generic;
 public class SteamManager {
 	public static bool Initialized { get; private set; }
 
+	/// <summary>
+	/// A started client owns no add-on until a test marks one.
+	/// </summary>
 	public static void OnStart() {
 		Initialized = true;
+		Steamworks.SteamApps.s_owned.Clear();
 	}
 
 	/// <summary>
@@ -185,7 +189,7 @@ namespace Steamworks
 	/// </summary>
 	public static class SteamApps
 	{
-		private static List<AppId_t> s_owned = new List<AppId_t>();
+		internal static List<AppId_t> s_owned = new List<AppId_t>();
 
 		public static int GetDLCCount() {
 			return s_owned.Count;

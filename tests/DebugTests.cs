@@ -14,7 +14,9 @@ public class DebugTests
 		host.Frame();
 		host.Frame();
 		Assert.Equal("title_waa > debug_overlay", host.states);
-		GameObject.Find("command_line").GetComponent<InputField>().Append("/states\n");
+		GameObject.Find("command_line").GetComponent<InputField>().Append("/states");
+		host.Command("key Return");
+		host.Frame();
 		Assert.Equal("states: title_waa > debug_overlay", Debug.lines[Debug.lines.Count - 1]);
 		int cLoad = ModelManager.Instance.loadCount;
 		Assert.True(host.Command("reload_data"));

@@ -30,8 +30,10 @@ public class MenuTests
 	static void Console(GameHost host, params string[] aCmd)
 	{
 		Key(host, "BackQuote");
-		foreach (string cmd in aCmd)
-			GameObject.Find("command_line").GetComponent<InputField>().Append(cmd + "\n");
+		foreach (string cmd in aCmd) {
+			GameObject.Find("command_line").GetComponent<InputField>().Append(cmd);
+			Key(host, "Return");
+		}
 		Key(host, "BackQuote");
 	}
 

@@ -37,6 +37,22 @@ public class PlatformTests
 	}
 
 	[Fact]
+	public void WinningTheSnakeFightInPlayGrantsItsAchievementAndNoAddOnItem()
+	{
+		GameHost host = StartTests.NewHost();
+		host.RunUntilSettled();
+		StartTests.NewGame(host);
+		foreach (string line in new[] { "rattlesnake", "attack_melee", "key Return", "attack_melee", "key Return" }) {
+			Assert.True(host.Command(line), line);
+			host.RunUntilSettled();
+		}
+		Assert.Equal(1, MPlayer.instance.GetInt("beat_snake", 0, false));
+		Assert.True(Achievements.isReady);
+		Assert.Equal(TFN.True, Achievements.HasAchievement("snake_charmer"));
+		Assert.Equal(0, MPlayer.instance.CItem("snake_oil"));
+	}
+
+	[Fact]
 	public void DlcMapSkipsLinesWithoutANameOrAnId()
 	{
 		GameHost host = StartTests.NewHost();

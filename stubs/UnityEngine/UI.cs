@@ -402,7 +402,7 @@ namespace UnityEngine.UI
 		}
 	}
 
-	/// <summary>A line of text to type into. Whoever types calls Append; Enter ends the edit, Escape cancels it.</summary>
+	/// <summary>A line of text to type into. Whoever types calls Append; Return or keypad Enter ends the edit, Escape cancels it.</summary>
 	public class InputField : Selectable
 	{
 		public delegate char OnValidateInput(string text, int charIndex, char addedChar);
@@ -445,13 +445,17 @@ namespace UnityEngine.UI
 		}
 		public void MoveTextEnd(bool shift) { }
 
-		/// <summary>Typed characters, into the field as if clicked first: each passes onValidateInput ((char)0 drops it) and the character limit. '\n' submits, '\x1b' cancels.</summary>
+		void Update()
+		{
+			if (m_fFocused && (Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter))) DeactivateInputField();
+		}
+
+		/// <summary>Typed characters, into the field as if clicked first: each passes onValidateInput ((char)0 drops it) and the character limit. '\x1b' cancels.</summary>
 		public void Append(string input)
 		{
 			ActivateInputField();
 			if (!m_fFocused) return;
 			foreach (char c in input) {
-				if (c == '\n') { DeactivateInputField(); return; }
 				if (c == '\x1b') { wasCanceled = true; text = m_textAtStart; DeactivateInputField(); return; }
 				char ch = onValidateInput != null ? onValidateInput(m_Text, m_Text.Length, c) : c;
 				if (ch == 0 || (characterLimit > 0 && m_Text.Length >= characterLimit)) continue;
