@@ -121,7 +121,14 @@ public class Dialog : MonoBehaviour
 				return true;
 			}
 			Trigger();
-			AddRow(picturePrefab).sprite = SpriteLoader.SpriteForName(cmd.StrArg(0));
+			{
+				Image picture = AddRow(picturePrefab);
+				picture.sprite = SpriteLoader.SpriteForName(cmd.StrArg(0));
+				// The second argument is a sound, played once the picture is first seen.
+				UIPlaySoundWhenFirstVisible sound = picture.GetComponent<UIPlaySoundWhenFirstVisible>();
+				if (cmd.argCount > 1 && sound != null)
+					sound.SetSound(cmd.StrArg(1));
+			}
 			return true;
 
 		case MCommand.Op.LEFTPORTRAIT:

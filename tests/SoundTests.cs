@@ -17,34 +17,45 @@ public class SoundTests
 		return null;
 	}
 
-	[Fact]
-	public void ScriptAndUISoundsPlayTheirClipByNameAtTheOptionsVolume()
+	static void Settle(GameHost host, string strCommand)
 	{
+		Assert.True(host.Command(strCommand), strCommand);
+		host.RunUntilSettled();
+	}
+
+	// The shipped data's sounds: the first area's music and wind, the menus' UI sounds through the
+	// options' sfx volume, a command's sound, and the trail's own music.
+	[Fact]
+	public void TheMenusPlayTheirUISoundsAtTheOptionsVolumeAndEachAreaItsMusic()
+	{
+		int cError = Debug.errorCount;
 		GameHost host = StartTests.NewHost();
 		host.RunUntilSettled();
-		int cError = Debug.errorCount;
-		ModelManager.Instance.Parse(@"{""scripts"": {""sound_test"": {
-			""start"": [[""SOUND"", ""gunshot,0.5,1.5""]], ""bell"": [[""PLAYSOUND"", ""bell,0.25""]]}},
-			""buckets"": {""uisounds"": [""buttonclick:click,0.75""]}}");
-		ModelManager.Instance.IncrementLoadCount();
-		MPlayer.instance.sfxLevel = 50;
-		host.Frame();
+		StartTests.NewGame(host);
+		Assert.True(Source("ranch").isPlaying);
+		Assert.True(Source("wind").isPlaying);
+
+		Settle(host, "key Escape");
+		Assert.Equal("SFX", Source("menu_open").outputAudioMixerGroup.name);
+		GameObject.Find("sfx_volume").GetComponent<Slider>().value = 50;
+		Settle(host, "close");
+		Assert.NotNull(Source("click"));
 		float dB;
 		WestOfLoathing.instance.audioMixer.GetFloat("SFX_level", out dB);
 		Assert.Equal(-6.02f, dB, 0.01f);
-		MPlayer.instance.sfxLevel = 100;
+		Settle(host, "key I");
+		Assert.Equal("SFX", Source("bag_open").outputAudioMixerGroup.name);
+		Settle(host, "key I");
 
-		new ScriptContext("sound_test", MPlayer.instance, Waa.instance.waa, null, false).Run();
-		AudioSource asrc = Source("gunshot");
-		Assert.Equal(0.5f, asrc.volume);
-		Assert.Equal(1.5f, asrc.pitch);
-		new ScriptContext("sound_test", "bell", MPlayer.instance, Waa.instance.waa, null, false).Run();
-		Assert.Equal(0.25f, Source("bell").volume);
-
-		var go = new GameObject("click_me", typeof(Button), typeof(UISoundTrigger));
-		go.GetComponent<Button>().onClick.AddListener(go.GetComponent<UISoundTrigger>().PlayUISound);
-		Assert.True(host.Command("click_me"));
-		Assert.Equal(0.75f, Source("click").volume);
+		Settle(host, "saddlebag");
+		Assert.NotNull(Source("item_get"));
+		Assert.True(host.Command("trail_gate"));
+		for (int i = 0; i < 3600 && (Waa.instance.waaid != "dusty_trail" || Waa.instance.isLoadingOrGoingToLoad); i++) {
+			host.Frame();
+		}
+		host.Frame();
+		Assert.True(Source("trail").isPlaying);
+		Assert.False(Source("wind").isPlaying);
 		Assert.Equal(cError, Debug.errorCount);
 	}
 

@@ -579,7 +579,7 @@ namespace UnityEngine
 
 	public struct AnimatorStateInfo
 	{
-		/// One layer and no sub-machines: the full path is the name.
+		/// One layer, sub-machines by name only: the full path is the name.
 		internal AnimatorStateInfo(string name, float length, float normalizedTime)
 		{
 			fullPathHash = shortNameHash = Animator.StringToHash(name);
@@ -602,7 +602,7 @@ namespace UnityEngine
 		}
 		public class State
 		{
-			public string name, next;
+			public string name, next, machine;
 			public float length;
 			public bool loop;
 			public Transition[] transitions = new Transition[0];
@@ -691,15 +691,18 @@ namespace UnityEngine
 
 		int Find(int hash) { return Ready() ? runtimeAnimatorController.states.FindIndex(st => StringToHash(st.name) == hash) : -1; }
 
+		/// Entering a state of another sub-machine ("machine") enters that machine first.
 		void Enter(int iState, float normalizedTime)
 		{
+			string machine = m_iState >= 0 ? state.machine : null;
 			if (m_iState >= 0) Send(2);
 			m_iState = iState;
 			m_t = normalizedTime * state.length;
+			if (!string.IsNullOrEmpty(state.machine) && state.machine != machine) Send(3);
 			Send(0);
 		}
 
-		/// 0: OnStateEnter, 1: OnStateUpdate, 2: OnStateExit to the state's behaviours; an exception is logged.
+		/// 0: OnStateEnter, 1: OnStateUpdate, 2: OnStateExit, 3: OnStateMachineEnter to the state's behaviours; an exception is logged.
 		void Send(int message)
 		{
 			AnimatorStateInfo info = GetCurrentAnimatorStateInfo(0);
@@ -707,7 +710,8 @@ namespace UnityEngine
 				try {
 					if (message == 0) b.OnStateEnter(this, info, 0);
 					else if (message == 1) b.OnStateUpdate(this, info, 0);
-					else b.OnStateExit(this, info, 0);
+					else if (message == 2) b.OnStateExit(this, info, 0);
+					else b.OnStateMachineEnter(this, StringToHash(state.machine));
 				}
 				catch (Exception e) {
 					Debug.LogException(e);

@@ -1,6 +1,6 @@
 // Engine stand-in: resources and player prefs. Resources.Load reads what the project ships under
 // its Resources folder (text files as TextAsset, images as textures of their size, .controller files as
-// animator controllers). A prefab that no file ships loads as a blank
+// animator controllers, .prefab files as game objects). A prefab that no file ships loads as a blank
 // placeholder, filled the way the engine fills a prefab's references (a prefab the project ships
 // as a .prefab file is built from it first); missing art and sound are
 // blank placeholders too. PlayerPrefs are kept in memory.
@@ -37,7 +37,10 @@ namespace UnityEngine
 			string key = systemTypeInstance.FullName + ":" + path;
 			Object obj;
 			if (s_cache.TryGetValue(key, out obj) && obj) return obj;
-			if (systemTypeInstance == typeof(TextAsset) || systemTypeInstance == typeof(Object)) {
+			if (systemTypeInstance == typeof(Object) && File.Exists(Path.Combine(root, path + ".prefab"))) {
+				obj = Placeholder(path, typeof(GameObject));
+			}
+			else if (systemTypeInstance == typeof(TextAsset) || systemTypeInstance == typeof(Object)) {
 				string file = FindFile(path);
 				if (file == null) return null;
 				obj = new TextAsset(File.ReadAllText(file));
@@ -136,7 +139,8 @@ namespace UnityEngine
 		/// <summary>
 		/// An animator controller (a .controller file): "parameters" maps a name to its type (Bool,
 		/// Int, Trigger); "states" lists the states, the first the default, each with "name", "length"
-		/// in seconds, "loop", "next" (where a non-looping state goes when it ends), "transitions"
+		/// in seconds, "loop", "next" (where a non-looping state goes when it ends), "machine" (the
+		/// sub-machine it is in), "transitions"
 		/// ([{"to": state, "param": bool parameter, "value": true or false}]) and "behaviours" (a
 		/// StateMachineBehaviour type to its field values).
 		/// </summary>
