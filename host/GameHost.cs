@@ -74,7 +74,8 @@ public class GameHost
 	/// "key NAME" presses a key for one frame; "type TEXT" types into the focused input field;
 	/// any other line clicks the active object of that
 	/// name: a UI object through its click handlers, a world object through the pointer surface
-	/// at the object's place on screen (the middle of its shootable shape, if it has one).
+	/// at the object's place on screen (the middle of its shootable shape, if it has one), kept
+	/// inside the screen.
 	/// </summary>
 	public bool Command(string line)
 	{
@@ -126,7 +127,9 @@ public class GameHost
 			}
 			pos = shape.transform.TransformPoint(mid);
 		}
-		ped.position = Camera.main.WorldToScreenPoint(pos);
+		// The pointer stays on the screen: an object off it is aimed at from the screen's edge.
+		Vector3 posScreen = Camera.main.WorldToScreenPoint(pos);
+		ped.position = new Vector2(Mathf.Clamp(posScreen.x, 0, Camera.main.pixelWidth), Mathf.Clamp(posScreen.y, 0, Camera.main.pixelHeight));
 		foreach (GameObject goSurface in PlayerLoop.AllObjects()) {
 			var surface = goSurface.GetComponent<WorldInteraction>();
 			if (surface != null && surface.isActiveAndEnabled) {

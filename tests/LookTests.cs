@@ -17,6 +17,9 @@ public class LookTests
 		GameHost host = StartTests.NewHost();
 		host.RunUntilSettled();
 		StartTests.NewGame(host);
+		// The campfire comes on screen once the player has walked left to the saddlebag.
+		Assert.True(host.Command("saddlebag"));
+		host.RunUntilSettled();
 		Assert.True(host.Command("campfire"));
 		GameObject sparks = null;
 		for (int i = 0; i < 600 && sparks == null; i++) {

@@ -44,6 +44,18 @@ public class WorldTests
 		Assert.Equal("dusty_trail", new JSONObject(strSave)["PLAYER"]["flags"]["location"].str);
 	}
 
+	[Fact]
+	public void AGroundClickOnTheTrailWalksThePlayerThere()
+	{
+		GameHost host = NewGameHost();
+		Assert.True(host.Command("trail_gate"));
+		RunUntil(host, () => FArrivedIn("dusty_trail"));
+		host.RunUntilSettled();
+		Assert.True(host.Command("ground_toucher"));
+		host.RunUntilSettled();
+		Assert.True((PlayerController.instance.transform.position - new Vector3(512, 0, 192)).magnitude < 0.01f);
+	}
+
 	// The trail's rock and closed corral make the small mesh the paths are found on.
 	static void OnTheTrail()
 	{
