@@ -45,8 +45,17 @@ public class JSONObject {
 		}
 	}
 
-	// The form SavedGame calls; the extra arguments change nothing here.
-	public JSONObject(string text, int maxDepth, bool storeExcessLevels, bool strict) : this(text) {}
+	// The form SavedGame calls, never strict: text that is not JSON (a cut-off file) gives a NULL
+	// object, which has no fields. The other arguments change nothing here.
+	public JSONObject(string text, int maxDepth, bool storeExcessLevels, bool strict) {
+		try {
+			using (JsonDocument doc = JsonDocument.Parse(text)) {
+				CopyFrom(doc.RootElement);
+			}
+		} catch (JsonException) {
+			type = Type.NULL;
+		}
+	}
 
 	public static JSONObject Create() { return new JSONObject(); }
 

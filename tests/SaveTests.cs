@@ -125,6 +125,28 @@ public class SaveTests
 	}
 
 	[Fact]
+	public void ACutOffSaveIsPassedOverAndTheGoodOnesAreListedAndLoad()
+	{
+		GameHost host = StartTests.NewHost();
+		int cError = Debug.errorCount;
+		host.RunUntilSettled();
+		StartTests.NewGame(host);
+		string strAda = MPlayer.instance.name;
+		Run(host, "key Escape", "main_menu", "new_game", "male", "firstname", "type Bob", "key Return", "play", "beanslinger");
+		string strBob = MPlayer.instance.name;
+		Run(host, "key Escape", "main_menu");
+		string strText = LastSaveText();
+		// Cut off halfway, and listed before both good saves.
+		File.WriteAllText(Path.Combine(Application.persistentDataPath, "save-Aaa-1.json"), strText.Substring(0, strText.Length / 2));
+		Run(host, "load");
+		Assert.NotNull(GameObject.Find(strBob));
+		Run(host, strAda, "continue");
+		Assert.Equal("gameplay", host.states);
+		Assert.Equal(strAda, MPlayer.instance.name);
+		Assert.Equal(cError, Debug.errorCount);
+	}
+
+	[Fact]
 	public void AnEmptySaveOrOneWithoutAPlayerIsNotLoaded()
 	{
 		GameHost host = StartTests.NewHost();
