@@ -4,7 +4,7 @@ using Xunit;
 
 public class SaveTests
 {
-	static void Run(GameHost host, params string[] lines)
+	internal static void Run(GameHost host, params string[] lines)
 	{
 		foreach (string line in lines) {
 			Assert.True(host.Command(line), line);
@@ -13,7 +13,7 @@ public class SaveTests
 	}
 
 	// The walk to the gate and the fade outlast a settled stack.
-	static void Travel(GameHost host)
+	internal static void Travel(GameHost host)
 	{
 		Run(host, "trail_gate");
 		for (int i = 0; i < 3600 && (Waa.instance.waaid != "dusty_trail" || Waa.instance.isLoadingOrGoingToLoad); i++) {

@@ -17,12 +17,6 @@ public class SoundTests
 		return null;
 	}
 
-	static void Settle(GameHost host, string strCommand)
-	{
-		Assert.True(host.Command(strCommand), strCommand);
-		host.RunUntilSettled();
-	}
-
 	// The shipped data's sounds: the first area's music and wind, the menus' UI sounds through the
 	// options' sfx volume, a command's sound, and the trail's own music.
 	[Fact]
@@ -35,24 +29,21 @@ public class SoundTests
 		Assert.True(Source("ranch").isPlaying);
 		Assert.True(Source("wind").isPlaying);
 
-		Settle(host, "key Escape");
+		SaveTests.Run(host, "key Escape");
 		Assert.Equal("SFX", Source("menu_open").outputAudioMixerGroup.name);
 		GameObject.Find("sfx_volume").GetComponent<Slider>().value = 50;
-		Settle(host, "close");
+		SaveTests.Run(host, "close");
 		Assert.NotNull(Source("click"));
 		float dB;
 		WestOfLoathing.instance.audioMixer.GetFloat("SFX_level", out dB);
 		Assert.Equal(-6.02f, dB, 0.01f);
-		Settle(host, "key I");
+		SaveTests.Run(host, "key I");
 		Assert.Equal("SFX", Source("bag_open").outputAudioMixerGroup.name);
-		Settle(host, "key I");
+		SaveTests.Run(host, "key I");
 
-		Settle(host, "saddlebag");
+		SaveTests.Run(host, "saddlebag");
 		Assert.NotNull(Source("item_get"));
-		Assert.True(host.Command("trail_gate"));
-		for (int i = 0; i < 3600 && (Waa.instance.waaid != "dusty_trail" || Waa.instance.isLoadingOrGoingToLoad); i++) {
-			host.Frame();
-		}
+		SaveTests.Travel(host);
 		host.Frame();
 		Assert.True(Source("trail").isPlaying);
 		Assert.False(Source("wind").isPlaying);
