@@ -45,7 +45,7 @@ public class JSONObject {
 		}
 	}
 
-	// The form SavedGame calls, never strict: text that is not JSON (a cut-off file) gives a NULL
+	// The form SavedGame calls, never strict: text that is not JSON (a cut-off file) gives an empty
 	// object, which has no fields. The other arguments change nothing here.
 	public JSONObject(string text, int maxDepth, bool storeExcessLevels, bool strict) {
 		try {
@@ -53,7 +53,9 @@ public class JSONObject {
 				CopyFrom(doc.RootElement);
 			}
 		} catch (JsonException) {
-			type = Type.NULL;
+			type = Type.OBJECT;
+			keys = new KeyList();
+			list = new List<JSONObject>();
 		}
 	}
 

@@ -138,6 +138,13 @@ public class SaveTests
 		string strText = LastSaveText();
 		// Cut off halfway, and listed before both good saves.
 		File.WriteAllText(Path.Combine(Application.persistentDataPath, "save-Aaa-1.json"), strText.Substring(0, strText.Length / 2));
+		// Another device's perma-flag file that is not JSON is passed over at the start, and this
+		// device's are read: the continue sign names the last-saved character.
+		File.WriteAllText(Path.Combine(Application.persistentDataPath, "permaflags-otherdevice.json"), "this is not json {");
+		MPlayer.instance.permaflags.RemoveKey("LAST_SAVED");
+		host = StartTests.NewHost(Application.persistentDataPath);
+		host.RunUntilSettled();
+		Assert.Equal(strBob, GameObject.Find("last_saved_name").GetComponent<UnityEngine.UI.Text>().text);
 		Run(host, "load");
 		Assert.NotNull(GameObject.Find(strBob));
 		Run(host, strAda, "continue");

@@ -6,9 +6,9 @@ using Xunit;
 
 public class StartTests
 {
-	internal static GameHost NewHost()
+	internal static GameHost NewHost(string dir = null)
 	{
-		string dir = Path.Combine(Path.GetTempPath(), "game-tests-" + System.Guid.NewGuid().ToString("N"));
+		dir = dir ?? Path.Combine(Path.GetTempPath(), "game-tests-" + System.Guid.NewGuid().ToString("N"));
 		Debug.echo = false;
 		// A new world clock starts at 0: shots wait for the clock to pass the last one seen.
 		typeof(Shootable).GetField("s_tLastUpdate", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, -1.0);
