@@ -128,16 +128,23 @@ public class GameHost
 		// A world object is aimed at the middle of the shape it can be shot on, else at its origin.
 		Vector3 pos = go.transform.position;
 		Shootable shape = go.GetComponentInChildren<Shootable>();
-		if (shape != null && shape.points != null && shape.points.Length > 0) {
+		bool fShape = shape != null && shape.points != null && shape.points.Length > 0;
+		if (fShape) {
 			Vector2 mid = Vector2.zero;
 			foreach (Vector2 p in shape.points) {
 				mid += p / shape.points.Length;
 			}
 			pos = shape.transform.TransformPoint(mid);
 		}
-		// The pointer stays on the screen: an object off it is aimed at from the screen's edge.
-		Vector3 posScreen = Camera.main.WorldToScreenPoint(pos);
-		ped.position = new Vector2(Mathf.Clamp(posScreen.x, 0, Camera.main.pixelWidth), Mathf.Clamp(posScreen.y, 0, Camera.main.pixelHeight));
+		// The pointer stays on the screen: an object off it is aimed at from the screen's edge, and a
+		// shape whose middle is off it at the middle of its on-screen part.
+		ped.position = OnScreen(pos);
+		if (fShape && ped.position != (Vector2)Camera.main.WorldToScreenPoint(pos)) {
+			ped.position = Vector2.zero;
+			foreach (Vector2 p in shape.points) {
+				ped.position += OnScreen(shape.transform.TransformPoint(p)) / shape.points.Length;
+			}
+		}
 		foreach (GameObject goSurface in PlayerLoop.AllObjects()) {
 			var surface = goSurface.GetComponent<WorldInteraction>();
 			if (surface != null && surface.isActiveAndEnabled) {
@@ -146,5 +153,11 @@ public class GameHost
 			}
 		}
 		return m_aPointerUp.Count > 0;
+	}
+
+	static Vector2 OnScreen(Vector3 pos)
+	{
+		Vector3 posScreen = Camera.main.WorldToScreenPoint(pos);
+		return new Vector2(Mathf.Clamp(posScreen.x, 0, Camera.main.pixelWidth), Mathf.Clamp(posScreen.y, 0, Camera.main.pixelHeight));
 	}
 }

@@ -45,9 +45,15 @@ public class WorldTests
 	}
 
 	[Fact]
-	public void AGroundClickOnTheTrailWalksThePlayerThere()
+	public void AGroundClickAtTheStartAndOnTheTrailWalksThePlayerThere()
 	{
 		GameHost host = NewGameHost();
+		// At the start the ground's middle is off the screen, past the shopkeeper.
+		Vector3 posStart = PlayerController.instance.transform.position;
+		Assert.True(host.Command("ground_toucher"));
+		host.RunUntilSettled();
+		Assert.Equal("gameplay", host.states);
+		Assert.NotEqual(posStart, PlayerController.instance.transform.position);
 		Assert.True(host.Command("trail_gate"));
 		RunUntil(host, () => FArrivedIn("dusty_trail"));
 		host.RunUntilSettled();
