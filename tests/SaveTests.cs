@@ -26,11 +26,12 @@ public class SaveTests
 		return File.ReadAllText(Path.Combine(Application.persistentDataPath, SavedGame.StrLastSaved() + ".json"));
 	}
 
-	// A new game that finds the saddlebag (a flag and an item) and travels to the trail, then leaves play.
+	// A new game that finds the saddlebag (a flag and an item; a second click finds nothing more) and
+	// travels to the trail, then leaves play.
 	static string AdaTravelsAndLeaves(GameHost host)
 	{
 		StartTests.NewGame(host);
-		Run(host, "saddlebag");
+		Run(host, "saddlebag", "saddlebag");
 		Travel(host);
 		string strName = MPlayer.instance.name;
 		Run(host, "key Escape", "main_menu");
