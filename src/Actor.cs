@@ -99,7 +99,7 @@ public class Actor : MonoBehaviour, IBodyBuilderController {
             // This captured offset is what UpdateFacing mirrors. The xoffset from data is added
             // once, here.
             m_posLocalPuppetOffset = m_puppet.transform.localPosition;
-            m_posLocalPuppetOffset.x += actor.GetFloat(KEY_X_OFFSET, 0, false);
+            if(actor != null) m_posLocalPuppetOffset.x += actor.GetFloat(KEY_X_OFFSET, 0, false);
         }
 
         // Every path below leaves a BodyBuilder in place, so the null checks in other methods only
@@ -132,7 +132,7 @@ public class Actor : MonoBehaviour, IBodyBuilderController {
             this.projectileSource = this.transform;
         }
 
-        m_uAlpha = this.actor.GetFloat("alpha", 1.0f, false);
+        if(actor != null) m_uAlpha = this.actor.GetFloat("alpha", 1.0f, false);
         this.UpdateAlpha();
 
         // A fighter on a right-side tile wants to face left.
