@@ -80,7 +80,7 @@ public class CloudSystem : MonoBehaviour
 			//	Create
 			GameObject goCloud = new GameObject("cloud",typeof(SpriteRenderer));
 			Transform xfmCloud = goCloud.transform;
-			xfmCloud.position = new Vector3((0.5f + i)*dPosCloud, UnityEngine.Random.Range(yRange.x,yRange.y),UnityEngine.Random.Range(zRange.x,zRange.y));
+			xfmCloud.position = new Vector3(xRange.x + (0.5f + i)*dPosCloud, UnityEngine.Random.Range(yRange.x,yRange.y),UnityEngine.Random.Range(zRange.x,zRange.y));
 			xfmCloud.SetParent(transform, true);
 
 			Cloud c = default(Cloud);
