@@ -110,6 +110,7 @@ public class CombatActionButton : MonoBehaviour {
             // so later commands write nothing.
             m_strbDescription = new StringBuilder();
             m_fDisallowedByScript = false;
+            m_fDisabledByScript = false;
             MEvalContext ctxDescription = CombatManager.instance.EctxPrepare(actorMe, dataTarget, HandleCommandButtonDescription);
             ctxDescription.AddNamespace(strScriptObjType, dataScriptObj);
             using (ScriptContext scriptDesc = new ScriptContext(strScript, ctxDescription)) {
