@@ -119,7 +119,9 @@ public class CombatState : GameState {
 			break;
 
 		case State.Popped:
-			Object.Destroy( this.m_combat.gameObject );
+			if ( this.m_combat != null ) {
+				Object.Destroy( this.m_combat.gameObject );
+			}
 			ScriptQueue.ClearAllQueues();
 
 			Waa.onWaaLoaded -= this.OnWaaLoaded;
