@@ -24,7 +24,8 @@ public class DigitSprites : MonoBehaviour
 
 	private void Awake()
 	{
-		number = 0;
+		m_n = 0;
+		UpdateDigits();
 	}
 
 	/// <summary>
@@ -37,7 +38,11 @@ public class DigitSprites : MonoBehaviour
 		while( xf.childCount > 0 ) {
 			Transform xfRemove = xf.GetChild( 0 );
 			xfRemove.SetParent( null );
-			Destroy( xfRemove.gameObject );
+			if( Application.isPlaying ) {
+				Destroy( xfRemove.gameObject );
+			} else {
+				DestroyImmediate( xfRemove.gameObject );
+			}
 		}
 
 		int n = m_n;
