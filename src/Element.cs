@@ -385,7 +385,7 @@ public class Element : MonoBehaviour, IBodyBuilderController
 			Sprite sprite = sprend.sprite;
 			Rect r = sprite.textureRect;
 			Vector2 min2 = (-sprite.pivot + sprite.textureRectOffset) / sprite.pixelsPerUnit;
-			Vector2 max2 = (min2 + r.max - r.min) / sprite.pixelsPerUnit;
+			Vector2 max2 = min2 + (r.max - r.min) / sprite.pixelsPerUnit;
 
 			Transform trans = sprend.transform;
 			for (int i = 0; i < 4; i++)
