@@ -228,17 +228,17 @@ public static class ExtensionMethods {
         }
 
         var aStr = new List<string>();
-        // Splits only at "\n\n", whatever is passed as sep. A trailing separator adds no empty
+        // Splits at each occurrence of sep. A trailing separator adds no empty
         // last item, e.g. "a\n\nb\n\n" gives ["a","b"].
         int ichMax = 0;
         while (ichMax < str.Length) {
-            int ichFound = str.IndexOf("\n\n", ichMax);
+            int ichFound = str.IndexOf(sep, ichMax);
             if(ichFound < 0) {
                 aStr.Add(str.Substring(ichMax));
                 break;
             } else {
                 aStr.Add(str.Substring(ichMax, ichFound - ichMax));
-                ichMax = ichFound + "\n\n".Length;
+                ichMax = ichFound + sep.Length;
             }
         }
 
