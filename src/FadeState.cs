@@ -44,15 +44,16 @@ public class FadeState : MonoBehaviour
 
 	private void Awake()
 	{
-		// A second FadeState replaces the first here; destroying either one then clears the shared
-		// reference.
+		// A second FadeState replaces the first here; only destroying the current one clears the
+		// shared reference.
 		FadeState.s_fs = this;
 	}
 
 
 	private void OnDestroy()
 	{
-		FadeState.s_fs = null;
+		if (FadeState.s_fs == this)
+			FadeState.s_fs = null;
 	}
 
 
