@@ -28,6 +28,7 @@ public class FontSwitcher : MonoBehaviour
 	/// Nil matches no case in SetFont, so the first SetFont call always applies a font.
 	/// </summary>
 	WolFont	m_wolfont = WolFont.Nil;
+	WolFont	m_wolfontRequested = WolFont.Nil;
 
 	/// <summary>
 	/// These methods are used by Text and TextMesh components to register themselves for centralized font-control.
@@ -228,9 +229,12 @@ public class FontSwitcher : MonoBehaviour
 	{
 		WolFont wolFontBest = fontRequested;
 
-		// A request from AdvanceToNext lasts only until the next Update, unless the requested font
-		// is unchanged.
-		FontSwitcher.SetFont(wolFontBest);
+		// A request from AdvanceToNext lasts until the requested font changes.
+		if (wolFontBest != m_wolfontRequested)
+		{
+			m_wolfontRequested = wolFontBest;
+			FontSwitcher.SetFont(wolFontBest);
+		}
 	}
 
 	private void OnDestroy()
