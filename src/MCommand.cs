@@ -2093,7 +2093,7 @@ public class MCommand
 		if ( strPrefix != null )
 			strVar = strPrefix + '.' + strVar;
 		
-		string strValue = MData.TrimMore( StrArgRestRaw( iArg + 1 ) );
+		string strValue = ( argCount <= iArg + 1 ) ? string.Empty : MData.TrimMore( StrArgRestRaw( iArg + 1 ) );
 		if ( strValue.StartsWith( '=' ) )
 		{
 			int nValue = MExpression.Evaluate( strValue.Substring( 1 ) );
