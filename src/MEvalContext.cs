@@ -1060,10 +1060,12 @@ public class MEvalContext
                 }
                 CombatManager.InitFight(waaid);
                 // Outcome handlers default to the states "win", "lose" and "runaway" of the
-                // running script, so a script context must exist when starting a fight.
-                CombatManager.SetWinScript(this.scriptContext.id, "win");
-                CombatManager.SetLoseScript(this.scriptContext.id, "lose");
-                CombatManager.SetRunawayScript(this.scriptContext.id, "runaway");
+                // running script, when a script context exists.
+                if (this.scriptContext != null) {
+                    CombatManager.SetWinScript(this.scriptContext.id, "win");
+                    CombatManager.SetLoseScript(this.scriptContext.id, "lose");
+                    CombatManager.SetRunawayScript(this.scriptContext.id, "runaway");
+                }
             }
             break;
 
