@@ -649,21 +649,27 @@ public class MExpression
         int iCh = 0;
         int iChOperatorLast = -1;
         int nGroupOperatorLast = -1;
+        bool fPrevOperator = false;
 
         if (s_mreArithmetic.FTryMatch(strIn,
             (char ch, int nGroup) =>
             {
-            // Records only operator characters. A '-' directly after another operator is a unary
-            // sign, so in "5 * -3" the split stays at '*'. The position is read before iCh is
+            // Records only operator characters. A '-' after another operator, with only whitespace
+            // between, is a unary sign, so in "5 * -3" the split stays at '*'. The position is read before iCh is
             // incremented, so iChOperatorLast is the operator's own index.
             if (nGroup != 0)
                 {
                 // Treat unary "-" like a number in the last example
-                if (!(iChOperatorLast == (iCh - 1) && nGroup == 4))
+                if (!(fPrevOperator && nGroup == 4))
                     {
                     nGroupOperatorLast = nGroup;
                     iChOperatorLast = iCh;
                     }
+                }
+
+            if (!char.IsWhiteSpace(ch))
+                {
+                fPrevOperator = nGroup != 0;
                 }
 
             ++iCh;

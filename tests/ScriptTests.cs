@@ -85,6 +85,7 @@ public class ScriptTests
 		Assert.Equal(2, MPlayer.instance.CItem("whiskey"));
 		Assert.Equal(new[] { "He slides you a bottle of whiskey.", "\"Another one? Suit yourself.\"" }, said);
 		Assert.Equal(0, MExpression.Evaluate("hasflag(heard_story) && hasitem(whiskey)"));
+		Assert.Equal(-15, MExpression.Evaluate("5 * -3"));
 
 		MPlayer.instance.SetInt("heard_story", 1);
 		Assert.Equal(1, MExpression.Evaluate("hasflag(heard_story) && hasitem(whiskey) > 1"));
