@@ -146,9 +146,9 @@ public class MItem : MData
 		// HACK: skip formatting characters in names when sorting, so items sort properly
 		int chFirstAlpha0 = IchSkipNonDisplayed(str0);
 		int chFirstAlpha1 = IchSkipNonDisplayed(str1);
-		// The compare length comes from str0 only; string.Compare clamps it to what is left in
-		// each string.
-		return string.Compare(str0, chFirstAlpha0, str1, chFirstAlpha1, (str0.Length - chFirstAlpha0), System.StringComparison.CurrentCultureIgnoreCase);
+		// The compare length is the longer of the two remainders; string.Compare clamps it to what
+		// is left in each string.
+		return string.Compare(str0, chFirstAlpha0, str1, chFirstAlpha1, System.Math.Max(str0.Length - chFirstAlpha0, str1.Length - chFirstAlpha1), System.StringComparison.CurrentCultureIgnoreCase);
 	}
 
 	/// <summary>
