@@ -47,9 +47,9 @@ public class MOptions
 				bool always = false;
 				bool title = false;
 				bool combat = false;
-				// The loop runs over the whole array but indexes with iParam. If every remaining
-				// arg is a keyword, iParam reaches the end of the array and the next read throws.
-				for (int i=0 ; i<aryParams.Length ; i++)
+				// The loop reads keywords with iParam and stops at the end of the array. If every
+				// remaining arg is a keyword, the check below skips the line.
+				for (int i=0 ; iParam<aryParams.Length ; i++)
 				{
 					if (aryParams[iParam] == "invert")
 					{
@@ -86,14 +86,14 @@ public class MOptions
 
 				string tooltipChecked = (iParam >= aryParams.Length) ? null : aryParams[iParam++];
 				// When no tooltip is given, tooltipChecked is null here.
-				if (tooltipChecked.StartsWith('(') && tooltipChecked.EndsWith(')'))
+				if (tooltipChecked != null && tooltipChecked.StartsWith('(') && tooltipChecked.EndsWith(')'))
 				{
 					tooltipChecked = tooltipChecked.Substring(1, tooltipChecked.Length - 2);
 				}
 
 				// A missing unchecked tooltip reuses the checked one.
 				string tooltipUnchecked = (iParam >= aryParams.Length) ? tooltipChecked : aryParams[iParam++];
-				if (tooltipUnchecked.StartsWith('(') && tooltipUnchecked.EndsWith(')'))
+				if (tooltipUnchecked != null && tooltipUnchecked.StartsWith('(') && tooltipUnchecked.EndsWith(')'))
 				{
 					tooltipUnchecked = tooltipUnchecked.Substring(1, tooltipUnchecked.Length - 2);
 				}
