@@ -374,10 +374,11 @@ public class MapScroll : MonoBehaviour
         {
             var rect = micon.sprite.rect;
             x -= rect.width * 0.5f;
+            y -= rect.height;
         }
         var strCoords = String.Format("{0},{1}", (int)x, (int)y);
         MPlayer.instance.SetMovableMapIconCoords(micon.id, strCoords);
-        y = size.y - y;
+        y = pos.y;
 
         float dY = 0;
         if (micon.sprite != null)
