@@ -62,6 +62,11 @@ public class MeshShadowCaster : ShadowCaster
 
 		soi.tex = sourceMesh.material.mainTexture as Texture2D;
 
+		if (soi.tex == null)
+		{
+			return;
+		}
+
 		Transform		trans = sourceMesh.transform;
 		// copy source mesh's data
 		Vector2			st;
