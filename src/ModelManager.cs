@@ -363,7 +363,7 @@ public class ModelManager
 
 		string text = "Game input data:";
 		foreach (string key in alldata.keys)
-			text += " " + alldata[key].list.Count + " " + key + ",";
+			text += " " + (alldata[key].list != null ? alldata[key].list.Count : 0) + " " + key + ",";
 
 		var sb = new System.Text.StringBuilder();
 		sb.Append("Loaded data:");
