@@ -252,9 +252,9 @@ public class Particle2D : MonoBehaviour
 		Vector2[]	aUv = new Vector2[4]{new Vector2(0,0),new Vector2(0,1),new Vector2(1,1),new Vector2(1,0)};
 		m_mesh.Clear();
 
-		if( m_aPos == null )
+		if( m_aPos == null || m_aPos.Length != maxParticles*4 )
 		{
-			// Vertex buffers hold 4 per possible particle and are allocated once.
+			// Vertex buffers hold 4 per possible particle and are reallocated when maxParticles changes.
 			m_aPos = new Vector3[maxParticles*4];
 			m_aCol = new Color[maxParticles*4];
 			m_aUv = new Vector2[maxParticles*4];
