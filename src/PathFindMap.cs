@@ -32,7 +32,7 @@ public class PathFindMap {
 	}
 
 	// adjust so agent has clear line of sight to each point along path
-	// return total path length
+	// return how far the points were moved in all
 	public static float GAdjustPath (List<Vector2> aryPos) {
 		return instance.AdjustPath (aryPos);
 	}
@@ -164,9 +164,9 @@ public class PathFindMap {
 	}
 
 	int InodeAdd (Vector2 pos, int iObs=-1, int iPosObs=-1) {
-		int hash = (int) pos.x + (int) (pos.y * 10000f);
+		int hash = pos.GetHashCode ();
 		int inode;
-		if (m_mpHashInode.TryGetValue (hash, out inode))
+		if (m_mpHashInode.TryGetValue (hash, out inode) && m_aryNode [inode].pos == pos)
 			return inode;
 		
 		Node node = new Node {
