@@ -441,6 +441,7 @@ public class PathMesh : MonoBehaviour {
     /// </summary>
     float m_w;
     bool m_fDirty;
+    bool m_fObstacleMoved;
     double m_tObstacleMoved;
     double m_tRebuilt;
 
@@ -828,6 +829,7 @@ public class PathMesh : MonoBehaviour {
         // Only records the time. Update rebuilds once minAutoRebuildInterval has passed since the
         // last rebuild, which throttles bursts of moves.
         m_tObstacleMoved = ClockState.T(ClockState.Clock.World);
+        m_fObstacleMoved = true;
     }
 
     /// <summary>
@@ -841,15 +843,16 @@ public class PathMesh : MonoBehaviour {
             }
         }
 
-        // A move that happened before the last rebuild plus the interval waits until a later move
-        // crosses the threshold.
-        if (m_tObstacleMoved >= m_tRebuilt + minAutoRebuildInterval) {
+        // A move that happened before the last rebuild plus the interval waits until the interval
+        // has passed, then triggers a rebuild.
+        if (m_fObstacleMoved && ClockState.T(ClockState.Clock.World) >= m_tRebuilt + minAutoRebuildInterval) {
             m_fDirty = true;
         }
         if (!m_fDirty) {
             return;
         }
         m_fDirty = false;
+        m_fObstacleMoved = false;
         m_tRebuilt = ClockState.T(ClockState.Clock.World);
 
         m_aryObs.Clear();
