@@ -212,18 +212,18 @@ public class PlayerAvatar : MonoBehaviour
 
         // Default with prefab already in inspector hierarchy (if any):
         //  (because we destroy them when setting config for prefab re-use).
-        for (int i = leftHandParent.childCount - 1; i >= 0; --i)
+        for (int i = leftHandParent != null ? leftHandParent.childCount - 1 : -1; i >= 0; --i)
         {
             var t = leftHandParent.GetChild(i);
-            if (t == leftHandRenderer.transform)
+            if (leftHandRenderer != null && t == leftHandRenderer.transform)
                 continue;
             m_gobjLeftHand = t.gameObject;
             break;
         }
-        for (int i = rightHandParent.childCount - 1; i >= 0; --i)
+        for (int i = rightHandParent != null ? rightHandParent.childCount - 1 : -1; i >= 0; --i)
         {
             var t = rightHandParent.GetChild(i);
-            if (t == rightHandRenderer.transform)
+            if (rightHandRenderer != null && t == rightHandRenderer.transform)
                 continue;
             m_gobjRightHand = t.gameObject;
             break;
