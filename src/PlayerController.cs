@@ -329,7 +329,8 @@ public class PlayerController : MonoBehaviour, IBodyBuilderController
 			break;
 		case State.PathWalk:
 			m_path = null;
-			m_elementPathFindTarget = null;
+			if (state != State.PathFind)
+				m_elementPathFindTarget = null;
 			break;
 		case State.Hidden:
 			if (bodybuilder != null)
@@ -648,6 +649,7 @@ public class PlayerController : MonoBehaviour, IBodyBuilderController
 	public void RequestMoveToPoint(Vector3 pos)
 	{
 		m_posMoveRequested = pos;
+		m_elementMoveRequested = null;
 		m_fMoveRequested = true;
 	}
 

@@ -62,6 +62,19 @@ public class WorldTests
 		Assert.True((PlayerController.instance.transform.position - new Vector3(512, 0, 192)).magnitude < 0.01f);
 	}
 
+	[Fact]
+	public void AnElementClickedWhileThePlayerWalksRunsItsScriptOnArrival()
+	{
+		GameHost host = NewGameHost();
+		Assert.True(host.Command("ground_toucher"));
+		for (int i = 0; i < 10; i++) {
+			host.Frame();
+		}
+		Assert.True(host.Command("shopkeeper"));
+		host.RunUntilSettled();
+		Assert.Equal("gameplay > store", host.states);
+	}
+
 	// The trail's rock and closed corral make the small mesh the paths are found on.
 	static void OnTheTrail()
 	{
