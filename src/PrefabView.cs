@@ -44,6 +44,8 @@ public class PrefabView : MonoBehaviour
             GameObject.Destroy(m_cam.gameObject);
         if (m_gobj != null)
             GameObject.Destroy(m_gobj);
+        if (m_texrend != null)
+            GameObject.Destroy(m_texrend);
     }
 
     void OnDisable()
