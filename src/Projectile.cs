@@ -418,6 +418,7 @@ public class Projectile : MonoBehaviour
 
 		case State.Destroyed:
 			m_beamFirst = null;
+			DestroyRecords();
 			Destroy(gameObject);
 			break;
 		}
@@ -519,7 +520,7 @@ public class Projectile : MonoBehaviour
 				if (!rec.isLocal)
 				{
 					rec.gobj.transform.eulerAngles = rec.euler;
-					rec.gobj.transform.position = transform.TransformPoint(rec.dPosLocal) + rec.dPosWorld;
+					rec.gobj.transform.position = transform.position + rec.dPosWorld;
 				}
 				else
 				{
