@@ -655,10 +655,10 @@ public static class SavedGame
 		}
 
 		var tmNow = DateTime.Now;
-		// Separators are replaced so the date does not create subdirectories; time text may still
-		// contain ':'.
+		// Separators are replaced so the date does not create subdirectories, and ':' in the time
+		// text is replaced as well.
 		string strDateTime = tmNow.ToShortDateString() + "_" + tmNow.ToLongTimeString();
-		strDateTime = strDateTime.Replace('/', '-').Replace('\\', '-');
+		strDateTime = strDateTime.Replace('/', '-').Replace('\\', '-').Replace(':', '-');
 
 		// Saves are archived into a timestamped folder rather than removed.
 		string strSaveDir = strDir + "/saves_" + strDateTime;
