@@ -68,6 +68,8 @@ public class ScreenSpaceLighting : MonoBehaviour
 
 		// Columns follow the aspect ratio; with 10 rows on a 1920 by 1080 view that is 18 columns.
 		int tilesX = Mathf.CeilToInt((tilesY * cam.pixelWidth) / (float) cam.pixelHeight);
+		if (m_aPos != null && m_aPos.Length != tilesX * tilesY * 4)
+			Clear();
 
 		float fovY = cam.fieldOfView * Mathf.Deg2Rad;
 
