@@ -50,6 +50,7 @@ public class SelfDepthSorter : MonoBehaviour
             {
                 s_arySds[i] = s_arySds[count - 1];
                 count--;
+                continue;
             }
             sorter.OnUpdate();
         }
