@@ -132,10 +132,11 @@ public abstract class ShadowCaster : MonoBehaviour
         soi.tex = null;
 
         s_cPosOut = 0;
-        if (s_aryiPosOut != null)
+        if (s_aryiPosOut == null)
         {
-            s_aryiPosOut.Clear();
+            s_aryiPosOut = new List<int>();
         }
+        s_aryiPosOut.Clear();
 
         for (int iShadow = 0; iShadow < cShadow; iShadow++)
         {
@@ -187,6 +188,13 @@ public abstract class ShadowCaster : MonoBehaviour
         else
         {
             m_mesh.Clear();
+        }
+
+        if (s_aPosOut == null)
+        {
+            s_aPosOut = new Vector3[0];
+            s_aStOut = new Vector2[0];
+            s_aRqOut = new Vector2[0];
         }
 
         m_mesh.vertices = s_aPosOut;
