@@ -24,6 +24,9 @@ public class SoundPlayer : MonoBehaviour {
 
   static SoundPlayer s_soundplayer;  // singleton instance
 
+  //! Sources of handles collected by the GC, released on the next LateUpdate.
+  static readonly List<AudioSource> s_aryAsrcFinalized = new List<AudioSource>();
+
   /// <summary>
   /// Set only for the instance made by the instance getter; a scene-placed player may replace it.
   /// </summary>
@@ -141,7 +144,11 @@ public class SoundPlayer : MonoBehaviour {
     ~SoundHandle() {
       // Runs on the GC finalizer thread, so the source is queued for release rather than touched
       // directly.
-      Release(true);
+      if (!ReferenceEquals(m_asrc, null)) {
+        lock (s_aryAsrcFinalized) {
+          s_aryAsrcFinalized.Add(m_asrc);
+        }
+      }
     }
 
     AudioSource m_asrc;
@@ -249,6 +256,7 @@ public class SoundPlayer : MonoBehaviour {
         return;
       }
       if (!s_soundplayer.m_fAutoInstance) {
+        enabled = false;
         return;
       }
     }
@@ -379,6 +387,12 @@ public class SoundPlayer : MonoBehaviour {
     }
 
     // Finish up released sounds.
+    lock (s_aryAsrcFinalized) {
+      foreach (AudioSource asrcFinalized in s_aryAsrcFinalized) {
+        ReleaseAsrc(asrcFinalized, true);
+      }
+      s_aryAsrcFinalized.Clear();
+    }
     for (int iAsrc = m_aryAsrcReleaseForceStop.Count - 1; iAsrc >= 0; --iAsrc) {
       AudioSource asrc = m_aryAsrcReleaseForceStop[iAsrc];
       asrc.Stop();
@@ -730,7 +744,7 @@ public class SoundPlayer : MonoBehaviour {
     m_tNextCommandSound = tNow + m_dTCommandSoundMin;
 
     // Popup command sounds keep playing while the world is paused.
-    PlaySound(strSnd, csnd.gVol, csnd.gPitch, isPopup);
+    PlaySound(strSnd, csnd.gVol, csnd.gPitch, !isPopup);
   }
 
   public void PlayUISound(UISound uisnd) {
