@@ -112,7 +112,8 @@ public class SpriteLoader
 		// - 30.
 		float yMinNew = rect.height * nPct / 100.0f;
 		rect.yMin = rect.yMax - yMinNew;
-		Sprite sprCropped = Sprite.Create(spr.texture, rect, spr.pivot, spr.pixelsPerUnit, 0, SpriteMeshType.FullRect);
+		Vector2 vecPivotNorm = new Vector2(spr.pivot.x / spr.rect.width, spr.pivot.y / spr.rect.height);
+		Sprite sprCropped = Sprite.Create(spr.texture, rect, vecPivotNorm, spr.pixelsPerUnit, 0, SpriteMeshType.FullRect);
 		return sprCropped;
 	}
 
