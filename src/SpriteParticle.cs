@@ -276,6 +276,16 @@ public class SpriteParticle : MonoBehaviour
 		// Idle or unusable emitters drop the pool, so a later start reallocates it.
 		if (!this.isRunning || this.maxParticles <= 0 || this.sprites == null || this.sprites.Length == 0)
 		{
+			if (this.m_aPart != null)
+			{
+				for (int n = 0; n < this.m_aPart.Length; n++)
+				{
+					if (this.m_aPart[n].gobj != null)
+					{
+						UnityEngine.Object.Destroy(this.m_aPart[n].gobj);
+					}
+				}
+			}
 			this.m_aPart = null;
 			this.m_cPart = 0;
 			return;
@@ -419,7 +429,7 @@ public class SpriteParticle : MonoBehaviour
 						if (this.orientationFromStartAngle)
 						{
 							// The sprite's up axis points along the start angle.
-							part.rad = 1.57079637f - num6;
+							part.rad = num6 - 1.57079637f;
 						}
 						else if (this.orientationFromVelocity)
 						{
