@@ -231,7 +231,7 @@ public class Waa : MonoBehaviour
 	{
 		// Here we accept exterior,50,36, (x,y,) because it can happen when the player saves their game
 		// immediately after teleporting (unsaved waa transitions).
-		string[] aStr = strDest.Split(',');
+		string[] aStr = strDest.TrimEnd(',').Split(',');
 		// "waa,x,z" comes from saves made right after a teleport; other part counts than 1 or 3
 		// are ignored.
 		if (aStr.Length == 3)
