@@ -132,12 +132,12 @@ public class Shootable : MonoBehaviour
 	/// </summary>
 	private void Update()
 	{
-		double num = ClockState.T(ClockState.Clock.World);
-		if (num <= Shootable.s_tLastUpdate)
+		double tNow = ClockState.T(ClockState.Clock.World);
+		if (tNow <= Shootable.s_tLastUpdate)
 		{
 			return;
 		}
-		Shootable.s_tLastUpdate = num;
+		Shootable.s_tLastUpdate = tNow;
 		if (WorldInteraction.isDragging && !Shootable.s_fWasDragging)
 		{
 			Shootable.s_fWasDragging = true;
@@ -160,20 +160,20 @@ public class Shootable : MonoBehaviour
 		{
 			return;
 		}
-		Vector2[] array = new Vector2[this.points.Length - 1];
-		Array.Copy(this.points, array, iPos);
-		Array.Copy(this.points, iPos + 1, array, iPos, array.Length - iPos);
-		this.points = array;
+		Vector2[] aPosNew = new Vector2[this.points.Length - 1];
+		Array.Copy(this.points, aPosNew, iPos);
+		Array.Copy(this.points, iPos + 1, aPosNew, iPos, aPosNew.Length - iPos);
+		this.points = aPosNew;
 	}
 
 	public void InsertPoint(int iPos, Vector3 posInsert)
 	{
-		Vector2[] array = new Vector2[this.points.Length + 1];
-		Array.Copy(this.points, array, iPos);
+		Vector2[] aPosNew = new Vector2[this.points.Length + 1];
+		Array.Copy(this.points, aPosNew, iPos);
 		// Stored in local space, dropping z, so the inserted point sits on the shape's plane.
-		array[iPos] = base.transform.InverseTransformPoint(posInsert);
-		Array.Copy(this.points, iPos, array, iPos + 1, this.points.Length - iPos);
-		this.points = array;
+		aPosNew[iPos] = base.transform.InverseTransformPoint(posInsert);
+		Array.Copy(this.points, iPos, aPosNew, iPos + 1, this.points.Length - iPos);
+		this.points = aPosNew;
 	}
 
 	/// <summary>
@@ -182,55 +182,55 @@ public class Shootable : MonoBehaviour
 	/// </summary>
 	public static void ShootAt(Ray ray)
 	{
-		Shootable shootable = null;
-		Vector3 zero = Vector3.zero;
-		float num = float.MaxValue;
+		Shootable shtableBest = null;
+		Vector3 posHitBest = Vector3.zero;
+		float sSqBest = float.MaxValue;
 		for (int i = Shootable.s_aryShtable.Count - 1; i >= 0; i--)
 		{
-			Shootable shootable2 = Shootable.s_aryShtable[i];
-			if ((Shootable.onShootAnythingInternal != null || shootable2.onShootInternal != null) && shootable2.isActiveAndEnabled)
+			Shootable shtable = Shootable.s_aryShtable[i];
+			if ((Shootable.onShootAnythingInternal != null || shtable.onShootInternal != null) && shtable.isActiveAndEnabled)
 			{
-				Vector3 vector;
-				if (Shootable.FDetectHit(shootable2, ray, out vector))
+				Vector3 posHit;
+				if (Shootable.FDetectHit(shtable, ray, out posHit))
 				{
 					// Squared distance is enough for ordering and avoids a square root.
-					float sqrMagnitude = (vector - ray.origin).sqrMagnitude;
-					if (sqrMagnitude < num)
+					float sSqHit = (posHit - ray.origin).sqrMagnitude;
+					if (sSqHit < sSqBest)
 					{
-						num = sqrMagnitude;
-						shootable = shootable2;
-						zero = vector;
+						sSqBest = sSqHit;
+						shtableBest = shtable;
+						posHitBest = posHit;
 					}
 				}
 			}
 		}
-		if (shootable != null)
+		if (shtableBest != null)
 		{
-			if (shootable.onShootInternal != null)
+			if (shtableBest.onShootInternal != null)
 			{
-				shootable.onShootInternal(zero);
+				shtableBest.onShootInternal(posHitBest);
 			}
 			if (Shootable.onShootAnythingInternal != null)
 			{
-				Shootable.onShootAnythingInternal(zero);
+				Shootable.onShootAnythingInternal(posHitBest);
 			}
 		}
 	}
 
 	protected static bool FDetectHit(Shootable shtable, Ray ray, out Vector3 posHit)
 	{
-		Vector3 lhs = shtable.transform.InverseTransformPoint(ray.origin);
-		Vector3 rhs = shtable.transform.InverseTransformVector(ray.direction);
+		Vector3 posOrigin = shtable.transform.InverseTransformPoint(ray.origin);
+		Vector3 vecDir = shtable.transform.InverseTransformVector(ray.direction);
 		// Same sign (or zero) means the origin is on the plane or the ray points away from or
 		// parallel to it, so no crossing.
-		if (lhs.z * rhs.z >= 0f)
+		if (posOrigin.z * vecDir.z >= 0f)
 		{
 			posHit = Vector3.zero;
 			return false;
 		}
 		// Steps back along the local direction until z reaches zero; e.g. origin z=10, direction
 		// z=-2 gives t=5.
-		Vector2 posPlane = lhs - rhs * (lhs.z / rhs.z);
+		Vector2 posPlane = posOrigin - vecDir * (posOrigin.z / vecDir.z);
 		if (shtable.FIsPointInside(posPlane, out posPlane))
 		{
 			posHit = shtable.transform.TransformPoint(posPlane);
@@ -267,34 +267,34 @@ public class Shootable : MonoBehaviour
 		{
 			return false;
 		}
-		int num = 0;
-		Vector2 rhs = aPos[aPos.Length - 1];
-		foreach (Vector2 vector in aPos)
+		int cCross = 0;
+		Vector2 posPrev = aPos[aPos.Length - 1];
+		foreach (Vector2 posCur in aPos)
 		{
 			// Half-open y test (low inclusive, high exclusive) keeps a vertex exactly on the line
 			// from counting twice.
-			if (rhs.y >= vector.y)
+			if (posPrev.y >= posCur.y)
 			{
-				if (pos.y < vector.y || pos.y >= rhs.y)
+				if (pos.y < posCur.y || pos.y >= posPrev.y)
 				{
-					rhs = vector;
+					posPrev = posCur;
 					continue;
 				}
 			}
-			else if (pos.y < rhs.y || pos.y >= vector.y)
+			else if (pos.y < posPrev.y || pos.y >= posCur.y)
 			{
-				rhs = vector;
+				posPrev = posCur;
 				continue;
 			}
-			float num2 = (pos.y - rhs.y) / (vector.y - rhs.y);
-			float num3 = rhs.x + (vector.x - rhs.x) * num2;
-			if (num3 <= pos.x)
+			float uEdge = (pos.y - posPrev.y) / (posCur.y - posPrev.y);
+			float xCross = posPrev.x + (posCur.x - posPrev.x) * uEdge;
+			if (xCross <= pos.x)
 			{
-				num++;
+				cCross++;
 			}
-			rhs = vector;
+			posPrev = posCur;
 		}
-		return num % 2 == 1;
+		return cCross % 2 == 1;
 	}
 
 	/// <summary>
@@ -308,69 +308,69 @@ public class Shootable : MonoBehaviour
 		{
 			return false;
 		}
-		int num = 0;
-		Vector2 rhs = aPos[aPos.Length - 1];
-		foreach (Vector2 vector in aPos)
+		int cCross = 0;
+		Vector2 posPrev = aPos[aPos.Length - 1];
+		foreach (Vector2 posCur in aPos)
 		{
-			if (rhs.y >= vector.y)
+			if (posPrev.y >= posCur.y)
 			{
-				if (pos.y < vector.y || pos.y >= rhs.y)
+				if (pos.y < posCur.y || pos.y >= posPrev.y)
 				{
-					rhs = vector;
+					posPrev = posCur;
 					continue;
 				}
 			}
-			else if (pos.y < rhs.y || pos.y >= vector.y)
+			else if (pos.y < posPrev.y || pos.y >= posCur.y)
 			{
-				rhs = vector;
+				posPrev = posCur;
 				continue;
 			}
-			float num2 = (pos.y - rhs.y) / (vector.y - rhs.y);
-			float num3 = rhs.x + (vector.x - rhs.x) * num2;
-			if (num3 <= pos.x)
+			float uEdge = (pos.y - posPrev.y) / (posCur.y - posPrev.y);
+			float xCross = posPrev.x + (posCur.x - posPrev.x) * uEdge;
+			if (xCross <= pos.x)
 			{
-				num++;
+				cCross++;
 			}
-			rhs = vector;
+			posPrev = posCur;
 		}
-		bool flag = num % 2 == 1;
-		if (!flag || sSafe <= 0f)
+		bool fInside = cCross % 2 == 1;
+		if (!fInside || sSafe <= 0f)
 		{
-			return flag;
+			return fInside;
 		}
 		// Edges are adjusted one after another, so a push off one edge can move the point near
 		// another already checked; it still reports a hit.
-		rhs = aPos[aPos.Length - 1];
-		foreach (Vector2 vector2 in aPos)
+		posPrev = aPos[aPos.Length - 1];
+		foreach (Vector2 posCur in aPos)
 		{
-			Vector2 v = vector2 - rhs;
-			float magnitude = v.magnitude;
-			if (magnitude < 0.0001f)
+			Vector2 vecEdge = posCur - posPrev;
+			float sEdge = vecEdge.magnitude;
+			if (sEdge < 0.0001f)
 			{
-				rhs = vector2;
+				posPrev = posCur;
 			}
 			else
 			{
-				v /= magnitude;
-				Vector2 vector3 = pos - rhs;
-				float num4 = Vector2.Dot(v, vector3);
-				if (num4 < 0f || num4 > magnitude)
+				vecEdge /= sEdge;
+				Vector2 dPos = pos - posPrev;
+				float sAlong = Vector2.Dot(vecEdge, dPos);
+				if (sAlong < 0f || sAlong > sEdge)
 				{
-					rhs = vector2;
+					posPrev = posCur;
 				}
 				else
 				{
-					Vector2 b = v * num4;
-					Vector2 vector4 = vector3 - b;
-					float magnitude2 = vector4.magnitude;
-					if (magnitude2 < sSafe)
+					Vector2 dPosAlong = vecEdge * sAlong;
+					Vector2 dPosPerp = dPos - dPosAlong;
+					float sPerp = dPosPerp.magnitude;
+					if (sPerp < sSafe)
 					{
 						// Scales the perpendicular offset out to exactly sSafe; a point on the
 						// edge (length 0) divides by zero.
-						vector4 *= sSafe / magnitude2;
-						pos = rhs + b + vector4;
+						dPosPerp *= sSafe / sPerp;
+						pos = posPrev + dPosAlong + dPosPerp;
 					}
-					rhs = vector2;
+					posPrev = posCur;
 				}
 			}
 		}
@@ -388,25 +388,25 @@ public class Shootable : MonoBehaviour
 		{
 			return false;
 		}
-		int num = aPos.Length / 3;
-		if (num * 3 != aPos.Length)
+		int cTri = aPos.Length / 3;
+		if (cTri * 3 != aPos.Length)
 		{
 			Debug.Log("Triangle array has " + aPos.Length + " points, should be a multiple of 3");
 		}
-		int num2 = 0;
-		for (int i = 0; i < num; i++)
+		int iPos = 0;
+		for (int i = 0; i < cTri; i++)
 		{
-			Vector2 vector = aPos[num2++];
-			Vector2 vector2 = aPos[num2++];
-			Vector2 vector3 = aPos[num2++];
-			bool flag = Shootable.GSideOfLine(pos, vector, vector2) < 0f;
-			bool flag2 = Shootable.GSideOfLine(pos, vector2, vector3) < 0f;
+			Vector2 pos0 = aPos[iPos++];
+			Vector2 pos1 = aPos[iPos++];
+			Vector2 pos2 = aPos[iPos++];
+			bool fSide01 = Shootable.GSideOfLine(pos, pos0, pos1) < 0f;
+			bool fSide12 = Shootable.GSideOfLine(pos, pos1, pos2) < 0f;
 			// Inside when pos lies on the same side of all three edges, which works for either
 			// winding.
-			if (flag == flag2)
+			if (fSide01 == fSide12)
 			{
-				bool flag3 = Shootable.GSideOfLine(pos, vector3, vector) < 0f;
-				if (flag == flag3)
+				bool fSide20 = Shootable.GSideOfLine(pos, pos2, pos0) < 0f;
+				if (fSide01 == fSide20)
 				{
 					return true;
 				}
@@ -432,12 +432,12 @@ public class Shootable : MonoBehaviour
 		this.m_posMin = this.points[0];
 		this.m_posMax = this.m_posMin;
 		int i = 0;
-		int num = this.points.Length;
-		while (i < num)
+		int cPos = this.points.Length;
+		while (i < cPos)
 		{
-			Vector2 vector = this.points[i];
-			this.m_posMin = Vector2.Min(this.m_posMin, vector);
-			this.m_posMax = Vector2.Max(this.m_posMax, vector);
+			Vector2 pos = this.points[i];
+			this.m_posMin = Vector2.Min(this.m_posMin, pos);
+			this.m_posMax = Vector2.Max(this.m_posMax, pos);
 			i++;
 		}
 	}
@@ -454,12 +454,12 @@ public class Shootable : MonoBehaviour
 	/// </summary>
 	public void SetTriangles(Vector2[] aPosIn, ushort[] aiPos, Vector3 vecScale)
 	{
-		Vector2[] array = new Vector2[aiPos.Length];
+		Vector2[] aPos = new Vector2[aiPos.Length];
 		for (int i = 0; i < aiPos.Length; i++)
 		{
-			array[i] = Vector3.Scale(aPosIn[(int)aiPos[i]], vecScale);
+			aPos[i] = Vector3.Scale(aPosIn[(int)aiPos[i]], vecScale);
 		}
-		this.points = array;
+		this.points = aPos;
 		this.isTriangles = true;
 		this.UpdateBounds();
 	}
@@ -487,74 +487,74 @@ public class Shootable : MonoBehaviour
 		{
 			return;
 		}
-		Transform transform = base.transform;
+		Transform xfm = base.transform;
 		if (this.isTriangles)
 		{
 			int i = 0;
 			while (i < this.points.Length - 2)
 			{
-				Vector3 a = transform.TransformPoint(this.points[i++]);
-				Vector3 a2 = transform.TransformPoint(this.points[i++]);
-				Vector3 a3 = transform.TransformPoint(this.points[i++]);
-				Gizmos.DrawLine(a, a2);
-				Gizmos.DrawLine(a, a3);
-				Gizmos.DrawLine(a3, a2);
+				Vector3 pos0 = xfm.TransformPoint(this.points[i++]);
+				Vector3 pos1 = xfm.TransformPoint(this.points[i++]);
+				Vector3 pos2 = xfm.TransformPoint(this.points[i++]);
+				Gizmos.DrawLine(pos0, pos1);
+				Gizmos.DrawLine(pos0, pos2);
+				Gizmos.DrawLine(pos2, pos1);
 			}
 			while (i < this.points.Length)
 			{
-				Gizmos.DrawWireCube(transform.TransformPoint(this.points[i]), Vector3.one);
+				Gizmos.DrawWireCube(xfm.TransformPoint(this.points[i]), Vector3.one);
 				i++;
 			}
 		}
 		else
 		{
-			Vector2 vector = this.points[this.points.Length - 1];
-			Vector2 vector2 = vector;
-			Vector3 vector3 = transform.TransformPoint(vector2);
-			float num = 0f;
-			foreach (Vector2 vector4 in this.points)
+			Vector2 posLast = this.points[this.points.Length - 1];
+			Vector2 posPrev = posLast;
+			Vector3 posPrevWorld = xfm.TransformPoint(posPrev);
+			float gArea = 0f;
+			foreach (Vector2 pos in this.points)
 			{
-				Vector3 vector5 = transform.TransformPoint(vector4);
+				Vector3 posWorld = xfm.TransformPoint(pos);
 				// Shoelace sum; its sign gives the winding, so the safe-distance preview is drawn
 				// on the inward side.
-				num += Shootable.GCross2(vector2 - vector, vector4 - vector);
-				Gizmos.DrawLine(vector3, vector5);
-				vector2 = vector4;
-				vector3 = vector5;
-				Gizmos.DrawWireCube(vector5, Vector3.one);
+				gArea += Shootable.GCross2(posPrev - posLast, pos - posLast);
+				Gizmos.DrawLine(posPrevWorld, posWorld);
+				posPrev = pos;
+				posPrevWorld = posWorld;
+				Gizmos.DrawWireCube(posWorld, Vector3.one);
 			}
 			if (fSelected && this.safeDistance > 0f)
 			{
-				vector2 = this.points[this.points.Length - 1];
-				float d = this.safeDistance * Mathf.Sign(num);
+				posPrev = this.points[this.points.Length - 1];
+				float sOffset = this.safeDistance * Mathf.Sign(gArea);
 				Color color = Color.cyan;
 				color.a = 0.25f;
 				Gizmos.color = color;
-				foreach (Vector2 vector6 in this.points)
+				foreach (Vector2 pos in this.points)
 				{
-					Vector2 vector7 = vector6 - vector2;
-					float y = vector7.y;
-					vector7.y = vector7.x;
-					vector7.x = -y;
-					vector7 = vector7.normalized * d;
-					Vector3 p = transform.TransformPoint(vector2 + vector7);
-					Vector3 p2 = transform.TransformPoint(vector6 + vector7);
-					Gizmos.DrawLine(p, p2);
-					vector2 = vector6;
+					Vector2 dPosOffset = pos - posPrev;
+					float y = dPosOffset.y;
+					dPosOffset.y = dPosOffset.x;
+					dPosOffset.x = -y;
+					dPosOffset = dPosOffset.normalized * sOffset;
+					Vector3 posFrom = xfm.TransformPoint(posPrev + dPosOffset);
+					Vector3 posTo = xfm.TransformPoint(pos + dPosOffset);
+					Gizmos.DrawLine(posFrom, posTo);
+					posPrev = pos;
 				}
 			}
 		}
-		Vector3 vector8 = transform.TransformPoint(this.m_posMin);
-		Vector3 vector9 = transform.TransformPoint(new Vector2(this.m_posMax.x, this.m_posMin.y));
-		Vector3 vector10 = transform.TransformPoint(this.m_posMax);
-		Vector3 vector11 = transform.TransformPoint(new Vector2(this.m_posMin.x, this.m_posMax.y));
-		Color color2 = Gizmos.color;
-		color2.a *= 0.25f;
-		Gizmos.color = color2;
-		Gizmos.DrawLine(vector8, vector9);
-		Gizmos.DrawLine(vector10, vector9);
-		Gizmos.DrawLine(vector10, vector11);
-		Gizmos.DrawLine(vector8, vector11);
+		Vector3 posMin = xfm.TransformPoint(this.m_posMin);
+		Vector3 posXMaxYMin = xfm.TransformPoint(new Vector2(this.m_posMax.x, this.m_posMin.y));
+		Vector3 posMax = xfm.TransformPoint(this.m_posMax);
+		Vector3 posXMinYMax = xfm.TransformPoint(new Vector2(this.m_posMin.x, this.m_posMax.y));
+		Color colBounds = Gizmos.color;
+		colBounds.a *= 0.25f;
+		Gizmos.color = colBounds;
+		Gizmos.DrawLine(posMin, posXMaxYMin);
+		Gizmos.DrawLine(posMax, posXMaxYMin);
+		Gizmos.DrawLine(posMax, posXMinYMax);
+		Gizmos.DrawLine(posMin, posXMinYMax);
 	}
 
 	private static double s_tLastUpdate = -1.0;
