@@ -457,7 +457,7 @@ public class Shootable : MonoBehaviour
 		Vector2[] aPos = new Vector2[aiPos.Length];
 		for (int i = 0; i < aiPos.Length; i++)
 		{
-			aPos[i] = Vector3.Scale(aPosIn[(int)aiPos[i]], vecScale);
+			aPos[i] = Vector3.Scale(aPosIn[aiPos[i]], vecScale);
 		}
 		this.points = aPos;
 		this.isTriangles = true;
