@@ -169,11 +169,11 @@ public class SpriteParticle : MonoBehaviour
 		}
 		this.m_fTriggered = true;
 		this.m_fWasTriggered = true;
-		double num = ClockState.T(ClockState.Clock.World) + (double)dT;
+		double tUntrigger = ClockState.T(ClockState.Clock.World) + (double)dT;
 		// Only extends the timeout. A shorter call while running never shortens it.
-		if (this.m_tUntrigger < num)
+		if (this.m_tUntrigger < tUntrigger)
 		{
-			this.m_tUntrigger = num;
+			this.m_tUntrigger = tUntrigger;
 		}
 		this.m_vInherit = vInherit;
 	}
@@ -226,23 +226,23 @@ public class SpriteParticle : MonoBehaviour
 		this.isBurst = mpsys.isBurst;
 		this.burstCount = mpsys.burstCount;
 		this.burstTime = mpsys.burstTime;
-		int num;
+		int cPartMax;
 		if (this.isBurst)
 		{
-			num = this.burstCount;
+			cPartMax = this.burstCount;
 		}
 		else
 		{
 			// Pool size is the worst case alive at once: max lifetime times max rate, e.g. 1 s at
 			// 5/s gives 5.
-			num = Mathf.CeilToInt(this.lifetimeRange.y * this.spawnRateRange.y);
+			cPartMax = Mathf.CeilToInt(this.lifetimeRange.y * this.spawnRateRange.y);
 		}
 
-		if (num > SpriteParticle.MAX_MAX_PARTICLES)
+		if (cPartMax > SpriteParticle.MAX_MAX_PARTICLES)
 		{
-			num = SpriteParticle.MAX_MAX_PARTICLES;
+			cPartMax = SpriteParticle.MAX_MAX_PARTICLES;
 		}
-		this.maxParticles = num;
+		this.maxParticles = cPartMax;
 	}
 
 	private void Start()
@@ -294,85 +294,85 @@ public class SpriteParticle : MonoBehaviour
 		// slots as already expired.
 		if (this.m_aPart == null || this.maxParticles != this.m_aPart.Length)
 		{
-			int num = (this.m_aPart == null) ? 0 : this.m_aPart.Length;
-			SpriteParticle.Part[] array = new SpriteParticle.Part[this.maxParticles];
-			if (num > 0)
+			int cPartOld = (this.m_aPart == null) ? 0 : this.m_aPart.Length;
+			SpriteParticle.Part[] aPartNew = new SpriteParticle.Part[this.maxParticles];
+			if (cPartOld > 0)
 			{
-				Array.Copy(this.m_aPart, array, Mathf.Min(this.maxParticles, num));
+				Array.Copy(this.m_aPart, aPartNew, Mathf.Min(this.maxParticles, cPartOld));
 			}
-			this.m_aPart = array;
-			if (num < this.maxParticles)
+			this.m_aPart = aPartNew;
+			if (cPartOld < this.maxParticles)
 			{
-				SpriteParticle.Part none = SpriteParticle.Part.None;
-				for (int i = num; i < this.maxParticles; i++)
+				SpriteParticle.Part partDefault = SpriteParticle.Part.None;
+				for (int i = cPartOld; i < this.maxParticles; i++)
 				{
-					this.m_aPart[i] = none;
+					this.m_aPart[i] = partDefault;
 				}
 			}
 		}
 		this.m_cPart = 0;
-		double num2 = ClockState.T(ClockState.Clock.World);
-		float num3 = ClockState.Dt(ClockState.Clock.World);
+		double tNow = ClockState.T(ClockState.Clock.World);
+		float dT = ClockState.Dt(ClockState.Clock.World);
 		// Non-burst timeout is applied before spawning, so no particle spawns on the frame the
 		// timeout passes.
-		if (!this.isBurst && this.m_tUntrigger >= 0.0 && num2 >= this.m_tUntrigger)
+		if (!this.isBurst && this.m_tUntrigger >= 0.0 && tNow >= this.m_tUntrigger)
 		{
 			this.m_fTriggered = false;
 		}
-		Renderer renderer;
-		int num4 = 1;
+		Renderer rendDepthParent;
+		int dOrder = 1;
 		if (this.depthReference == null)
 		{
-			renderer = null;
-			num4 = 1;
+			rendDepthParent = null;
+			dOrder = 1;
 		}
 		else
 		{
-			SelfDepthSorter component = this.depthReference.GetComponent<SelfDepthSorter>();
-			if (component != null)
+			SelfDepthSorter sorterRef = this.depthReference.GetComponent<SelfDepthSorter>();
+			if (sorterRef != null)
 			{
-				renderer = component.parent;
-				num4 = 1 + component.orderOffset;
+				rendDepthParent = sorterRef.parent;
+				dOrder = 1 + sorterRef.orderOffset;
 			}
 			else
 			{
-				renderer = this.depthReference;
+				rendDepthParent = this.depthReference;
 			}
 		}
 
-		SelfDepthSorter selfDepthSorter;
+		SelfDepthSorter sorterPart;
 		if (this.isBurst)
 		{
 			if (this.burstTime > 0f)
 			{
-				this.m_gSpawnAccum += (float)this.burstCount * num3 / this.burstTime;
+				this.m_gSpawnAccum += (float)this.burstCount * dT / this.burstTime;
 			}
 		}
 		else
 		{
-			this.m_gSpawnAccum += this.m_dGSpawn * num3;
+			this.m_gSpawnAccum += this.m_dGSpawn * dT;
 		}
 
-		Vector2 a = this.acceleration * num3;
-		Vector3 vector = Vector3.up;
+		Vector2 dvAccel = this.acceleration * dT;
+		Vector3 vecUp = Vector3.up;
 		// In world mode, vertical motion follows the transform's up direction projected
 		// perpendicular to its forward axis, so a tilted emitter still moves particles in its view
 		// plane.
 		if (!this.simulateLocal)
 		{
-			Vector3 lhs = Vector3.Cross(vector, base.transform.forward);
-			vector = Vector3.Cross(base.transform.forward, lhs);
+			Vector3 vecRight = Vector3.Cross(vecUp, base.transform.forward);
+			vecUp = Vector3.Cross(base.transform.forward, vecRight);
 		}
 
 		for (int j = 0; j < this.m_aPart.Length; j++)
 		{
 			SpriteParticle.Part part = this.m_aPart[j];
 			// An expired slot is hidden first; it stays hidden unless it respawns below.
-			if (part.t1 < num2 && part.xfm != null)
+			if (part.t1 < tNow && part.xfm != null)
 			{
 				part.xfm.gameObject.SetActive(false);
 			}
-			if (part.t1 < num2)
+			if (part.t1 < tNow)
 			{
 				if (this.m_gSpawnAccum >= 1f)
 				{
@@ -383,53 +383,53 @@ public class SpriteParticle : MonoBehaviour
 					if (this.m_fTriggered)
 					{
 						this.m_cPart++;
-						Vector3 vector2;
+						Vector3 posLocal;
 						if (this.spawnRadius.x < 0f && this.spawnRadius.y < 0f)
 						{
-							vector2.x = UnityEngine.Random.Range(this.spawnBoxMin.x, this.spawnBoxMax.x);
-							vector2.y = UnityEngine.Random.Range(this.spawnBoxMin.y, this.spawnBoxMax.y);
-							vector2.z = UnityEngine.Random.Range(this.spawnBoxMin.z, this.spawnBoxMax.z);
+							posLocal.x = UnityEngine.Random.Range(this.spawnBoxMin.x, this.spawnBoxMax.x);
+							posLocal.y = UnityEngine.Random.Range(this.spawnBoxMin.y, this.spawnBoxMax.y);
+							posLocal.z = UnityEngine.Random.Range(this.spawnBoxMin.z, this.spawnBoxMax.z);
 							// For a flat box, depth is staggered by slot index to give a stable
 							// draw order.
 							if (Mathf.Abs(this.spawnBoxMin.z - this.spawnBoxMax.z) < 0.0001f)
 							{
-								vector2.z = this.spawnBoxMax.z - 0.01f * (float)j;
+								posLocal.z = this.spawnBoxMax.z - 0.01f * (float)j;
 							}
 						}
 						else
 						{
-							float num5 = UnityEngine.Random.Range(-3.14159274f, 3.14159274f);
-							float d = UnityEngine.Random.Range(this.spawnRadius.x, this.spawnRadius.y);
-							vector2.x = Mathf.Cos(num5) * d;
-							vector2.y = Mathf.Sin(num5) * d;
-							vector2.z = -0.01f * (float)j;
+							float radRing = UnityEngine.Random.Range(-3.14159274f, 3.14159274f);
+							float sRadius = UnityEngine.Random.Range(this.spawnRadius.x, this.spawnRadius.y);
+							posLocal.x = Mathf.Cos(radRing) * sRadius;
+							posLocal.y = Mathf.Sin(radRing) * sRadius;
+							posLocal.z = -0.01f * (float)j;
 						}
 						if (this.simulateLocal)
 						{
-							part.pos = vector2;
+							part.pos = posLocal;
 						}
 						else
 						{
-							part.pos = base.transform.TransformPoint(vector2);
+							part.pos = base.transform.TransformPoint(posLocal);
 						}
-						float num6;
+						float radStart;
 						if (this.angleFromLocalPosition)
 						{
-							Vector2 vector3 = vector2 - (this.spawnBoxMax + this.spawnBoxMin) * 0.5f;
-							num6 = Mathf.Atan2(vector3.y, vector3.x);
+							Vector2 vecFromCenter = posLocal - (this.spawnBoxMax + this.spawnBoxMin) * 0.5f;
+							radStart = Mathf.Atan2(vecFromCenter.y, vecFromCenter.x);
 						}
 						else
 						{
-							num6 = UnityEngine.Random.Range(this.startAngleRange.x, this.startAngleRange.y) * 0.0174532924f;
+							radStart = UnityEngine.Random.Range(this.startAngleRange.x, this.startAngleRange.y) * 0.0174532924f;
 						}
-						float d2 = UnityEngine.Random.Range(this.startSpeedRange.x, this.startSpeedRange.y);
-						part.v.x = Mathf.Cos(num6) * d2;
-						part.v.y = Mathf.Sin(num6) * d2;
+						float speedStart = UnityEngine.Random.Range(this.startSpeedRange.x, this.startSpeedRange.y);
+						part.v.x = Mathf.Cos(radStart) * speedStart;
+						part.v.y = Mathf.Sin(radStart) * speedStart;
 						part.v += this.m_vInherit;
 						if (this.orientationFromStartAngle)
 						{
 							// The sprite's up axis points along the start angle.
-							part.rad = num6 - 1.57079637f;
+							part.rad = radStart - 1.57079637f;
 						}
 						else if (this.orientationFromVelocity)
 						{
@@ -440,8 +440,8 @@ public class SpriteParticle : MonoBehaviour
 							part.rad = UnityEngine.Random.Range(this.orientationRange.x, this.orientationRange.y) * 0.0174532924f;
 						}
 						part.w = UnityEngine.Random.Range(this.startSpinRange.x, this.startSpinRange.y) * 0.0174532924f;
-						part.t0 = num2;
-						part.t1 = num2 + this.lifetimeRange.Rand();
+						part.t0 = tNow;
+						part.t1 = tNow + this.lifetimeRange.Rand();
 						if (this.firstFrameStride < 1)
 						{
 							part.iSpr0 = 0;
@@ -450,26 +450,26 @@ public class SpriteParticle : MonoBehaviour
 						{
 							// Number of stride-aligned start frames, rounded up: 10 sprites with
 							// stride 3 give 4 choices, namely 0, 3, 6 and 9.
-							int num7 = (this.sprites.Length + this.firstFrameStride - 1) / this.firstFrameStride;
-							part.iSpr0 = UnityEngine.Random.Range(0, num7) * this.firstFrameStride;
+							int cSpr0 = (this.sprites.Length + this.firstFrameStride - 1) / this.firstFrameStride;
+							part.iSpr0 = UnityEngine.Random.Range(0, cSpr0) * this.firstFrameStride;
 						}
 						if (part.xfm == null)
 						{
-							GameObject gameObject = new GameObject("particle_" + j, new Type[]
+							GameObject gobj = new GameObject("particle_" + j, new Type[]
 							{
 								typeof(SpriteRenderer)
 							});
-							SpriteRenderer component2 = gameObject.GetComponent<SpriteRenderer>();
-							Transform transform = gameObject.transform;
+							SpriteRenderer sprend = gobj.GetComponent<SpriteRenderer>();
+							Transform transform = gobj.transform;
 							transform.SetParent(base.transform, false);
-							part.gobj = gameObject;
-							part.xfm = gameObject.transform;
-							part.sprend = component2;
+							part.gobj = gobj;
+							part.xfm = gobj.transform;
+							part.sprend = sprend;
 							if (this.depthReference != null)
 							{
-								selfDepthSorter = gameObject.AddComponent<SelfDepthSorter>();
-								selfDepthSorter.parent = renderer;
-								selfDepthSorter.orderOffset = num4;
+								sorterPart = gobj.AddComponent<SelfDepthSorter>();
+								sorterPart.parent = rendDepthParent;
+								sorterPart.orderOffset = dOrder;
 							}
 						}
 						part.xfm.gameObject.SetActive(true);
@@ -481,51 +481,51 @@ public class SpriteParticle : MonoBehaviour
 			else
 			{
 				// Quadratic drag. If one step would reverse the velocity, it is zeroed instead.
-				Vector2 b = -27f * this.drag * num3 * part.v.magnitude * part.v;
-				if (b.sqrMagnitude >= part.v.sqrMagnitude)
+				Vector2 dvDrag = -27f * this.drag * dT * part.v.magnitude * part.v;
+				if (dvDrag.sqrMagnitude >= part.v.sqrMagnitude)
 				{
 					part.v = Vector2.zero;
 				}
 				else
 				{
-					part.v += b;
+					part.v += dvDrag;
 				}
-				part.v += a;
-				Vector3 rhs = part.v.y * num3 * vector;
-				rhs.x += part.v.x * num3;
-				part.pos += rhs;
+				part.v += dvAccel;
+				Vector3 dPos = part.v.y * dT * vecUp;
+				dPos.x += part.v.x * dT;
+				part.pos += dPos;
 				// Crossing below groundY shortens the remaining life to one fade-out, never
 				// lengthening it.
-				if (part.pos.y < this.groundY && part.t1 > num2 + (double)this.fadeOutTime)
+				if (part.pos.y < this.groundY && part.t1 > tNow + (double)this.fadeOutTime)
 				{
-					part.t1 = num2 + (double)this.fadeOutTime;
+					part.t1 = tNow + (double)this.fadeOutTime;
 				}
 				if (this.orientationFromVelocity)
 				{
-					float num8 = Mathf.Atan2(part.v.y, part.v.x) - 1.57079637f;
-					float num9 = part.rad - num8;
+					float radVel = Mathf.Atan2(part.v.y, part.v.x) - 1.57079637f;
+					float dRad = part.rad - radVel;
 					// Wraps the angle difference into -pi..pi so the turn takes the short way
 					// round.
-					if (num9 < -3.14159274f)
+					if (dRad < -3.14159274f)
 					{
-						num9 += 6.28318548f;
+						dRad += 6.28318548f;
 					}
-					else if (num9 > 3.14159274f)
+					else if (dRad > 3.14159274f)
 					{
-						num9 -= 6.28318548f;
+						dRad -= 6.28318548f;
 					}
 					// Eases toward the velocity heading, keeping 0.001^dt of the error: about 0.1%
 					// remains after one second, independent of frame rate.
-					part.rad = num8 + Mathf.Pow(0.001f, num3) * num9;
+					part.rad = radVel + Mathf.Pow(0.001f, dT) * dRad;
 				}
 				else
 				{
-					part.rad += part.w * num3;
+					part.rad += part.w * dT;
 				}
 				if (this.spriteAnimationFrameRate > 9.99999917E-07f)
 				{
-					int num11 = part.iSpr0 + (int)((num2 - part.t0) * (double)this.spriteAnimationFrameRate);
-					part.sprend.sprite = this.sprites[num11 % this.sprites.Length];
+					int iSpr = part.iSpr0 + (int)((tNow - part.t0) * (double)this.spriteAnimationFrameRate);
+					part.sprend.sprite = this.sprites[iSpr % this.sprites.Length];
 				}
 				this.m_cPart++;
 				this.m_aPart[j] = part;
@@ -535,7 +535,7 @@ public class SpriteParticle : MonoBehaviour
 		// later surge.
 		this.m_gSpawnAccum -= Mathf.Floor(this.m_gSpawnAccum);
 		// Burst timeout is checked after spawning, so the last frame of a timed burst still emits.
-		if (this.isBurst && this.m_tUntrigger >= 0.0 && num2 >= this.m_tUntrigger)
+		if (this.isBurst && this.m_tUntrigger >= 0.0 && tNow >= this.m_tUntrigger)
 		{
 			this.m_fTriggered = false;
 		}
@@ -545,36 +545,36 @@ public class SpriteParticle : MonoBehaviour
 			UnityEngine.Object.Destroy(base.gameObject);
 			return;
 		}
-		float num12 = (!this.simulateLocal && !(Waa.instance == null)) ? Waa.instance.cameraTilt : 0f;
+		float degTilt = (!this.simulateLocal && !(Waa.instance == null)) ? Waa.instance.cameraTilt : 0f;
 		for (int k = 0; k < this.m_aPart.Length; k++)
 		{
-			SpriteParticle.Part part2 = this.m_aPart[k];
-			if (part2.t1 >= num2)
+			SpriteParticle.Part part = this.m_aPart[k];
+			if (part.t1 >= tNow)
 			{
-				Color white = this.color;
-				float num13 = (float)(num2 - part2.t0);
-				if (num13 < this.fadeInTime)
+				Color col = this.color;
+				float tFade = (float)(tNow - part.t0);
+				if (tFade < this.fadeInTime)
 				{
-					white.a *= num13 / this.fadeInTime;
+					col.a *= tFade / this.fadeInTime;
 				}
-				num13 = (float)(part2.t1 - num2);
-				if (num13 < this.fadeOutTime)
+				tFade = (float)(part.t1 - tNow);
+				if (tFade < this.fadeOutTime)
 				{
-					white.a *= num13 / this.fadeOutTime;
+					col.a *= tFade / this.fadeOutTime;
 				}
-				part2.sprend.color = white;
+				part.sprend.color = col;
 				// The x axis carries the camera tilt in world mode; z carries the particle's own
 				// rotation.
-				Vector3 eulerAngles = new Vector3(num12, 0f, part2.rad * 57.29578f);
+				Vector3 eulerAngles = new Vector3(degTilt, 0f, part.rad * 57.29578f);
 				if (this.simulateLocal)
 				{
-					part2.xfm.localPosition = part2.pos;
-					part2.xfm.localEulerAngles = eulerAngles;
+					part.xfm.localPosition = part.pos;
+					part.xfm.localEulerAngles = eulerAngles;
 				}
 				else
 				{
-					part2.xfm.position = part2.pos;
-					part2.xfm.eulerAngles = eulerAngles;
+					part.xfm.position = part.pos;
+					part.xfm.eulerAngles = eulerAngles;
 				}
 			}
 		}
@@ -595,9 +595,9 @@ public class SpriteParticle : MonoBehaviour
 	private void DrawGizmo()
 	{
 		Gizmos.matrix = base.transform.localToWorldMatrix;
-		Vector3 vector = this.spawnBoxMax - this.spawnBoxMin;
-		Vector3 center = this.spawnBoxMin + vector * 0.5f;
-		Gizmos.DrawWireCube(center, vector);
+		Vector3 vecDiag = this.spawnBoxMax - this.spawnBoxMin;
+		Vector3 center = this.spawnBoxMin + vecDiag * 0.5f;
+		Gizmos.DrawWireCube(center, vecDiag);
 	}
 
 	private struct Part
