@@ -398,7 +398,7 @@ public class SpriteParticle : MonoBehaviour
 						}
 						else
 						{
-							float radRing = UnityEngine.Random.Range(-3.14159274f, 3.14159274f);
+							float radRing = UnityEngine.Random.Range(-Mathf.PI, Mathf.PI);
 							float sRadius = UnityEngine.Random.Range(this.spawnRadius.x, this.spawnRadius.y);
 							posLocal.x = Mathf.Cos(radRing) * sRadius;
 							posLocal.y = Mathf.Sin(radRing) * sRadius;
@@ -420,7 +420,7 @@ public class SpriteParticle : MonoBehaviour
 						}
 						else
 						{
-							radStart = UnityEngine.Random.Range(this.startAngleRange.x, this.startAngleRange.y) * 0.0174532924f;
+							radStart = UnityEngine.Random.Range(this.startAngleRange.x, this.startAngleRange.y) * Mathf.Deg2Rad;
 						}
 						float speedStart = UnityEngine.Random.Range(this.startSpeedRange.x, this.startSpeedRange.y);
 						part.v.x = Mathf.Cos(radStart) * speedStart;
@@ -437,9 +437,9 @@ public class SpriteParticle : MonoBehaviour
 						}
 						else
 						{
-							part.rad = UnityEngine.Random.Range(this.orientationRange.x, this.orientationRange.y) * 0.0174532924f;
+							part.rad = UnityEngine.Random.Range(this.orientationRange.x, this.orientationRange.y) * Mathf.Deg2Rad;
 						}
-						part.w = UnityEngine.Random.Range(this.startSpinRange.x, this.startSpinRange.y) * 0.0174532924f;
+						part.w = UnityEngine.Random.Range(this.startSpinRange.x, this.startSpinRange.y) * Mathf.Deg2Rad;
 						part.t0 = tNow;
 						part.t1 = tNow + this.lifetimeRange.Rand();
 						if (this.firstFrameStride < 1)
@@ -506,11 +506,11 @@ public class SpriteParticle : MonoBehaviour
 					float dRad = part.rad - radVel;
 					// Wraps the angle difference into -pi..pi so the turn takes the short way
 					// round.
-					if (dRad < -3.14159274f)
+					if (dRad < -Mathf.PI)
 					{
 						dRad += 6.28318548f;
 					}
-					else if (dRad > 3.14159274f)
+					else if (dRad > Mathf.PI)
 					{
 						dRad -= 6.28318548f;
 					}
