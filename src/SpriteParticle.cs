@@ -481,7 +481,7 @@ public class SpriteParticle : MonoBehaviour
 			else
 			{
 				// Quadratic drag. If one step would reverse the velocity, it is zeroed instead.
-				Vector2 dvDrag = -27f * this.drag * dT * part.v.magnitude * part.v;
+				Vector2 dvDrag = -SpriteParticle.DRAG_RHO * this.drag * dT * part.v.magnitude * part.v;
 				if (dvDrag.sqrMagnitude >= part.v.sqrMagnitude)
 				{
 					part.v = Vector2.zero;
