@@ -131,7 +131,7 @@ public class SpriteParticle : MonoBehaviour
 		{
 			if (this.preloadOnTriggerCount > 0)
 			{
-				this.m_gSpawnAccum = (float)this.preloadOnTriggerCount;
+				this.m_gSpawnAccum = this.preloadOnTriggerCount;
 			}
 			else if (this.preloadOnTrigger)
 			{
@@ -159,7 +159,7 @@ public class SpriteParticle : MonoBehaviour
 		{
 			if (this.preloadOnTriggerCount > 0)
 			{
-				this.m_gSpawnAccum = (float)this.preloadOnTriggerCount;
+				this.m_gSpawnAccum = this.preloadOnTriggerCount;
 			}
 			else if (this.preloadOnTrigger)
 			{
@@ -169,7 +169,7 @@ public class SpriteParticle : MonoBehaviour
 		}
 		this.m_fTriggered = true;
 		this.m_fWasTriggered = true;
-		double tUntrigger = ClockState.T(ClockState.Clock.World) + (double)dT;
+		double tUntrigger = ClockState.T(ClockState.Clock.World) + dT;
 		// Only extends the timeout. A shorter call while running never shortens it.
 		if (this.m_tUntrigger < tUntrigger)
 		{
@@ -186,7 +186,7 @@ public class SpriteParticle : MonoBehaviour
 		this.m_gSpawnAccum = ((this.burstTime > 0f) ? 0 : this.burstCount);
 		this.m_fTriggered = true;
 		this.m_fWasTriggered = true;
-		this.m_tUntrigger = ClockState.T(ClockState.Clock.World) + (double)this.burstTime;
+		this.m_tUntrigger = ClockState.T(ClockState.Clock.World) + this.burstTime;
 		this.m_vInherit = Vector2.zero;
 	}
 
@@ -345,7 +345,7 @@ public class SpriteParticle : MonoBehaviour
 		{
 			if (this.burstTime > 0f)
 			{
-				this.m_gSpawnAccum += (float)this.burstCount * dT / this.burstTime;
+				this.m_gSpawnAccum += this.burstCount * dT / this.burstTime;
 			}
 		}
 		else
@@ -393,7 +393,7 @@ public class SpriteParticle : MonoBehaviour
 							// draw order.
 							if (Mathf.Abs(this.spawnBoxMin.z - this.spawnBoxMax.z) < 0.0001f)
 							{
-								posLocal.z = this.spawnBoxMax.z - 0.01f * (float)j;
+								posLocal.z = this.spawnBoxMax.z - 0.01f * j;
 							}
 						}
 						else
@@ -402,7 +402,7 @@ public class SpriteParticle : MonoBehaviour
 							float sRadius = UnityEngine.Random.Range(this.spawnRadius.x, this.spawnRadius.y);
 							posLocal.x = Mathf.Cos(radRing) * sRadius;
 							posLocal.y = Mathf.Sin(radRing) * sRadius;
-							posLocal.z = -0.01f * (float)j;
+							posLocal.z = -0.01f * j;
 						}
 						if (this.simulateLocal)
 						{
@@ -496,9 +496,9 @@ public class SpriteParticle : MonoBehaviour
 				part.pos += dPos;
 				// Crossing below groundY shortens the remaining life to one fade-out, never
 				// lengthening it.
-				if (part.pos.y < this.groundY && part.t1 > tNow + (double)this.fadeOutTime)
+				if (part.pos.y < this.groundY && part.t1 > tNow + this.fadeOutTime)
 				{
-					part.t1 = tNow + (double)this.fadeOutTime;
+					part.t1 = tNow + this.fadeOutTime;
 				}
 				if (this.orientationFromVelocity)
 				{
@@ -524,7 +524,7 @@ public class SpriteParticle : MonoBehaviour
 				}
 				if (this.spriteAnimationFrameRate > 9.99999917E-07f)
 				{
-					int iSpr = part.iSpr0 + (int)((tNow - part.t0) * (double)this.spriteAnimationFrameRate);
+					int iSpr = part.iSpr0 + (int)((tNow - part.t0) * this.spriteAnimationFrameRate);
 					part.sprend.sprite = this.sprites[iSpr % this.sprites.Length];
 				}
 				this.m_cPart++;
