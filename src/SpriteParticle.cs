@@ -460,8 +460,7 @@ public class SpriteParticle : MonoBehaviour
 								typeof(SpriteRenderer)
 							});
 							SpriteRenderer sprend = gobj.GetComponent<SpriteRenderer>();
-							Transform transform = gobj.transform;
-							transform.SetParent(base.transform, false);
+							gobj.transform.SetParent(base.transform, false);
 							part.gobj = gobj;
 							part.xfm = gobj.transform;
 							part.sprend = sprend;
