@@ -19,10 +19,10 @@ public class BodyBuilder : MonoBehaviour
 	{
 		get
 		{
-			int num = this.NAnimatorInt("move_speed", 0);
-			if (num > 0)
+			int nMoveSpeed = this.NAnimatorInt("move_speed", 0);
+			if (nMoveSpeed > 0)
 			{
-				return num;
+				return nMoveSpeed;
 			}
 			return this.defaultMoveSpeed;
 		}
@@ -38,8 +38,8 @@ public class BodyBuilder : MonoBehaviour
 		{
 			return this.projectileTarget.position;
 		}
-		Vector3 zero = Vector3.zero;
-		int num = 0;
+		Vector3 posSum = Vector3.zero;
+		int cPartShown = 0;
 		if (this.bodyParts != null)
 		{
 			for (int i = 0; i < this.bodyParts.Length; i++)
@@ -47,16 +47,16 @@ public class BodyBuilder : MonoBehaviour
 				SpriteRenderer spriteRenderer = this.bodyParts[i].spriteRenderer;
 				if (spriteRenderer != null && spriteRenderer.sprite != null)
 				{
-					num++;
-					zero += spriteRenderer.transform.position;
+					cPartShown++;
+					posSum += spriteRenderer.transform.position;
 				}
 			}
 		}
-		if (num == 0)
+		if (cPartShown == 0)
 		{
 			return base.transform.position;
 		}
-		return zero / (float)num;
+		return posSum / (float)cPartShown;
 	}
 
 	public Vector3 PosProjectileSource(string strSprite, Vector3 dPos)
@@ -146,14 +146,14 @@ public class BodyBuilder : MonoBehaviour
 				else
 				{
 					this.m_mpRendStrName[bodyPart.spriteRenderer] = bodyPart.name;
-					BodyBuilder.PartData value;
-					value.sprend = bodyPart.spriteRenderer;
-					value.type = bodyPart.type;
-					value.strItem = null;
-					Sprite sprite = value.sprend.sprite;
-					value.strSprite = ((sprite == null) ? null : sprite.name);
-					value.gAlpha = 1f;
-					this.m_mpStrNamePd[bodyPart.name] = value;
+					BodyBuilder.PartData pd;
+					pd.sprend = bodyPart.spriteRenderer;
+					pd.type = bodyPart.type;
+					pd.strItem = null;
+					Sprite sprite = pd.sprend.sprite;
+					pd.strSprite = ((sprite == null) ? null : sprite.name);
+					pd.gAlpha = 1f;
+					this.m_mpStrNamePd[bodyPart.name] = pd;
 				}
 			}
 		}
@@ -185,26 +185,26 @@ public class BodyBuilder : MonoBehaviour
 		case BodyBuilder.State.Idle:
 			if (this.m_ator != null)
 			{
-				string text = this.StrAnimIdle();
-				bool flag = false;
-				if (!string.IsNullOrEmpty(text))
+				string strAnimIdle = this.StrAnimIdle();
+				bool fIsIdle = false;
+				if (!string.IsNullOrEmpty(strAnimIdle))
 				{
-					flag = (this.NAnimatorInt("is_idle", 0) > 0);
+					fIsIdle = (this.NAnimatorInt("is_idle", 0) > 0);
 					// The idle animation is only applied if the animator is already idle, either
 					// flagged by "is_idle" or still in its default state. Otherwise the running
 					// animation continues.
-					if (!flag && this.m_ator.GetCurrentAnimatorStateInfo(0).shortNameHash == this.m_hvAnimatorDefaultState)
+					if (!fIsIdle && this.m_ator.GetCurrentAnimatorStateInfo(0).shortNameHash == this.m_hvAnimatorDefaultState)
 					{
-						flag = true;
+						fIsIdle = true;
 					}
-					if (flag)
+					if (fIsIdle)
 					{
-						this.StartIdleAnimation(text);
+						this.StartIdleAnimation(strAnimIdle);
 					}
 				}
 				// A configured idle offset applies once. It is then reset to -1, so later idles
 				// start from the beginning.
-				if (!flag && this.m_gIdleOffset >= 0f)
+				if (!fIsIdle && this.m_gIdleOffset >= 0f)
 				{
 					if (this.m_ator != null)
 					{
@@ -261,20 +261,20 @@ public class BodyBuilder : MonoBehaviour
 			else
 			{
 				this.m_cFrameWaitForAnimToStart++;
-				bool flag = false;
-				int num = Animator.StringToHash(this.m_areqCur.strAnim);
-				if (this.m_ator.GetCurrentAnimatorStateInfo(0).shortNameHash == num)
+				bool fAnimPlaying = false;
+				int hvAnim = Animator.StringToHash(this.m_areqCur.strAnim);
+				if (this.m_ator.GetCurrentAnimatorStateInfo(0).shortNameHash == hvAnim)
 				{
-					flag = true;
+					fAnimPlaying = true;
 				}
-				else if (this.m_ator.GetNextAnimatorStateInfo(0).shortNameHash == num)
+				else if (this.m_ator.GetNextAnimatorStateInfo(0).shortNameHash == hvAnim)
 				{
-					flag = true;
+					fAnimPlaying = true;
 				}
 				// The animation counts as running while it is the current or the next animator
 				// state. It ends once it drops out after having started, or if it has not appeared
 				// within 10 frames.
-				if (!flag && (this.m_fAnimStarted || (float)this.m_cFrameWaitForAnimToStart >= 10f))
+				if (!fAnimPlaying && (this.m_fAnimStarted || (float)this.m_cFrameWaitForAnimToStart >= 10f))
 				{
 					this.SetState(BodyBuilder.State.Idle);
 				}
@@ -286,51 +286,51 @@ public class BodyBuilder : MonoBehaviour
 			break;
 		case BodyBuilder.State.MoveToPoint:
 		{
-			Vector3 position = this.rootTransform.position;
-			Vector3 vector = this.m_mreqCur.posGoal - position;
-			float magnitude = vector.magnitude;
+			Vector3 posCur = this.rootTransform.position;
+			Vector3 dPos = this.m_mreqCur.posGoal - posCur;
+			float sDist = dPos.magnitude;
 			bool isTeleport = this.m_mreqCur.isTeleport;
 			// A teleport uses an unlimited step, so it always snaps to the goal in the first
 			// update.
-			float num2 = (!isTeleport) ? (this.m_mreqCur.speed * dT) : float.MaxValue;
-			if (magnitude <= num2)
+			float sStep = (!isTeleport) ? (this.m_mreqCur.speed * dT) : float.MaxValue;
+			if (sDist <= sStep)
 			{
 				this.rootTransform.position = this.m_mreqCur.posGoal;
 				this.SetState(BodyBuilder.State.Idle);
 			}
-			else if (magnitude > 0.0001f)
+			else if (sDist > 0.0001f)
 			{
-				this.rootTransform.position = position + vector * num2 / magnitude;
+				this.rootTransform.position = posCur + dPos * sStep / sDist;
 			}
 			// Facing follows only the horizontal direction of travel. The first component found
 			// among Element, Actor and PlayerController receives it.
-			if (!this.fixedDirection && !isTeleport && vector.x != 0f)
+			if (!this.fixedDirection && !isTeleport && dPos.x != 0f)
 			{
-				bool flag2 = vector.x < 0f;
-				Element component = this.rootTransform.GetComponent<Element>();
-				if (component != null)
+				bool fFaceLeft = dPos.x < 0f;
+				Element element = this.rootTransform.GetComponent<Element>();
+				if (element != null)
 				{
-					component.SetFlipped(flag2);
+					element.SetFlipped(fFaceLeft);
 				}
 				else
 				{
-					Actor component2 = this.rootTransform.GetComponent<Actor>();
-					if (component2 != null)
+					Actor actor = this.rootTransform.GetComponent<Actor>();
+					if (actor != null)
 					{
-						component2.SetFlipped(flag2);
+						actor.SetFlipped(fFaceLeft);
 					}
 					else
 					{
-						PlayerController component3 = this.rootTransform.GetComponent<PlayerController>();
-						if (component3 != null)
+						PlayerController player = this.rootTransform.GetComponent<PlayerController>();
+						if (player != null)
 						{
-							if (flag2)
+							if (fFaceLeft)
 							{
-								component3.FaceLeft();
+								player.FaceLeft();
 							}
 							else
 							{
-								component3.FaceRight();
+								player.FaceRight();
 							}
 						}
 					}
@@ -349,10 +349,10 @@ public class BodyBuilder : MonoBehaviour
 		// frame.
 		for (;;)
 		{
-			BodyBuilder.State state = this.m_state;
+			BodyBuilder.State statePrev = this.m_state;
 			this.UpdateState(dT);
 			dT = 0f;
-			if (state == this.m_state)
+			if (statePrev == this.m_state)
 			{
 				break;
 			}
@@ -416,12 +416,12 @@ public class BodyBuilder : MonoBehaviour
 
 	private int HvAnimIdle()
 	{
-		string text = this.StrAnimIdle();
-		if (string.IsNullOrEmpty(text))
+		string strAnimIdle = this.StrAnimIdle();
+		if (string.IsNullOrEmpty(strAnimIdle))
 		{
 			return this.m_hvAnimatorDefaultState;
 		}
-		return Animator.StringToHash(text);
+		return Animator.StringToHash(strAnimIdle);
 	}
 
 	private SpriteRenderer SprGetPart(string strName)
@@ -453,14 +453,14 @@ public class BodyBuilder : MonoBehaviour
 		this.m_uAlpha = uAlpha;
 		foreach (Renderer renderer in base.GetComponentsInChildren<Renderer>())
 		{
-			float num = this.m_uAlpha;
-			string key;
+			float uAlphaRend = this.m_uAlpha;
+			string strName;
 			BodyBuilder.PartData partData;
-			if (this.m_mpRendStrName.TryGetValue(renderer, out key) && this.m_mpStrNamePd.TryGetValue(key, out partData))
+			if (this.m_mpRendStrName.TryGetValue(renderer, out strName) && this.m_mpStrNamePd.TryGetValue(strName, out partData))
 			{
-				num *= partData.gAlpha;
+				uAlphaRend *= partData.gAlpha;
 			}
-			renderer.material.color = renderer.material.color.WithAlpha(num);
+			renderer.material.color = renderer.material.color.WithAlpha(uAlphaRend);
 		}
 	}
 
@@ -603,10 +603,10 @@ public class BodyBuilder : MonoBehaviour
 		}
 		else
 		{
-			string @string = item.GetString("sprite", null, false);
-			float @float = item.GetFloat("alpha", 1f, false);
-			bool @bool = item.GetBool("elvibrato", false, false);
-			if (!this.FTryReplaceBodyPartInternal(strPart, item.id, @string, @float, @bool))
+			string strSprite = item.GetString("sprite", null, false);
+			float gAlpha = item.GetFloat("alpha", 1f, false);
+			bool fElvibrato = item.GetBool("elvibrato", false, false);
+			if (!this.FTryReplaceBodyPartInternal(strPart, item.id, strSprite, gAlpha, fElvibrato))
 			{
 				return;
 			}
@@ -633,18 +633,18 @@ public class BodyBuilder : MonoBehaviour
 		// "prop1" up to "prop9".
 		for (int i = 0; i < 10; i++)
 		{
-			string key = (i <= 0) ? "emitter" : ("emitter" + i);
-			this.AddEmitter(data, key, xfmParentDefault, strPrefix);
+			string strKey = (i <= 0) ? "emitter" : ("emitter" + i);
+			this.AddEmitter(data, strKey, xfmParentDefault, strPrefix);
 		}
 		for (int j = 0; j < 10; j++)
 		{
-			string key2 = (j <= 0) ? "prop" : ("prop" + j);
-			this.AddProp(data, key2, xfmParentDefault, strPrefix);
+			string strKey = (j <= 0) ? "prop" : ("prop" + j);
+			this.AddProp(data, strKey, xfmParentDefault, strPrefix);
 		}
 		for (int k = 0; k < 10; k++)
 		{
-			string key3 = (k == 0) ? "decal" : ("decal" + k);
-			this.AddDecal(data, key3, xfmParentDefault, strPrefix);
+			string strKey = (k == 0) ? "decal" : ("decal" + k);
+			this.AddDecal(data, strKey, xfmParentDefault, strPrefix);
 		}
 	}
 
@@ -661,12 +661,12 @@ public class BodyBuilder : MonoBehaviour
 			for (int i = 0; i < this.bodyParts.Length; i++)
 			{
 				BodyBuilder.BodyPart bodyPart = this.bodyParts[i];
-				string @string = data.GetString(bodyPart.name, null, false);
+				string strSprite = data.GetString(bodyPart.name, null, false);
 				// With default sprites kept, only parts the data names are changed. Otherwise
 				// every part is overwritten, and parts the data does not list are cleared.
-				if (!this.keepDefaultSprites || !string.IsNullOrEmpty(@string))
+				if (!this.keepDefaultSprites || !string.IsNullOrEmpty(strSprite))
 				{
-					this.FTryReplaceBodyPartInternal(bodyPart.name, null, @string, 1f, false);
+					this.FTryReplaceBodyPartInternal(bodyPart.name, null, strSprite, 1f, false);
 				}
 			}
 		}
@@ -674,11 +674,11 @@ public class BodyBuilder : MonoBehaviour
 		{
 			for (int j = 0; j < this.optionalParts.Length; j++)
 			{
-				Transform transform = this.optionalParts[j];
-				if (!(transform == null))
+				Transform xfm = this.optionalParts[j];
+				if (!(xfm == null))
 				{
-					bool @bool = data.GetBool(transform.name, false, false);
-					transform.gameObject.SetActive(@bool);
+					bool fActive = data.GetBool(xfm.name, false, false);
+					xfm.gameObject.SetActive(fActive);
 				}
 			}
 		}
@@ -770,9 +770,9 @@ public class BodyBuilder : MonoBehaviour
 		this.m_mreqQueued = BodyBuilder.MoveRequest.None;
 		if (this.m_state == BodyBuilder.State.Idle && this.m_ator != null)
 		{
-			AnimatorStateInfo currentAnimatorStateInfo = this.m_ator.GetCurrentAnimatorStateInfo(0);
-			int num = this.HvAnimIdle();
-			if (currentAnimatorStateInfo.shortNameHash == num)
+			AnimatorStateInfo stateInfo = this.m_ator.GetCurrentAnimatorStateInfo(0);
+			int hvAnimIdle = this.HvAnimIdle();
+			if (stateInfo.shortNameHash == hvAnimIdle)
 			{
 				return true;
 			}
@@ -790,8 +790,8 @@ public class BodyBuilder : MonoBehaviour
 		{
 			return false;
 		}
-		int stateNameHash = Animator.StringToHash(strAnim);
-		if (!this.m_ator.HasState(0, stateNameHash))
+		int hvAnim = Animator.StringToHash(strAnim);
+		if (!this.m_ator.HasState(0, hvAnim))
 		{
 			return false;
 		}
@@ -881,12 +881,12 @@ public class BodyBuilder : MonoBehaviour
 		{
 			return;
 		}
-		int stateNameHash = Animator.StringToHash(strAnim);
-		if (!this.m_ator.HasState(0, stateNameHash))
+		int hvAnim = Animator.StringToHash(strAnim);
+		if (!this.m_ator.HasState(0, hvAnim))
 		{
 			return;
 		}
-		this.m_ator.CrossFadeInFixedTime(stateNameHash, (!fSnap) ? 0.1f : 0f, 0);
+		this.m_ator.CrossFadeInFixedTime(hvAnim, (!fSnap) ? 0.1f : 0f, 0);
 	}
 
 	/// <summary>
@@ -907,12 +907,12 @@ public class BodyBuilder : MonoBehaviour
 		{
 			return;
 		}
-		int stateNameHash = Animator.StringToHash(strAnim);
-		if (!this.m_ator.HasState(0, stateNameHash))
+		int hvAnim = Animator.StringToHash(strAnim);
+		if (!this.m_ator.HasState(0, hvAnim))
 		{
 			return;
 		}
-		this.m_ator.Play(stateNameHash, 0, gOffset);
+		this.m_ator.Play(hvAnim, 0, gOffset);
 	}
 
 	private void StartAnimationWithOffset(int hvAnim, float gOffset)
@@ -946,14 +946,14 @@ public class BodyBuilder : MonoBehaviour
 		{
 			// Within 0.05 seconds of configuring, the idle animation snaps with no crossfade, so a
 			// freshly built body does not blend in from the default pose.
-			bool flag = ClockState.T(ClockState.Clock.World) - this.m_tConfigured < 0.05000000074505806;
+			bool fSnap = ClockState.T(ClockState.Clock.World) - this.m_tConfigured < 0.05000000074505806;
 			if (!string.IsNullOrEmpty(strAnimIdle))
 			{
-				this.StartAnimation(strAnimIdle, flag);
+				this.StartAnimation(strAnimIdle, fSnap);
 			}
 			else
 			{
-				this.StartAnimation(this.m_hvAnimatorDefaultState, flag);
+				this.StartAnimation(this.m_hvAnimatorDefaultState, fSnap);
 			}
 		}
 	}
@@ -984,8 +984,8 @@ public class BodyBuilder : MonoBehaviour
 		{
 			return;
 		}
-		int num = Animator.StringToHash(this.m_areqCur.strAnim);
-		if (this.m_ator.GetCurrentAnimatorStateInfo(0).shortNameHash == num)
+		int hvAnim = Animator.StringToHash(this.m_areqCur.strAnim);
+		if (this.m_ator.GetCurrentAnimatorStateInfo(0).shortNameHash == hvAnim)
 		{
 			this.EndCurrentAnimEvent();
 		}
