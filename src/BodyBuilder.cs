@@ -1106,8 +1106,8 @@ public class BodyBuilder : MonoBehaviour
 		{
 			return;
 		}
-		string @string = data.GetString(strKey, null, false);
-		this.AddProp(data, strKey, @string, xfmParentDefault, strNamePrefix);
+		string strProp = data.GetString(strKey, null, false);
+		this.AddProp(data, strKey, strProp, xfmParentDefault, strNamePrefix);
 	}
 
 	private BodyBuilder.PropInfo ParsePropInfo(MData data, string strKey, string strProp, float zDefault = 0f)
@@ -1124,46 +1124,46 @@ public class BodyBuilder : MonoBehaviour
 		{
 			return propInfo;
 		}
-		string[] array = strProp.Split(new char[]
+		string[] aStrField = strProp.Split(new char[]
 		{
 			','
 		});
-		propInfo.asset = array[0];
+		propInfo.asset = aStrField[0];
 		if (string.IsNullOrEmpty(propInfo.asset))
 		{
 			return propInfo;
 		}
-		int num3 = 1;
-		int num2 = num3;
+		int iFieldFirst = 1;
+		int iFieldPos = iFieldFirst;
 		int i;
 		// Up to three position values follow the asset name. If the first field names a known
 		// part, it becomes the parent instead, and the xyz fields shift one place right. For
 		// example, "rock,head,1,2" puts the prop at (1,2,zDefault) on the head part.
-		for (i = num3; i < array.Length && i < num2 + 3; i++)
+		for (i = iFieldFirst; i < aStrField.Length && i < iFieldPos + 3; i++)
 		{
-			string text = array[i];
-			float num;
-			if (float.TryParse(text, out num))
+			string strField = aStrField[i];
+			float gPos;
+			if (float.TryParse(strField, out gPos))
 			{
-				propInfo.pos[i - num2] = num;
+				propInfo.pos[i - iFieldPos] = gPos;
 			}
-			else if (i == num3 && this.m_mpStrNamePd.ContainsKey(text))
+			else if (i == iFieldFirst && this.m_mpStrNamePd.ContainsKey(strField))
 			{
-				propInfo.part = text;
-				num2++;
+				propInfo.part = strField;
+				iFieldPos++;
 			}
 			else
 			{
 				// A field that is not a plain number is evaluated as an expression, so it can
 				// still fill a position slot.
-				num = MExpression.Evaluate(text);
-				propInfo.pos[i - num2] = num;
+				gPos = MExpression.Evaluate(strField);
+				propInfo.pos[i - iFieldPos] = gPos;
 			}
 		}
 		// An extra field after the position is read as the z rotation in degrees.
-		if (i < array.Length)
+		if (i < aStrField.Length)
 		{
-			propInfo.rotation = MExpression.Evaluate(array[i]);
+			propInfo.rotation = MExpression.Evaluate(aStrField[i]);
 		}
 		propInfo.xfmPart = ((!string.IsNullOrEmpty(propInfo.part)) ? this.XfmFromPart(propInfo.part) : null);
 		return propInfo;
@@ -1176,25 +1176,25 @@ public class BodyBuilder : MonoBehaviour
 		{
 			return;
 		}
-		GameObject original = Resources.Load<GameObject>("prefabs/" + propInfo.asset);
-		if (original == null)
+		GameObject gobjPrefab = Resources.Load<GameObject>("prefabs/" + propInfo.asset);
+		if (gobjPrefab == null)
 		{
 			return;
 		}
-		string strKey2;
+		string strKeyFull;
 		if (!string.IsNullOrEmpty(strNamePrefix))
 		{
-			strKey2 = strNamePrefix + strKey;
+			strKeyFull = strNamePrefix + strKey;
 		}
 		else
 		{
-			strKey2 = strKey;
+			strKeyFull = strKey;
 		}
-		GameObject gameObject = UnityEngine.Object.Instantiate<GameObject>(original);
-		gameObject.name = strKey2;
-		this.UpdateElvib(gameObject);
+		GameObject gobj = UnityEngine.Object.Instantiate<GameObject>(gobjPrefab);
+		gobj.name = strKeyFull;
+		this.UpdateElvib(gobj);
 		Transform xfmParent = (!(propInfo.xfmPart != null)) ? xfmParentDefault : propInfo.xfmPart;
-		this.AddPropToObject(strKey2, gameObject, xfmParent, propInfo.pos, propInfo.rotation);
+		this.AddPropToObject(strKeyFull, gobj, xfmParent, propInfo.pos, propInfo.rotation);
 	}
 
 	private void AddPropToObject(string strKey, GameObject gobj, Transform xfmParent, Vector3 dPosOffset, float degRotation)
@@ -1206,12 +1206,12 @@ public class BodyBuilder : MonoBehaviour
 		{
 			return;
 		}
-		Transform transform = gobj.transform;
-		transform.SetParent(xfmParent, false);
-		transform.localPosition = dPosOffset;
-		Vector3 localEulerAngles = transform.localEulerAngles;
+		Transform xfm = gobj.transform;
+		xfm.SetParent(xfmParent, false);
+		xfm.localPosition = dPosOffset;
+		Vector3 localEulerAngles = xfm.localEulerAngles;
 		localEulerAngles.z += degRotation;
-		transform.localEulerAngles = localEulerAngles;
+		xfm.localEulerAngles = localEulerAngles;
 		// Props without their own depth sorter get one in the Elements group, so they sort with
 		// the body.
 		DepthSortingElement depthSortingElement = gobj.GetComponentInChildren<DepthSortingElement>();
@@ -1235,8 +1235,8 @@ public class BodyBuilder : MonoBehaviour
 		{
 			return;
 		}
-		string @string = data.GetString(strKey, null, false);
-		this.AddDecal(data, strKey, @string, xfmParentDefault, strNamePrefix);
+		string strDecal = data.GetString(strKey, null, false);
+		this.AddDecal(data, strKey, strDecal, xfmParentDefault, strNamePrefix);
 	}
 
 	private void AddDecal(MData data, string strKey, string strDecal, Transform xfmParentDefault, string strNamePrefix)
@@ -1251,24 +1251,24 @@ public class BodyBuilder : MonoBehaviour
 		{
 			return;
 		}
-		GameObject gameObject = new GameObject(strKey, new Type[]
+		GameObject gobj = new GameObject(strKey, new Type[]
 		{
 			typeof(SpriteRenderer)
 		});
-		SpriteRenderer component = gameObject.GetComponent<SpriteRenderer>();
-		component.sprite = sprite;
+		SpriteRenderer sprend = gobj.GetComponent<SpriteRenderer>();
+		sprend.sprite = sprite;
 		if (this.m_fElvib)
 		{
-			component.material = WestOfLoathing.instance.elVibratoMaterial;
+			sprend.material = WestOfLoathing.instance.elVibratoMaterial;
 		}
-		string strKey2;
+		string strKeyFull;
 		if (!string.IsNullOrEmpty(strNamePrefix))
 		{
-			strKey2 = strNamePrefix + strKey;
+			strKeyFull = strNamePrefix + strKey;
 		}
 		else
 		{
-			strKey2 = strKey;
+			strKeyFull = strKey;
 		}
 		if (string.IsNullOrEmpty(propInfo.part))
 		{
@@ -1276,7 +1276,7 @@ public class BodyBuilder : MonoBehaviour
 			propInfo.pos.x += this.xCenter;
 		}
 		Transform xfmParent = (!(propInfo.xfmPart != null)) ? xfmParentDefault : propInfo.xfmPart;
-		this.AddPropToObject(strKey2, gameObject, xfmParent, propInfo.pos, propInfo.rotation);
+		this.AddPropToObject(strKeyFull, gobj, xfmParent, propInfo.pos, propInfo.rotation);
 	}
 
 	private void RememberProp(string strKey, GameObject gobj)
@@ -1294,10 +1294,10 @@ public class BodyBuilder : MonoBehaviour
 		{
 			return;
 		}
-		GameObject gameObject;
-		if (this.m_mpStrGobjProp.TryGetValue(strKey, out gameObject))
+		GameObject gobj;
+		if (this.m_mpStrGobjProp.TryGetValue(strKey, out gobj))
 		{
-			UnityEngine.Object.Destroy(gameObject);
+			UnityEngine.Object.Destroy(gobj);
 			this.m_mpStrGobjProp.Remove(strKey);
 		}
 	}
@@ -1310,42 +1310,42 @@ public class BodyBuilder : MonoBehaviour
 		}
 		// Keys are collected first, because entries cannot be removed from the dictionary while
 		// its keys are being enumerated.
-		List<string> list = null;
-		foreach (string text in this.m_mpStrGobjProp.Keys)
+		List<string> aryStrKey = null;
+		foreach (string strKey in this.m_mpStrGobjProp.Keys)
 		{
-			if (text.StartsWith(strPrefix))
+			if (strKey.StartsWith(strPrefix))
 			{
-				if (list == null)
+				if (aryStrKey == null)
 				{
-					list = new List<string>();
+					aryStrKey = new List<string>();
 				}
-				list.Add(text);
+				aryStrKey.Add(strKey);
 			}
 		}
-		if (list == null)
+		if (aryStrKey == null)
 		{
 			return;
 		}
-		for (int i = 0; i < list.Count; i++)
+		for (int i = 0; i < aryStrKey.Count; i++)
 		{
-			this.RemoveProp(list[i]);
+			this.RemoveProp(aryStrKey[i]);
 		}
 	}
 
 	public void AddSound(string strSound, Vector3 posCenter, float sRange, float uVolume)
 	{
-		AudioSource audioSource = SoundPlayer.instance.AsrcGetPositional(strSound, sRange);
-		if (audioSource == null)
+		AudioSource asrc = SoundPlayer.instance.AsrcGetPositional(strSound, sRange);
+		if (asrc == null)
 		{
 			return;
 		}
-		Transform transform = audioSource.transform;
-		transform.SetParent(base.transform, false);
-		transform.position = posCenter;
-		audioSource.volume = uVolume;
+		Transform xfm = asrc.transform;
+		xfm.SetParent(base.transform, false);
+		xfm.position = posCenter;
+		asrc.volume = uVolume;
 		// The sound loops, and it is parented to the body so it is destroyed along with it.
-		audioSource.loop = true;
-		audioSource.Play();
+		asrc.loop = true;
+		asrc.Play();
 	}
 
 	public void AddParticleEmitter(string strName, string strEmitter, bool fUnspawnOnUntrigger)
@@ -1359,8 +1359,8 @@ public class BodyBuilder : MonoBehaviour
 		{
 			return;
 		}
-		string @string = data.GetString(strKey, null, false);
-		this.AddEmitter(data, strKey, @string, xfmParentDefault, strNamePrefix, false);
+		string strEmitter = data.GetString(strKey, null, false);
+		this.AddEmitter(data, strKey, strEmitter, xfmParentDefault, strNamePrefix, false);
 	}
 
 	private void AddEmitter(MData data, string strKey, string strEmitter, Transform xfmParentDefault, string strNamePrefix, bool fUnspawnOnUntrigger)
@@ -1370,82 +1370,82 @@ public class BodyBuilder : MonoBehaviour
 		{
 			return;
 		}
-		GameObject gameObject = this.GobjCreateEmitter(data, propInfo.asset);
-		if (gameObject == null)
+		GameObject gobj = this.GobjCreateEmitter(data, propInfo.asset);
+		if (gobj == null)
 		{
 			return;
 		}
-		SpriteParticle component = gameObject.GetComponent<SpriteParticle>();
-		ParticleSystem component2 = gameObject.GetComponent<ParticleSystem>();
-		string strKey2;
+		SpriteParticle spart = gobj.GetComponent<SpriteParticle>();
+		ParticleSystem psys = gobj.GetComponent<ParticleSystem>();
+		string strKeyFull;
 		if (!string.IsNullOrEmpty(strNamePrefix))
 		{
-			strKey2 = strNamePrefix + strKey;
+			strKeyFull = strNamePrefix + strKey;
 		}
 		else
 		{
-			strKey2 = strKey;
+			strKeyFull = strKey;
 		}
-		gameObject.name = strKey2;
-		Transform transform = gameObject.transform;
-		Vector3 localScale = transform.localScale;
-		Transform transform2 = (!(propInfo.xfmPart != null)) ? xfmParentDefault : propInfo.xfmPart;
+		gobj.name = strKeyFull;
+		Transform xfm = gobj.transform;
+		Vector3 localScale = xfm.localScale;
+		Transform xfmParent = (!(propInfo.xfmPart != null)) ? xfmParentDefault : propInfo.xfmPart;
 		// The world transform is kept while reparenting, so the local scale read below shows the
 		// parent's flip.
-		transform.SetParent(transform2, true);
-		transform.localEulerAngles = new Vector3(0f, 0f, propInfo.rotation);
-		Vector3 localScale2 = transform.localScale;
+		xfm.SetParent(xfmParent, true);
+		xfm.localEulerAngles = new Vector3(0f, 0f, propInfo.rotation);
+		Vector3 localScaleReparented = xfm.localScale;
 		// A mirrored parent makes the world scale negative after reparenting. The spawn box is
 		// mirrored in x and the original local scale takes the parent's sign, so the emitter faces
 		// the same way as the body.
-		float num = Mathf.Sign(localScale2.x);
-		if (num < 0f && component != null)
+		float gSign = Mathf.Sign(localScaleReparented.x);
+		if (gSign < 0f && spart != null)
 		{
-			float x = -component.spawnBoxMax.x;
-			component.spawnBoxMax.x = -component.spawnBoxMin.x;
-			component.spawnBoxMin.x = x;
+			float xMinNew = -spart.spawnBoxMax.x;
+			spart.spawnBoxMax.x = -spart.spawnBoxMin.x;
+			spart.spawnBoxMin.x = xMinNew;
 		}
-		localScale.x *= num;
-		transform.localScale = localScale;
-		if (transform2 == null)
+		localScale.x *= gSign;
+		xfm.localScale = localScale;
+		if (xfmParent == null)
 		{
 			// With no parent the offset is applied in world space from this body's position; with
 			// a parent it is a local offset.
-			transform.position = base.transform.position + propInfo.pos;
+			xfm.position = base.transform.position + propInfo.pos;
 		}
 		else
 		{
-			transform.localPosition = propInfo.pos;
+			xfm.localPosition = propInfo.pos;
 		}
-		DepthSortingElement depthSortingElement = gameObject.AddComponent<DepthSortingElement>();
+		DepthSortingElement depthSortingElement = gobj.AddComponent<DepthSortingElement>();
 		depthSortingElement.depthGroup = DepthSortingElement.DepthGroup.Elements;
 		// Only emitters attached to a parent and not flagged for unspawn are tracked as props. The
 		// others destroy themselves when triggering ends or the particle system finishes, so they
 		// are never held in the prop map.
-		if (transform2 != null && !fUnspawnOnUntrigger)
+		if (xfmParent != null && !fUnspawnOnUntrigger)
 		{
-			this.RemoveProp(strKey2);
-			this.RememberProp(strKey2, gameObject);
+			this.RemoveProp(strKeyFull);
+			this.RememberProp(strKeyFull, gobj);
 		}
 		else
 		{
-			if (component != null)
+			if (spart != null)
 			{
-				component.unspawnOnUntrigger = true;
+				spart.unspawnOnUntrigger = true;
 			}
-			if (component2 != null)
+			if (psys != null)
 			{
-				DestroyParticleSystemWhenEnded destroyParticleSystemWhenEnded = component2.gameObject.AddComponent<DestroyParticleSystemWhenEnded>();
-				destroyParticleSystemWhenEnded.particleSystemToDestroy = component2;
+				DestroyParticleSystemWhenEnded destroyParticleSystemWhenEnded = psys.gameObject.AddComponent<DestroyParticleSystemWhenEnded>();
+				destroyParticleSystemWhenEnded.particleSystemToDestroy = psys;
 			}
 		}
-		if (component != null)
+		if (spart != null)
 		{
-			component.Trigger();
+			spart.Trigger();
 		}
-		if (component2 != null)
+		if (psys != null)
 		{
-			component2.Play();
+			psys.Play();
 		}
 	}
 
@@ -1459,20 +1459,20 @@ public class BodyBuilder : MonoBehaviour
 			{
 				return null;
 			}
-			GameObject gameObject = new GameObject(string.Empty, new Type[]
+			GameObject gobj = new GameObject(string.Empty, new Type[]
 			{
 				typeof(SpriteParticle)
 			});
-			SpriteParticle component = gameObject.GetComponent<SpriteParticle>();
+			SpriteParticle component = gobj.GetComponent<SpriteParticle>();
 			component.Init(psys, null);
-			return gameObject;
+			return gobj;
 		}
 		else
 		{
-			GameObject original = Resources.Load<GameObject>("prefabs/" + strAsset);
-			if (original != null)
+			GameObject gobjPrefab = Resources.Load<GameObject>("prefabs/" + strAsset);
+			if (gobjPrefab != null)
 			{
-				GameObject gameObject2 = UnityEngine.Object.Instantiate<GameObject>(original);
+				GameObject gameObject2 = UnityEngine.Object.Instantiate<GameObject>(gobjPrefab);
 				return gameObject2;
 			}
 			return null;
