@@ -56,7 +56,7 @@ public class BodyBuilder : MonoBehaviour
 		{
 			return base.transform.position;
 		}
-		return posSum / (float)cPartShown;
+		return posSum / cPartShown;
 	}
 
 	public Vector3 PosProjectileSource(string strSprite, Vector3 dPos)
@@ -70,8 +70,7 @@ public class BodyBuilder : MonoBehaviour
 
 	public Vector3 PosFromSpriteAndOffset(string strSprite, Vector3 dPos)
 	{
-		Transform transform = this.XfmFromPart(strSprite);
-		return transform.TransformPoint(dPos);
+		return this.XfmFromPart(strSprite).TransformPoint(dPos);
 	}
 
 	/// <summary>
@@ -122,8 +121,7 @@ public class BodyBuilder : MonoBehaviour
 			// the first frame.
 			this.m_ator.Update(0f);
 			this.m_aAp = this.m_ator.parameters;
-			AnimatorStateInfo currentAnimatorStateInfo = this.m_ator.GetCurrentAnimatorStateInfo(0);
-			this.m_hvAnimatorDefaultState = currentAnimatorStateInfo.shortNameHash;
+			this.m_hvAnimatorDefaultState = this.m_ator.GetCurrentAnimatorStateInfo(0).shortNameHash;
 		}
 		// UpdateState moves the body from Nil into Idle at startup.
 		this.UpdateState(0f);
@@ -274,7 +272,7 @@ public class BodyBuilder : MonoBehaviour
 				// The animation counts as running while it is the current or the next animator
 				// state. It ends once it drops out after having started, or if it has not appeared
 				// within 10 frames.
-				if (!fAnimPlaying && (this.m_fAnimStarted || (float)this.m_cFrameWaitForAnimToStart >= 10f))
+				if (!fAnimPlaying && (this.m_fAnimStarted || this.m_cFrameWaitForAnimToStart >= 10f))
 				{
 					this.SetState(BodyBuilder.State.Idle);
 				}
@@ -619,8 +617,7 @@ public class BodyBuilder : MonoBehaviour
 		// Props for this part are keyed with the part name as prefix, so swapping items removes
 		// the old item's props first.
 		this.RemoveProps(strPart);
-		Transform transform = partData.sprend.transform;
-		this.AddPropsFromData(item, transform, strPart);
+		this.AddPropsFromData(item, partData.sprend.transform, strPart);
 	}
 
 	private void AddPropsFromData(MData data, Transform xfmParentDefault, string strPrefix)
@@ -1005,7 +1002,7 @@ public class BodyBuilder : MonoBehaviour
 		// default speed.
 		if (sv <= 0f)
 		{
-			sv = (float)this.moveSpeed;
+			sv = this.moveSpeed;
 		}
 		this.m_mreqQueued.posGoal = posGoal;
 		this.m_mreqQueued.strEvent = strQueueEvent;
@@ -1463,8 +1460,7 @@ public class BodyBuilder : MonoBehaviour
 			{
 				typeof(SpriteParticle)
 			});
-			SpriteParticle component = gobj.GetComponent<SpriteParticle>();
-			component.Init(psys, null);
+			gobj.GetComponent<SpriteParticle>().Init(psys, null);
 			return gobj;
 		}
 		else
@@ -1472,8 +1468,7 @@ public class BodyBuilder : MonoBehaviour
 			GameObject gobjPrefab = Resources.Load<GameObject>("prefabs/" + strAsset);
 			if (gobjPrefab != null)
 			{
-				GameObject gameObject2 = UnityEngine.Object.Instantiate<GameObject>(gobjPrefab);
-				return gameObject2;
+				return UnityEngine.Object.Instantiate<GameObject>(gobjPrefab);
 			}
 			return null;
 		}
