@@ -22,10 +22,10 @@ public class SignSwing : MonoBehaviour
 		Vector3 eulBase = this.m_eulBase;
 		eulBase.x = UnityEngine.Random.Range(this.randomStartRange.x, this.randomStartRange.y);
 		base.transform.localEulerAngles = eulBase;
-		Shootable component = base.GetComponent<Shootable>();
-		if (component)
+		Shootable shootable = base.GetComponent<Shootable>();
+		if (shootable)
 		{
-			component.onShoot += new Action<Vector3>(this.OnShoot);
+			shootable.onShoot += this.OnShoot;
 		}
 	}
 
@@ -59,27 +59,27 @@ public class SignSwing : MonoBehaviour
 		if (ssCur.m_arySsChild == null)
 		{
 			Vector3 position = ssCur.transform.position + ssCur.transform.TransformDirection(Vector3.down) * ssCur.armLength;
-			int num = this.m_verlet.AddVertex(position);
-			this.m_verlet.AddStickConstraint(iPosPrev, num, gPrev, gCur);
+			int iPos = this.m_verlet.AddVertex(position);
+			this.m_verlet.AddStickConstraint(iPosPrev, iPos, gPrev, gCur);
 			if (ssCur.constrainAngle)
 			{
-				this.m_verlet.AddConeConstraint(iPosPrev, num, this.maxAngle * 0.017453292f);
+				this.m_verlet.AddConeConstraint(iPosPrev, iPos, this.maxAngle * Mathf.Deg2Rad);
 			}
-			this.m_mpSsIpos.Add(ssCur, num);
+			this.m_mpSsIpos.Add(ssCur, iPos);
 		}
 		else
 		{
-			bool flag = true;
-			foreach (SignSwing signSwing in ssCur.m_arySsChild)
+			bool fFirst = true;
+			foreach (SignSwing ssChild in ssCur.m_arySsChild)
 			{
-				int num2 = this.m_verlet.AddVertex(signSwing.transform.position);
-				this.m_verlet.AddStickConstraint(iPosPrev, num2, gPrev, gCur);
-				if (flag)
+				int iPosChild = this.m_verlet.AddVertex(ssChild.transform.position);
+				this.m_verlet.AddStickConstraint(iPosPrev, iPosChild, gPrev, gCur);
+				if (fFirst)
 				{
-					flag = false;
-					this.m_mpSsIpos.Add(ssCur, num2);
+					fFirst = false;
+					this.m_mpSsIpos.Add(ssCur, iPosChild);
 				}
-				this.MakeChain(signSwing, num2, gCur, 0.5f);
+				this.MakeChain(ssChild, iPosChild, gCur, 0.5f);
 			}
 		}
 	}
@@ -113,14 +113,14 @@ public class SignSwing : MonoBehaviour
 		{
 			return;
 		}
-		float num = ClockState.Dt(ClockState.Clock.World);
-		if (num == 0f)
+		float dT = ClockState.Dt(ClockState.Clock.World);
+		if (dT == 0f)
 		{
 			return;
 		}
 		if (this.m_verlet != null)
 		{
-			this.m_verlet.OnUpdate(num);
+			this.m_verlet.OnUpdate(dT);
 			this.UpdateLookAt(this);
 		}
 	}
@@ -129,21 +129,21 @@ public class SignSwing : MonoBehaviour
 	{
 		int i = this.m_mpSsIpos[ss];
 		int iVert = this.m_mpSsIposParent[ss];
-		Vector3 a = this.m_verlet.PosVertex(i);
-		Vector3 vector = this.m_verlet.PosVertex(iVert);
+		Vector3 pos = this.m_verlet.PosVertex(i);
+		Vector3 posParent = this.m_verlet.PosVertex(iVert);
 		Vector3 forward;
 		forward.x = 0f;
-		forward.y = a.z - vector.z;
-		forward.z = vector.y - a.y;
+		forward.y = pos.z - posParent.z;
+		forward.z = posParent.y - pos.y;
 		// Flips the up vector when the chain passes over the top so LookAt doesn't snap at the
 		// flip.
 		Vector3 upwards = (forward.z < 0f) ? (-Vector3.up) : Vector3.up;
 		ss.transform.LookAt(ss.transform.position + forward, upwards);
 		if (ss.m_arySsChild != null)
 		{
-			foreach (SignSwing ss2 in ss.m_arySsChild)
+			foreach (SignSwing ssChild in ss.m_arySsChild)
 			{
-				this.UpdateLookAt(ss2);
+				this.UpdateLookAt(ssChild);
 			}
 		}
 	}
@@ -159,18 +159,18 @@ public class SignSwing : MonoBehaviour
 
 	private void OnShootInternal(Vector3 posHit, float uMax)
 	{
-		Vector3 vector = posHit - base.transform.position;
-		vector.x = 0f;
-		float num = vector.magnitude;
+		Vector3 dPos = posHit - base.transform.position;
+		dPos.x = 0f;
+		float dist = dPos.magnitude;
 		// Impulse grows with hit distance from the pivot in the YZ plane; a hit at half the arm
 		// gives factor 1, at the full arm 2.
-		float num2 = num / (0.5f * this.armLength);
-		this.AddForce(Vector3.forward * this.shotImpulse * num2 * uMax);
+		float uDist = dist / (0.5f * this.armLength);
+		this.AddForce(Vector3.forward * this.shotImpulse * uDist * uMax);
 		// A hit close to the pivot also pushes the parent, the less the farther out it hit.
-		if (this.m_ssParent != null && num2 < 1f)
+		if (this.m_ssParent != null && uDist < 1f)
 		{
-			num2 = 1f - num2;
-			this.m_ssParent.OnShootInternal(posHit, num2);
+			uDist = 1f - uDist;
+			this.m_ssParent.OnShootInternal(posHit, uDist);
 		}
 	}
 
