@@ -9,12 +9,12 @@ public class ShootingGalleryTargetRail : MonoBehaviour
 		this.m_cTargetNextSpecialTarget = this.specialTargetFirstDelay;
 		this.m_iTargetSpecialTargetSequence = 0;
 		// Quarter-circle arc length at each end, over which targets turn onto or off the rail.
-		float num = this.endRadius * 3.1415927f * 0.5f;
+		float sArc = this.endRadius * Mathf.PI * 0.5f;
 		// Targets start within one spacing of the left arc's far end, a random phase so rows
 		// differ each run, filling to the right arc's end.
-		for (float num2 = UnityEngine.Random.Range(0f, this.targetSpacing) - num; num2 < this.length + num; num2 += this.targetSpacing)
+		for (float s = UnityEngine.Random.Range(0f, this.targetSpacing) - sArc; s < this.length + sArc; s += this.targetSpacing)
 		{
-			this.PlaceTarget(num2);
+			this.PlaceTarget(s);
 		}
 		// List is kept so its last entry is the target nearest the spawn end, which Update checks
 		// to space the next one.
@@ -26,27 +26,26 @@ public class ShootingGalleryTargetRail : MonoBehaviour
 
 	private void Update()
 	{
-		float num = ClockState.Dt(ClockState.Clock.World);
-		if (num <= 0f)
+		float dT = ClockState.Dt(ClockState.Clock.World);
+		if (dT <= 0f)
 		{
 			return;
 		}
-		float num2 = this.targetSpeed * num;
-		float num3 = this.endRadius * 3.1415927f * 0.5f;
+		float dS = this.targetSpeed * dT;
+		float sArc = this.endRadius * Mathf.PI * 0.5f;
 		// Reverse loop so RemoveAt doesn't skip entries.
 		for (int i = this.m_aryTarget.Count - 1; i >= 0; i--)
 		{
 			ShootingGalleryTargetRail.TargetInfo targetInfo = this.m_aryTarget[i];
-			float s = targetInfo.s;
-			float num4 = s + num2;
-			if (num4 < -num3 || num4 > this.length + num3)
+			float sNew = targetInfo.s + dS;
+			if (sNew < -sArc || sNew > this.length + sArc)
 			{
 				this.m_aryTarget.RemoveAt(i);
 				UnityEngine.Object.Destroy(targetInfo.xfm.gameObject);
 			}
 			else
 			{
-				targetInfo.s = num4;
+				targetInfo.s = sNew;
 				this.m_aryTarget[i] = targetInfo;
 				this.UpdatePosition(targetInfo);
 			}
@@ -55,14 +54,13 @@ public class ShootingGalleryTargetRail : MonoBehaviour
 		{
 			if (this.m_aryTarget.Count == 0)
 			{
-				this.PlaceTarget(this.length + num3);
+				this.PlaceTarget(this.length + sArc);
 			}
 			else
 			{
-				ShootingGalleryTargetRail.TargetInfo targetInfo2 = this.m_aryTarget[this.m_aryTarget.Count - 1];
-				float s = targetInfo2.s;
+				float s = this.m_aryTarget[this.m_aryTarget.Count - 1].s;
 				// Spawns only once the newest target has moved a full spacing off the spawn point.
-				if (s <= this.length + num3 - this.targetSpacing)
+				if (s <= this.length + sArc - this.targetSpacing)
 				{
 					this.PlaceTarget(s + this.targetSpacing);
 				}
@@ -70,12 +68,12 @@ public class ShootingGalleryTargetRail : MonoBehaviour
 		}
 		else if (this.m_aryTarget.Count == 0)
 		{
-			this.PlaceTarget(-num3);
+			this.PlaceTarget(-sArc);
 		}
 		else
 		{
 			float s = this.m_aryTarget[this.m_aryTarget.Count - 1].s;
-			if (s >= this.targetSpacing - num3)
+			if (s >= this.targetSpacing - sArc)
 			{
 				this.PlaceTarget(s - this.targetSpacing);
 			}
@@ -111,7 +109,7 @@ public class ShootingGalleryTargetRail : MonoBehaviour
 		}
 		NamedShootable namedShootable = UnityEngine.Object.Instantiate<NamedShootable>(target.prefab);
 		namedShootable.id = target.hitId;
-		namedShootable.onHit += new Action<string>(this.OnHitTarget);
+		namedShootable.onHit += this.OnHitTarget;
 		ShootingGalleryTargetRail.TargetInfo targetInfo;
 		targetInfo.xfm = namedShootable.transform;
 		targetInfo.s = s;
@@ -126,33 +124,32 @@ public class ShootingGalleryTargetRail : MonoBehaviour
 		// distance over radius, so the target tilts as it rounds the end.
 		if (ti.s < 0f)
 		{
-			float num = -ti.s / this.endRadius;
-			Vector3 localEulerAngles = ti.xfm.localEulerAngles;
-			localEulerAngles.z = num * 180f / 3.1415927f;
-			ti.xfm.localEulerAngles = localEulerAngles;
-			Vector3 a = base.transform.position - base.transform.right * this.length * 0.5f - base.transform.up * this.endRadius;
-			a.x -= Mathf.Sin(num) * this.endRadius;
-			a.y += Mathf.Cos(num) * this.endRadius;
-			Vector3 position = ti.xfm.position;
-			a.z = position.z;
-			ti.xfm.position = a;
+			float radLeft = -ti.s / this.endRadius;
+			Vector3 eulLeft = ti.xfm.localEulerAngles;
+			eulLeft.z = radLeft * 180f / Mathf.PI;
+			ti.xfm.localEulerAngles = eulLeft;
+			Vector3 posLeft = base.transform.position - base.transform.right * this.length * 0.5f - base.transform.up * this.endRadius;
+			posLeft.x -= Mathf.Sin(radLeft) * this.endRadius;
+			posLeft.y += Mathf.Cos(radLeft) * this.endRadius;
+			posLeft.z = ti.xfm.position.z;
+			ti.xfm.position = posLeft;
 			return;
 		}
 		if (ti.s < this.length)
 		{
-			Vector3 position2 = base.transform.position + base.transform.right * (ti.s - this.length * 0.5f);
-			ti.xfm.position = position2;
+			Vector3 posRail = base.transform.position + base.transform.right * (ti.s - this.length * 0.5f);
+			ti.xfm.position = posRail;
 			return;
 		}
-		float num2 = (ti.s - this.length) / this.endRadius;
-		Vector3 localEulerAngles2 = ti.xfm.localEulerAngles;
-		localEulerAngles2.z = -num2 * 180f / 3.1415927f;
-		ti.xfm.localEulerAngles = localEulerAngles2;
-		Vector3 a2 = base.transform.position + base.transform.right * this.length * 0.5f - base.transform.up * this.endRadius;
-		a2.x += Mathf.Sin(num2) * this.endRadius;
-		a2.y += Mathf.Cos(num2) * this.endRadius;
-		a2.z = ti.xfm.position.z;
-		ti.xfm.position = a2;
+		float radRight = (ti.s - this.length) / this.endRadius;
+		Vector3 eulRight = ti.xfm.localEulerAngles;
+		eulRight.z = -radRight * 180f / Mathf.PI;
+		ti.xfm.localEulerAngles = eulRight;
+		Vector3 posRight = base.transform.position + base.transform.right * this.length * 0.5f - base.transform.up * this.endRadius;
+		posRight.x += Mathf.Sin(radRight) * this.endRadius;
+		posRight.y += Mathf.Cos(radRight) * this.endRadius;
+		posRight.z = ti.xfm.position.z;
+		ti.xfm.position = posRight;
 	}
 
 	private void OnHitTarget(string strId)
