@@ -43,10 +43,10 @@ public class Tumbleweed : MonoBehaviour
 
 	private void Start()
 	{
-		Shootable componentInChildren = base.GetComponentInChildren<Shootable>();
-		if (componentInChildren != null)
+		Shootable shootable = base.GetComponentInChildren<Shootable>();
+		if (shootable != null)
 		{
-			componentInChildren.onShoot += new System.Action<Vector3>(this.OnShoot);
+			shootable.onShoot += this.OnShoot;
 		}
 		this.m_psys = base.GetComponent<SpriteParticle>();
 		this.m_pos0 = base.transform.position;
@@ -91,8 +91,8 @@ public class Tumbleweed : MonoBehaviour
 		{
 			return;
 		}
-		float num = ClockState.Dt(ClockState.Clock.World);
-		if (num <= 0f)
+		float dT = ClockState.Dt(ClockState.Clock.World);
+		if (dT <= 0f)
 		{
 			return;
 		}
@@ -102,27 +102,27 @@ public class Tumbleweed : MonoBehaviour
 			// Past the right end the weed stops but still moves this frame.
 			this.m_fStop = true;
 		}
-		this.m_v.y -= this.gravity * num;
-		Vector2 vector = this.m_v * num;
-		if (position.y + vector.y <= this.m_pos0.y)
+		this.m_v.y -= this.gravity * dT;
+		Vector2 dPos = this.m_v * dT;
+		if (position.y + dPos.y <= this.m_pos0.y)
 		{
 			// Fraction of this step taken before touching ground. The remainder of the step is
 			// spent rising with the new bounce speed.
-			float num2 = (this.m_pos0.y - position.y) / vector.y;
-			position += (Vector3)(vector * num2);
-			float num3 = num * (1f - num2);
-			float num4 = this.bounceHeight.x + UnityEngine.Random.Range(0f, this.bounceHeight.y - this.bounceHeight.x) * this.m_uSpeed;
+			float uGround = (this.m_pos0.y - position.y) / dPos.y;
+			position += (Vector3)(dPos * uGround);
+			float dTRest = dT * (1f - uGround);
+			float hBounce = this.bounceHeight.x + UnityEngine.Random.Range(0f, this.bounceHeight.y - this.bounceHeight.x) * this.m_uSpeed;
 			// Launch speed reaching height h under gravity g is sqrt(2gh), e.g. g 98 and h 2 give
 			// about 19.8.
-			this.m_v.y = Mathf.Sqrt(this.gravity * num4 * 2f);
-			vector = this.m_v * num3;
+			this.m_v.y = Mathf.Sqrt(this.gravity * hBounce * 2f);
+			dPos = this.m_v * dTRest;
 			this.m_av = -57.29578f * this.m_v.x / this.radius;
 		}
-		position += (Vector3)vector;
+		position += (Vector3)dPos;
 		base.transform.position = position;
 		Vector3 eulerAngles = base.transform.eulerAngles;
-		this.m_av *= 1f - this.angularDrag * num;
-		eulerAngles.z += this.m_av * num;
+		this.m_av *= 1f - this.angularDrag * dT;
+		eulerAngles.z += this.m_av * dT;
 		base.transform.eulerAngles = eulerAngles;
 	}
 }
