@@ -51,7 +51,7 @@ public class TumbleweedSpawner : MonoBehaviour
 
 	private void PushNextSpawn()
 	{
-		this.m_tNextSpawn = ClockState.T(ClockState.Clock.World) + (double)this.frequency;
+		this.m_tNextSpawn = ClockState.T(ClockState.Clock.World) + this.frequency;
 	}
 
 	private void Update()
@@ -75,14 +75,14 @@ public class TumbleweedSpawner : MonoBehaviour
 		}
 		if (this.m_aryWeed.Count < this.maxAtOneTime && ClockState.T(ClockState.Clock.World) >= this.m_tNextSpawn)
 		{
-			Tumbleweed tumbleweed2 = UnityEngine.Object.Instantiate<Tumbleweed>(this.weedPrefab);
-			tumbleweed2.transform.SetParent(base.transform, false);
+			Tumbleweed weedNew = UnityEngine.Object.Instantiate<Tumbleweed>(this.weedPrefab);
+			weedNew.transform.SetParent(base.transform, false);
 			// Parent is set first without keeping world position, then the world position is
 			// overwritten; depth is randomised within zRange.
-			tumbleweed2.transform.position = new Vector3(this.m_xRange.x, base.transform.position.y, base.transform.position.z + UnityEngine.Random.Range(this.zRange.x, this.zRange.y));
+			weedNew.transform.position = new Vector3(this.m_xRange.x, base.transform.position.y, base.transform.position.z + UnityEngine.Random.Range(this.zRange.x, this.zRange.y));
 			// Overrides the prefab's range before Start runs, so Wrap uses it.
-			tumbleweed2.xRange = this.m_xRange;
-			this.m_aryWeed.Add(tumbleweed2);
+			weedNew.xRange = this.m_xRange;
+			this.m_aryWeed.Add(weedNew);
 			this.PushNextSpawn();
 		}
 	}
@@ -90,9 +90,9 @@ public class TumbleweedSpawner : MonoBehaviour
 	private void OnDrawGizmosSelected()
 	{
 		Gizmos.color = Color.green;
-		Vector2 vector = (!Application.isPlaying) ? new Vector2(0f, 1024f) : this.m_xRange;
-		Vector3 a = new Vector3(vector.x, 0f, base.transform.position.z + this.zRange.x);
-		Vector3 to = new Vector3(vector.y, 0f, base.transform.position.z + this.zRange.y);
-		Gizmos.DrawWireCube((a + to) * 0.5f, to - a);
+		Vector2 xRange = (!Application.isPlaying) ? new Vector2(0f, 1024f) : this.m_xRange;
+		Vector3 pos0 = new Vector3(xRange.x, 0f, base.transform.position.z + this.zRange.x);
+		Vector3 pos1 = new Vector3(xRange.y, 0f, base.transform.position.z + this.zRange.y);
+		Gizmos.DrawWireCube((pos0 + pos1) * 0.5f, pos1 - pos0);
 	}
 }
