@@ -13,30 +13,30 @@ public class StuffSpawner : MonoBehaviour
 		{
 			return;
 		}
-		RowOfStuff[] componentsInChildren = base.GetComponentsInChildren<RowOfStuff>();
+		RowOfStuff[] aryRow = base.GetComponentsInChildren<RowOfStuff>();
 		// Starts half a step in so the first item is not on the row's start point.
-		float num = UnityEngine.Random.Range(this.distanceStep.x, this.distanceStep.y) * 0.5f;
-		foreach (RowOfStuff rowOfStuff in componentsInChildren)
+		float dist = UnityEngine.Random.Range(this.distanceStep.x, this.distanceStep.y) * 0.5f;
+		foreach (RowOfStuff rowOfStuff in aryRow)
 		{
 			float length = rowOfStuff.length;
-			while (num < length)
+			while (dist < length)
 			{
-				Vector3 position;
-				Vector3 vector;
-				rowOfStuff.PosAndTangentFromU(num / length, out position, out vector);
-				num += UnityEngine.Random.Range(this.distanceStep.x, this.distanceStep.y);
-				GameObject gameObject = this.stuff[UnityEngine.Random.Range(0, this.stuff.Length)];
-				GameObject gameObject2 = UnityEngine.Object.Instantiate<GameObject>(gameObject);
-				gameObject2.transform.SetParent(base.transform, true);
-				gameObject2.transform.position = position;
-				Quaternion quaternion = Quaternion.AngleAxis(57.29578f * Mathf.Atan2(vector.y, vector.x), Vector3.forward);
-				gameObject2.transform.rotation = quaternion;
+				Vector3 pos;
+				Vector3 tan;
+				rowOfStuff.PosAndTangentFromU(dist / length, out pos, out tan);
+				dist += UnityEngine.Random.Range(this.distanceStep.x, this.distanceStep.y);
+				GameObject gobjPrefab = this.stuff[UnityEngine.Random.Range(0, this.stuff.Length)];
+				GameObject gobjNew = UnityEngine.Object.Instantiate<GameObject>(gobjPrefab);
+				gobjNew.transform.SetParent(base.transform, true);
+				gobjNew.transform.position = pos;
+				Quaternion rot = Quaternion.AngleAxis(57.29578f * Mathf.Atan2(tan.y, tan.x), Vector3.forward);
+				gobjNew.transform.rotation = rot;
 				// Local rotation is set last, so the tangent angle is applied relative to this
 				// spawner.
-				gameObject2.transform.localRotation = quaternion;
+				gobjNew.transform.localRotation = rot;
 			}
 			// Carries the overshoot into the next row so spacing continues across row boundaries.
-			num -= length;
+			dist -= length;
 		}
 	}
 }
