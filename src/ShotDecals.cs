@@ -9,19 +9,19 @@ public class ShotDecals : MonoBehaviour
 		// Shootable, including this object's, is.
 		if (this.selfOnly)
 		{
-			Shootable component = base.GetComponent<Shootable>();
-			if (component != null)
+			Shootable shootable = base.GetComponent<Shootable>();
+			if (shootable != null)
 			{
-				component.onShoot += new Action<Vector3>(this.OnShoot);
+				shootable.onShoot += this.OnShoot;
 				return;
 			}
 		}
 		else
 		{
-			Shootable[] componentsInChildren = base.GetComponentsInChildren<Shootable>();
-			foreach (Shootable shootable in componentsInChildren)
+			Shootable[] aryShootable = base.GetComponentsInChildren<Shootable>();
+			foreach (Shootable shootable in aryShootable)
 			{
-				shootable.onShoot += new Action<Vector3>(this.OnShoot);
+				shootable.onShoot += this.OnShoot;
 			}
 		}
 	}
@@ -32,23 +32,22 @@ public class ShotDecals : MonoBehaviour
 		{
 			return;
 		}
-		GameObject gameObject = UnityEngine.Object.Instantiate<GameObject>(this.decalPrefab);
-		Transform transform = base.transform;
-		Transform transform2 = gameObject.transform;
+		GameObject gobjDecal = UnityEngine.Object.Instantiate<GameObject>(this.decalPrefab);
+		Transform xfmDecal = gobjDecal.transform;
 		// Parented to this object so marks move with it; world position is then set to the exact
 		// hit point.
-		transform2.SetParent(transform, true);
-		transform2.position = posWorld;
-		transform2.localRotation = Quaternion.identity;
+		xfmDecal.SetParent(base.transform, true);
+		xfmDecal.position = posWorld;
+		xfmDecal.localRotation = Quaternion.identity;
 		if (this.referenceRenderer != null)
 		{
 			// Sorting only changes when both a reference renderer is set and the decal has a
 			// SelfDepthSorter.
-			SelfDepthSorter componentInChildren = gameObject.GetComponentInChildren<SelfDepthSorter>();
-			if (componentInChildren != null)
+			SelfDepthSorter sorter = gobjDecal.GetComponentInChildren<SelfDepthSorter>();
+			if (sorter != null)
 			{
-				componentInChildren.parent = this.referenceRenderer;
-				componentInChildren.orderOffset = this.renderOrderOffset;
+				sorter.parent = this.referenceRenderer;
+				sorter.orderOffset = this.renderOrderOffset;
 			}
 		}
 	}
