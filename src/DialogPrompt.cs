@@ -138,9 +138,9 @@ public class DialogPrompt : MonoBehaviour
 						MEvalContext.LogErrorStatic( "Prompt style bucket [" + strPromptStyle + "] has invalid length specifier [" + str + "]" );
 					}
 				} else if( str.StartsWith( "characters:" ) ) {
-					string str2 = str.Substring( 11 );
-					if( !string.IsNullOrEmpty( str2 ) ) {
-						allowedCharacters = str2;
+					string strAllowed = str.Substring( 11 );
+					if( !string.IsNullOrEmpty( strAllowed ) ) {
+						allowedCharacters = strAllowed;
 					} else {
 						MEvalContext.LogErrorStatic( "Prompt style bucket [" + strPromptStyle + "] seems to allow no characters due to [" + str + "]" );
 					}
