@@ -272,11 +272,11 @@ public class BodyBuilder : MonoBehaviour
 				// The animation counts as running while it is the current or the next animator
 				// state. It ends once it drops out after having started, or if it has not appeared
 				// within 10 frames.
-				if (!fAnimPlaying && (this.m_fAnimStarted || this.m_cFrameWaitForAnimToStart >= 10f))
+				if (!fAnimPlaying && (this.m_fAnimStarted || this.m_cFrameWaitForAnimToStart >= BodyBuilder.MAX_WAIT_FOR_ANIM_FRAMES))
 				{
 					this.SetState(BodyBuilder.State.Idle);
 				}
-				else if (this.m_areqCur.isBlockingQueue && ClockState.T(ClockState.Clock.World) - this.m_tState > 15.0)
+				else if (this.m_areqCur.isBlockingQueue && ClockState.T(ClockState.Clock.World) - this.m_tState > BodyBuilder.MAX_QUEUED_ANIM_TIME)
 				{
 					this.SetState(BodyBuilder.State.Idle);
 				}
@@ -1238,7 +1238,7 @@ public class BodyBuilder : MonoBehaviour
 
 	private void AddDecal(MData data, string strKey, string strDecal, Transform xfmParentDefault, string strNamePrefix)
 	{
-		BodyBuilder.PropInfo propInfo = this.ParsePropInfo(data, strKey, strDecal, -0.1f);
+		BodyBuilder.PropInfo propInfo = this.ParsePropInfo(data, strKey, strDecal, BodyBuilder.DEFAULT_FLATSTUFF_Z_OFFSET);
 		if (string.IsNullOrEmpty(propInfo.asset))
 		{
 			return;
@@ -1362,7 +1362,7 @@ public class BodyBuilder : MonoBehaviour
 
 	private void AddEmitter(MData data, string strKey, string strEmitter, Transform xfmParentDefault, string strNamePrefix, bool fUnspawnOnUntrigger)
 	{
-		BodyBuilder.PropInfo propInfo = this.ParsePropInfo(data, strKey, strEmitter, -0.1f);
+		BodyBuilder.PropInfo propInfo = this.ParsePropInfo(data, strKey, strEmitter, BodyBuilder.DEFAULT_FLATSTUFF_Z_OFFSET);
 		if (string.IsNullOrEmpty(propInfo.asset))
 		{
 			return;
