@@ -105,8 +105,8 @@ public class Shootable : MonoBehaviour
 	private void Reset()
 	{
 		this.points = new Vector2[4];
-		this.points[0] = -Vector2.one * 20f;
-		this.points[1] = (Vector2.right - Vector2.up) * 20f;
+		this.points[0] = -Vector2.one * Shootable.DEFAULT_EXTENTS;
+		this.points[1] = (Vector2.right - Vector2.up) * Shootable.DEFAULT_EXTENTS;
 		this.points[2] = -this.points[0];
 		this.points[3] = -this.points[1];
 	}
