@@ -815,8 +815,7 @@ public class MPlayer : MData {
 			val = permaflags.GetString(strKey, null, warnIfNotFound: false);
 		}
 		// fDidAdjust starts true only when no stored value exists, so bonuses still apply to a
-		// missing flag; e.g. no stored "strength" with default "3" and +2 gear returns "5". Since
-		// n stays 0 on this path, the default itself is replaced by the bonus sum.
+		// missing flag; e.g. no stored "strength" with default "3" and +2 gear returns "5".
 		bool fDidAdjust = (val == null);
 		if (val == null) {
 			val = strDef;
@@ -824,7 +823,7 @@ public class MPlayer : MData {
 		int n = 0;
 		// Non-numeric stored values are returned unchanged, since TryParse fails and no stored
 		// value forces the adjustment path.
-		if (fDidAdjust || int.TryParse(val, out n)) {
+		if (int.TryParse(val, out n) || fDidAdjust) {
 			int dNGear;
 			if (FTryGetFlagAdjustments(strKey, out dNGear)) {
 				fDidAdjust = false;
