@@ -83,13 +83,13 @@ public class MRegEx {
 		transition.ch = ch;
 		transition.nGroup = nGroup;
 		transition.idNextState = idNextState;
-		m_aryTransition.Add(transition);
 
 		// Adding a transition before any state creates state 0 implicitly so the transition has an
 		// owner.
 		if (m_aryState.Count == 0) {
 			AddState();
 		}
+		m_aryTransition.Add(transition);
 		State state = m_aryState[m_aryState.Count - 1];
 		// transitionLast is exclusive; extending it to the list end marks this transition as part
 		// of the newest state.
