@@ -137,7 +137,7 @@ public class CombatActionButton : MonoBehaviour {
     /// </summary>
     public bool FIsTargetOK(MActor actorMe, MActor actorTarget) {
         if (this.forceDisabled)
-            return true;
+            return false;
 
         string strScript = null;
         string strScriptObjType = null;
